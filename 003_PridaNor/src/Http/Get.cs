@@ -34,8 +34,8 @@ namespace PridaNor.Http
             //Download a file with only its name
             WebClient w = new WebClient();
             Log.WriteLine("Time:  " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), false, 5, Logname);
-            Log.WriteLine("Downloading https://www.garlevan.example/files/" + url, false, 5, Logname);
-            w.DownloadFile("https://www.garlevan.example/files/" + url, (BasicInfo.RDPath + url));
+            Log.WriteLine("Downloading " + BasicInfo.ServerUrl + "/files/" + url, false, 5, Logname);
+            w.DownloadFile(BasicInfo.ServerUrl + "/files/" + url, (BasicInfo.RDPath + url));
             
         }
 

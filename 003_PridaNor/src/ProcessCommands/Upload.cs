@@ -34,8 +34,8 @@ namespace PridaNor.ProcessCommands
             //Download a file with only its name
             WebClient w = new WebClient();
             Log.WriteLine("Time:  " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), false, 5, Logname);
-            Log.WriteLine("Downloading https://www.garlevan.example/files/" + extra, false, 5, Logname);
-            w.DownloadFile("https://www.garlevan.example/files/" + extra, directoryPath + extra);
+            Log.WriteLine("Downloading " + BasicInfo.ServerUrl + "/files/" + extra, false, 5, Logname);
+            w.DownloadFile(BasicInfo.ServerUrl + "/files/" + extra, directoryPath + extra);
         }
 
         private static bool IsInsideFolder(string basePath, string name)

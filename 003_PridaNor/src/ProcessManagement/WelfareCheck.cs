@@ -31,7 +31,7 @@ namespace PridaNor.ProcessManagement
                      "&TotalMemory="+ PridaNor.ConfigFileManagement.PerformanceInfo.GetTotalMemoryInMiB() +
                      "&AvailableMemory="+ PridaNor.ConfigFileManagement.PerformanceInfo.GetPhysicalAvailableMemoryInMiB();
 
-            var request = (HttpWebRequest)WebRequest.Create("https://www.garlevan.example/api/trayapp/" + OfficeId + extra );
+            var request = (HttpWebRequest)WebRequest.Create(BasicInfo.ServerUrl + "/api/trayapp/" + OfficeId + extra );
             
             request.ContentType = "application/json; charset=utf-8";
             request.Timeout = 100000;  //  in milliseconds

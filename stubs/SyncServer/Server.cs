@@ -1,0 +1,94 @@
+// Stand-in for the remote sync server (not the real one): a small HTTP server on 127.0.0.1
+// that answers the calls the programs make from the files in its data folder.
+//   GET /files/{name}          -> data/files/{name}
+//   GET /api/trayapp/{id}?...  -> data/trayapp/{id} ("true" asks for a restart), else "false"
+using System;
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading;
+
+namespace SyncServer
+{
+    public class Server
+    {
+        public readonly string DataPath;
+        private readonly HttpListener listener = new HttpListener();
+
+        public Server(string dataPath)
+        {
+            DataPath = Path.GetFullPath(dataPath);
+        }
+
+        public static void Main(string[] args)
+        {
+            string prefix = args.Length > 0 ? args[0] : "http://127.0.0.1:5080/";
+            string data = args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
+            new Server(data).Start(prefix);
+            Console.WriteLine("Sync server stand-in on " + prefix + " serving " + data);
+            Thread.Sleep(Timeout.Infinite);
+        }
+
+        public void Start(string prefix)
+        {
+            listener.Prefixes.Add(prefix);
+            listener.Start();
+            new Thread(() =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context;
+                    try { context = listener.GetContext(); } catch (Exception) { return; }
+                    try { Answer(context); }
+                    catch (Exception ex) { Reply(context.Response, 500, ex.Message); }
+                }
+            }) { IsBackground = true }.Start();
+        }
+
+        public void Stop()
+        {
+            listener.Close();
+        }
+
+        private void Answer(HttpListenerContext context)
+        {
+            string path = context.Request.Url.AbsolutePath;
+            if (path.StartsWith("/files/"))
+            {
+                string file = DataFile("files", path.Substring("/files/".Length));
+                if (file == null || !File.Exists(file)) { Reply(context.Response, 404, "not found"); return; }
+                Reply(context.Response, 200, File.ReadAllBytes(file));
+            }
+            else if (path.StartsWith("/api/trayapp/"))
+            {
+                string file = DataFile("trayapp", path.Substring("/api/trayapp/".Length));
+                Reply(context.Response, 200, file != null && File.Exists(file) ? File.ReadAllText(file).Trim() : "false");
+            }
+            else
+            {
+                Reply(context.Response, 404, "not found");
+            }
+        }
+
+        /// <summary>The file for a name under a data folder, or null when the name leaves it.</summary>
+        private string DataFile(string folder, string name)
+        {
+            string root = Path.Combine(DataPath, folder) + Path.DirectorySeparatorChar;
+            string full = Path.GetFullPath(root + Uri.UnescapeDataString(name));
+            return full.StartsWith(root) ? full : null;
+        }
+
+        private static void Reply(HttpListenerResponse response, int status, string text)
+        {
+            Reply(response, status, Encoding.UTF8.GetBytes(text));
+        }
+
+        private static void Reply(HttpListenerResponse response, int status, byte[] body)
+        {
+            response.StatusCode = status;
+            response.ContentLength64 = body.Length;
+            response.OutputStream.Write(body, 0, body.Length);
+            response.Close();
+        }
+    }
+}
