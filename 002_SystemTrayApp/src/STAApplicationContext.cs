@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Forms;
-using SystemTrayApp.UserSettings;
 
 #nullable disable
 namespace SystemTrayApp
