@@ -464,7 +464,7 @@ namespace DrameTia.Database
                 {
 
                     string Error = @"{""data"": [{""Message"":""Write Back Access denied"",""type"":""Error""}]}";
-                    Http.Post.PostMessage("https://www.garlevan.example/api/connector/" + "officeinfo", Error, CurrentOffice.BearerToken);
+                    PridaNor.Http.Post.PostMessage(BasicInfo.ServerUrl + "/api/connector/" + "officeinfo", Error, CurrentOffice.BearerToken);
                     Errors.DatabaseException(odbcEx, "Odbc - UniversalDatabaseTools", "Starting Reader: " + postUrl + " Query: " + DatabaseCommand.CommandText,
                         BearerToken: CurrentOffice.BearerToken, LogFileName: "DrameTia.log");
                     return "Access denied";

@@ -1,5 +1,5 @@
 using DrameTia.Database.ParseFile.DataAlterations;
-using DrameTia.Database.EzDental.DataQuickStore;
+using static DrameTia.Database.EzDental.DataQuickStore;
 using System;
 using System.Linq;
 using System.Collections.Generic;

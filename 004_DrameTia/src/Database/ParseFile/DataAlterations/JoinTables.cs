@@ -4,7 +4,7 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Reflection;
 
-namespace SystemTrayApp.Database.ParseFile.DataAlterations
+namespace DrameTia.Database.ParseFile.DataAlterations
 {
 
     public static class JoinTables

@@ -1,10 +1,10 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using static SystemTrayApp.Database.ParseFile.DataAlterations.ByteConversions;
+using static DrameTia.Database.ParseFile.DataAlterations.ByteConversions;
 
 
-namespace SystemTrayApp.Database.ParseFile.DataAlterations
+namespace DrameTia.Database.ParseFile.DataAlterations
 {
     class DateTimeConversions
     {
@@ -233,7 +233,7 @@ namespace SystemTrayApp.Database.ParseFile.DataAlterations
         }
 
 
-        public static string getDTXTime(byte[] incomingDataBytes, int i, int b)
+        public static string getDTXTime(byte[] incomingDataBytes, int i, int b, string tableName = "")
         {
             string retVal = "";
 
@@ -262,7 +262,7 @@ namespace SystemTrayApp.Database.ParseFile.DataAlterations
             }
             catch (Exception ex)
             {
-                Program.WriteLine("Error Pelnero Time Conversions: " + ex.Message, false);
+                Program.WriteLine("Error Pelnero Time Conversions " + tableName + ": " + ex.Message, false);
             }
 
             return retVal;

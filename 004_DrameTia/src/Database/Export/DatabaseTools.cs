@@ -3,8 +3,9 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using DrameTia.Database.ParseFile;
 
-namespace SystemTrayApp.Database.Export
+namespace DrameTia.Database.Export
 {
     public class DatabaseTools
     {

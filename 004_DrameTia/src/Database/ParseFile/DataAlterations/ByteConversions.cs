@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 
-namespace SystemTrayApp.Database.ParseFile.DataAlterations
+namespace DrameTia.Database.ParseFile.DataAlterations
 {
     /// <summary>
     /// Byte-to-text helpers for fields read from data files. An empty array gives an empty string,

@@ -1,9 +1,8 @@
 using Quartz;
 using Quartz.Impl;
-using SystemTrayApp.UserSettings;
 
 #nullable disable
-namespace SystemTrayApp
+namespace DrameTia
 {
   public static class Scheduling
   {
@@ -12,7 +11,7 @@ namespace SystemTrayApp
     /// starts explicitly null.
     /// </summary>
     public static IScheduler CurrentSchedule;
-    public static int isRunning = 0;
+    public static bool isRunning = false;
     public static ISchedulerFactory ScheduleFactory = (ISchedulerFactory) new StdSchedulerFactory();
     public static IScheduler BasicSchedule = (IScheduler) null;
     /// <summary>
@@ -28,5 +27,7 @@ namespace SystemTrayApp
     public static string LastFullUpdate = string.Empty;
     public static string LastHistoricalUpdate = string.Empty;
     public static string LastInsuranceUpdate = string.Empty;
+    public static System.DateTime LastDatabaseQuery;
+    public static System.DateTime LastPostJSON;
   }
 }

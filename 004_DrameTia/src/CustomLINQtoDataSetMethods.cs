@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 using System.Data;
-using SystemTrayApp.Database.ParseFile.DataAlterations;
+using DrameTia.Database.ParseFile.DataAlterations;
 
 #nullable disable
-namespace SystemTrayApp
+namespace DrameTia
 {
   public static class CustomLINQtoDataSetMethods
   {
