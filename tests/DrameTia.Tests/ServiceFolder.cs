@@ -1,0 +1,62 @@
+using DrameTia.Database;
+using PridaNor;
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using Xunit;
+
+namespace DrameTia.Tests
+{
+    /// <summary>
+    /// A fresh install folder with a Configuration.ini that points the service at the sync
+    /// server's stand-in, started on a free port with an office for the token "token-1".
+    /// </summary>
+    public class ServiceFolder : IDisposable
+    {
+        public readonly string Path;
+        public readonly string ServerUrl;
+        public readonly SyncServer.Server Server;
+
+        public ServiceFolder(string clinics = "[Clinic-1]\nSoftwareName=OpenDental\nAPIToken=token-1\n", string syncOptions = "")
+        {
+            Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "DrameTiaTest" + Guid.NewGuid().ToString("N")) + System.IO.Path.DirectorySeparatorChar;
+            foreach (string folder in new[] { "server/offices", "server/updates", "server/messages", "server/refused" })
+            {
+                Directory.CreateDirectory(Path + folder);
+            }
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            ServerUrl = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            Server = new SyncServer.Server(Path + "server");
+            Server.Start(ServerUrl + "/");
+            File.WriteAllText(Path + "server/offices/token-1.json", "{\"data\": {\"host\": \"\", \"pagination_limit\": \"2\", \"office_id\": \"77\"}}");
+            File.WriteAllText(Path + "Configuration.ini", "[SyncOptions]\nSyncServer=" + ServerUrl + "\nOverrideReadFrequency=\n" + syncOptions + "\n" + clinics);
+            BasicInfo.RDPath = Config.InstallPath = Path;
+            Environment.CurrentDirectory = Path;
+            Config.Offices.Clear();
+            Config.RecordsSent = Config.RecordsSentErrors = Config.ErrorCount = 0;
+            DatabaseTools.ClearDataComparisons();
+            Config.GetConfig();
+        }
+
+        /// <summary>The JSON bodies the stand-in received at that path, in order.</summary>
+        public string[] Received(string path)
+        {
+            string folder = Path + "server/received/" + path.Trim('/').Replace('/', '_');
+            return Directory.Exists(folder) ? Directory.GetFiles(folder).OrderBy(f => int.Parse(System.IO.Path.GetFileNameWithoutExtension(f))).Select(File.ReadAllText).ToArray() : new string[0];
+        }
+
+        public void Dispose()
+        {
+            Server.Stop();
+            Environment.CurrentDirectory = System.IO.Path.GetTempPath();
+            Directory.Delete(Path, true);
+        }
+    }
+
+    [CollectionDefinition("service", DisableParallelization = true)]
+    public class ServiceCollection { }
+}
