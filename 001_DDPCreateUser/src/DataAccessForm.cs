@@ -65,7 +65,6 @@ namespace DDPCreateUser
             // 
             this.yesBtn.Anchor = System.Windows.Forms.AnchorStyles.Bottom;
             this.yesBtn.AutoSize = true;
-            this.yesBtn.DialogResult = System.Windows.Forms.DialogResult.Yes;
             this.yesBtn.Location = new System.Drawing.Point(39, 130);
             this.yesBtn.Margin = new System.Windows.Forms.Padding(2);
             this.yesBtn.Name = "yesBtn";
@@ -205,10 +204,9 @@ namespace DDPCreateUser
                     this.authorizeProvider = false;
                     MessageBox.Show("Invalid User ID or Password", "Pelnero Dental Systems", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     this.UserPWTbx.Clear();
-                    // The Yes button carries DialogResult.Yes, so a modal dialog still tries to
-                    // close after this click. Marking the close as button-driven with
-                    // shouldCloseForm false makes DataAccessForm_FormClosing cancel it, which
-                    // keeps the dialog open for another try.
+                    // Marking any close as button-driven with shouldCloseForm false makes
+                    // DataAccessForm_FormClosing cancel it, which keeps the dialog open for
+                    // another try.
                     this.closedByYesNoBtn = true;
                     this.shouldCloseForm = false;
                     this.UserIDTbx.Focus();
@@ -230,15 +228,16 @@ namespace DDPCreateUser
                 }
             }
            
-            // On the rights-failure path shouldCloseForm is still false here. The close that
-            // DialogResult.Yes starts is therefore cancelled in FormClosing, and that handler
-            // clears the password again.
+            // On the rights-failure path shouldCloseForm is still false here, so the dialog stays
+            // open. The Yes button carries no DialogResult of its own: one set on the button
+            // closes the dialog before this handler runs under Mono.
             this.closedByYesNoBtn = true;
             if (this.authorizeProvider)
             {
-                // Only an authorized Yes sets shouldCloseForm, and that is what lets FormClosing
-                // accept this close.
+                // Only an authorized Yes sets shouldCloseForm and the Yes result, and that is
+                // what lets FormClosing accept this close.
                 this.shouldCloseForm = true;
+                this.DialogResult = DialogResult.Yes;
                 this.Close();
             }
             this.Refresh();

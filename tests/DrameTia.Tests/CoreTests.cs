@@ -47,7 +47,7 @@ namespace DrameTia.Tests
                 string[] pages = folder.Received("/api/opendental/patients");
                 Assert.Equal("Success", result);
                 Assert.Equal(3, pages.Length);
-                JObject last = JObject.Parse(pages[2]);
+                JObject last = pages.Select(JObject.Parse).Single(page => (string)page["meta"]["Page"] == "3 out of 3");
                 Assert.Equal("p4", (string)last["data"][0]["name"]);
                 Assert.Equal(5, (int)last["meta"]["TotalRecords"]);
                 Assert.Equal(compressed, (string)last["meta"]["PostingCompressed"]);
