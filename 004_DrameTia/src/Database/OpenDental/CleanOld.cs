@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using DrameTia.Database.Interface;
 using DrameTia.Settings;
 
 namespace DrameTia.Database.OpenDental

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using DrameTia.Database.ParseFile;
 using DrameTia.Jobs;
-using DrameTia.Jobs.Conversion;
 using DrameTia.Settings;
 
 namespace DrameTia.Database.OpenDental
@@ -95,7 +94,7 @@ namespace DrameTia.Database.OpenDental
                         {
                             var missingPatients =
                                 DataConnection.ExecuteQuery(patientQuery + limit, 1000000,
-                                    "MissingODPatients-" + CurrentOffice.id, "/api/opendental/patients", ctable: true);
+                                    "MissingODPatients-" + CurrentOffice.id, "/api/opendental/patients", returnResults: true, postResults: false);
                             var missingPatientsResult = DatabaseTools.GenericReader(null, 500, "/api/opendental/patients", 0, false, true, "",
                                 DatabaseTools.ToDataTable(missingPatients), "MissingPatients" + CurrentClinic, CurrentOffice);
                         }
@@ -109,7 +108,7 @@ namespace DrameTia.Database.OpenDental
                     CurrentOffice.MissingPatientIds = new List<string>();
                 }
 
-                var dbpatientsPrep = DataConnection.ExecuteQuery(patientQuery + limiter, 1000000, "ODPatientsPrep" + CurrentClinic, "/api/opendental/patients Prep PatientList", ctable: true);
+                var dbpatientsPrep = DataConnection.ExecuteQuery(patientQuery + limiter, 1000000, "ODPatientsPrep" + CurrentClinic, "/api/opendental/patients Prep PatientList", returnResults: true, postResults: false);
                 tableStats.DatabaseStopwatch.Stop();
 
                 // These strings come back when the query yields no rows, so the run is recorded as
@@ -157,7 +156,7 @@ namespace DrameTia.Database.OpenDental
                                      ELSE 0
                                    END AS not_rescheduled
                             FROM   appointment) AS a2
-                    GROUP  BY patnum ", 1000000, "ODPatientsPrepApptStats" + CurrentClinic, "/api/opendental/patients Prep ApptStatsPrep", ctable: true);
+                    GROUP  BY patnum ", 1000000, "ODPatientsPrepApptStats" + CurrentClinic, "/api/opendental/patients Prep ApptStatsPrep", returnResults: true, postResults: false);
                     Statistics.Start(tableStats, "processing");
 
                     var apptstatsRaw = DatabaseTools.ToDataTable(dbpatientsPrep);
@@ -181,7 +180,7 @@ namespace DrameTia.Database.OpenDental
 
                         dbpatientsPrep = DataConnection.ExecuteQuery(
                             $" SELECT patnum,COUNT(*)  AS missed_appts, DATE_FORMAT(MAX(AptDateTime), \"%Y-%m-%d\") as last_visit FROM `histappointment` WHERE AptStatus =5 AND AptDateTime< NOW() GROUP BY patnum ",
-                            1000000, "ODPatientsPrepHist" + CurrentClinic, "/api/opendental/patients Prep ApptsMissed", ctable: true);
+                            1000000, "ODPatientsPrepHist" + CurrentClinic, "/api/opendental/patients Prep ApptsMissed", returnResults: true, postResults: false);
                         Statistics.Start(tableStats, "processing");
 
                         apptsmissedRaw = DatabaseTools.ToDataTable(dbpatientsPrep);
@@ -198,7 +197,7 @@ namespace DrameTia.Database.OpenDental
                                                 {(Config.MultiClinic ? " AND ClinicNum = " + CurrentOffice.ReferenceId : "")}  GROUP BY patnum) as l on l.reference_id = s.patnum
 											WHERE logtext !=''
                                             AND (permtype=23 OR permtype=26)", 1000000, "ODPatientsPrepBroken" + CurrentClinic,
-                            "/api/opendental/patients ODPatientsPrepBroken-" + CurrentClinic, ctable: true);
+                            "/api/opendental/patients ODPatientsPrepBroken-" + CurrentClinic, returnResults: true, postResults: false);
 
                         Statistics.Start(tableStats, "processing");
                         var tempmissedtable = DatabaseTools.ToDataTable(dbpatientsPrep);
@@ -401,7 +400,7 @@ namespace DrameTia.Database.OpenDental
                              WHERE  aptdatetime >= '{SyncSettings.GarleVan.HistoricalMinimumRecordDate}'
                             )
                          {(Config.MultiClinic ? " AND ClinicNum = " + CurrentOffice.ReferenceId : "")}", 500000,
-                "PatientFilterByAppt-" + Config.CurrentClinic, "/api/opendental/patients Prep Appointment Patient Limiters", ctable: true);
+                "PatientFilterByAppt-" + Config.CurrentClinic, "/api/opendental/patients Prep Appointment Patient Limiters", returnResults: true, postResults: false);
             // The stopwatch is expected to be in its "database" phase when this starts, so the
             // query time is counted there.
             Statistics.Start(tableStats, "processing");

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Linq;
 using DrameTia.Jobs;
-using DrameTia.Jobs.Conversion;
 using DrameTia.Settings;
 
 namespace DrameTia.Database.OpenDental

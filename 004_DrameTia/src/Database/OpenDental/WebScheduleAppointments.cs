@@ -1,5 +1,4 @@
 using DrameTia.Database.OpenDental.LocalInstall;
-using DrameTia.PMS;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
