@@ -5,3 +5,4 @@ here=$(cd "$(dirname "$0")" && pwd)
 bash "$here/kernel32/build.sh"
 bash "$here/FddUtils/build.sh"
 bash "$here/PelneroDB/start.sh"
+bash "$here/OpenDentalDB/start.sh"
