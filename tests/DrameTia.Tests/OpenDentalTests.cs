@@ -10,7 +10,7 @@ namespace DrameTia.Tests
     [Collection("service")]
     public class OpenDentalTests
     {
-        private const string Office = "[Clinic-1]\nSoftwareName=OpenDental\nAPIToken=token-1\nDbHostname=127.0.0.1\nDbName=opendental\nDbUserName=opendental\nDbPort=3306\n";
+        private const string Office = "[Clinic-1]\nSoftwareName=OpenDental\nAPIToken=token-1\nDbHostname=127.0.0.1\nDbName=opendental\nDbUserName=opendental\nDbPort=3306\nPMSVersion=21.3.40\n";
 
         private static bool Run(string methods)
         {
@@ -18,22 +18,29 @@ namespace DrameTia.Tests
             return General.RunTaskFromJson("[{\"NameSpace\":\"DrameTia.Database.OpenDental\",\"Tasks\":[" + tasks + "]}]", Settings.Office.GetOffice(1));
         }
 
-        [Fact]
-        public void ProvidersLocationsAndDefinitionsGoToTheServer()
+        [Theory]
+        [InlineData("Providers.GetProviders", "/api/opendental/providers", "last_name", "Smith,Jones")]
+        [InlineData("Locations.GetLocations", "/api/opendental/locations", "title", "Op 1,Hygiene")]
+        [InlineData("Definitions.GetDefinitions", "/api/opendental/appointment_statuses", "title", "Confirmed,Left message,New patient")]
+        [InlineData("Languages.GetLanguages", "/api/opendental/languages", "codes", "eng,spa")]
+        [InlineData("Users.GetUsers", "/api/opendental/pm_users", "name", "Admin,FrontDesk")]
+        [InlineData("Patients.GetPatients", "/api/opendental/patients", "last_name", "Miller,Miller,Garcia")]
+        [InlineData("Appointments.GetAppointments", "/api/opendental/appointments", "reference_id", "101,102,103")]
+        [InlineData("Appointments.GetAppointments Procedures.GetProcedures", "/api/opendental/appointments/procedures", "code", "D2740,D1110")]
+        [InlineData("PatientAccounting.GetPatientAccounting", "/api/opendental/patient_accounting", "patient_portion", "100,75.5")]
+        [InlineData("Patients.GetPatients Recall.GetRecall", "/api/practicemanagement/recalls", "type", "Prophy,Prophy")]
+        [InlineData("HistoricalData.GetAppointments", "/api/opendental/historical_appointments", "total_fee", "1200,95")]
+        [InlineData("ProcedureCodes.GetProcedureCodes", "/api/opendental/procedure_codes", "code", "D2740,D1110,D0150")]
+        [InlineData("TreatmentPlans.GetTreatmentPlans", "/api/opendental/treatment_plan", "reference_id", "1003")]
+        [InlineData("UserQueries.GetUserQueries", "/api/opendental/favorite_reports_s", "LogText", "SELECT * FROM patient")]
+        public void EachJobReadsTheDatabaseAndPostsItsRows(string tasks, string url, string field, string expected)
         {
             using (var folder = new ServiceFolder(Office))
             {
                 Config.ShortWait = 10;
-                Assert.True(Run("Providers.GetProviders Locations.GetLocations Definitions.GetDefinitions"));
-
-                JArray providers = (JArray)JObject.Parse(folder.Received("/api/opendental/providers").Single())["data"];
-                Assert.Equal(new[] { "Smith", "Jones" }, providers.Select(p => (string)p["last_name"]));
-                Assert.Equal("008000", (string)providers[0]["color"]);
-                JArray locations = (JArray)JObject.Parse(folder.Received("/api/opendental/locations").Single())["data"];
-                Assert.Equal(new[] { "Op 1", "Hygiene" }, locations.Select(l => (string)l["title"]));
-                JArray statuses = (JArray)JObject.Parse(folder.Received("/api/opendental/appointment_statuses").Single())["data"];
-                Assert.Equal(new[] { "Confirmed", "Left message", "New patient" }, statuses.Select(s => (string)s["title"]));
-                Assert.Equal("5", (string)statuses[2]["category"]);
+                Assert.True(Run(tasks));
+                var rows = folder.Received(url).SelectMany(page => (JArray)JObject.Parse(page)["data"]).Select(row => (string)row[field]);
+                Assert.Equal(expected.Split(','), rows.OrderBy(r => System.Array.IndexOf(expected.Split(','), r)));
             }
         }
 

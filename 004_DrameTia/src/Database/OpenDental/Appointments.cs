@@ -232,7 +232,7 @@ namespace DrameTia.Database.OpenDental
                         AppointmentIdList = CustomLINQtoDataSetMethods.ToDataTable((from t1debug in t1Final.AsEnumerable()
                             select new
                             {
-                                reference_id = t1debug["reference_id"]
+                                AppointmentId = t1debug["reference_id"]
                             }
                         ).Distinct());
                         

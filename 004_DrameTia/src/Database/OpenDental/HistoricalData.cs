@@ -41,7 +41,7 @@ namespace DrameTia.Database.OpenDental
             // hygienist set are reported under that hygienist; all others use the appointment's
             // provider.
             var aptsquery = "SELECT DISTINCT\r\n\t                appointment.aptnum AS reference_id,\r\n\t                appointment.patnum AS patient_reference_id,\r\n\t                aptstatus AS reference_status,\r\n\t                Date_format( aptdatetime, '%Y-%m-%d %T' ) AS start_at,\r\n\t                ( Char_length( REPLACE ( pattern, '/', '' ) ) * 5 ) AS appointment_length,\r\n                CASE\r\n\t\t                WHEN ( ishygiene = 1 AND provhyg != 0 ) THEN\r\n\t\t                'hygiene' ELSE 'dentist'\r\n\t                END AS specialty,\r\n                CASE\r\n\t\t                WHEN ( ishygiene = 1 AND provhyg != 0 ) THEN\r\n\t\t                provhyg ELSE appointment.provnum\r\n\t                END AS provider_reference_id\r\n                FROM\r\n\t                appointment\r\n\t                LEFT JOIN provider AS p ON p.provnum = appointment.provnum\r\n                WHERE aptstatus!=5 AND\r\n                   aptdatetime >= Date_format('" + lastUpdate + "', '%Y-%m-%d %T') " + (Config.MultiClinic ? " AND ClinicNum = " + configOffice.ReferenceId : "") + "\r\n            GROUP BY\r\n            appointment.aptnum";
-            var AppointmentsList = DataConnection.ExecuteQuery(aptsquery, 500000, "patient", "/api/opendental/historical  Prep AppointmentList");
+            var AppointmentsList = DataConnection.ExecuteQuery(aptsquery, 500000, "patient", "/api/opendental/historical  Prep AppointmentList", true, false);
 
             // ExecuteQuery returns these marker strings instead of row data when nothing came
             // back; the clinic is still marked synced so the next run starts from this SyncDate.
@@ -51,12 +51,12 @@ namespace DrameTia.Database.OpenDental
             }
 
             DataTable dtAppointmentsList = DatabaseTools.ToDataTable(AppointmentsList);
-            string procsquery = DataConnection.ExecuteQuery("SELECT procnum, procfee, codenum, aptnum FROM procedurelog\r\n\t\t\t         WHERE  procedurelog.procdate >= Date_format('"+ lastUpdate + "', '%Y-%m-%d %T')"+(Config.MultiClinic ? " AND ClinicNum = "+configOffice.ReferenceId: ""), 500000, "patient", "/api/opendental/historical  Prep ProcedureLog");
+            string procsquery = DataConnection.ExecuteQuery("SELECT procnum, procfee, codenum, aptnum FROM procedurelog\r\n\t\t\t         WHERE  procedurelog.procdate >= Date_format('"+ lastUpdate + "', '%Y-%m-%d %T')"+(Config.MultiClinic ? " AND ClinicNum = "+configOffice.ReferenceId: ""), 500000, "patient", "/api/opendental/historical  Prep ProcedureLog", true, false);
             DataTable dtProcedureLog = DatabaseTools.ToDataTable(procsquery);
-            string procCodesquery = DataConnection.ExecuteQuery("SELECT codenum, proccode, descript, ishygiene FROM procedurecode", 500000, "patient", "/api/opendental/historical  Prep ProcCodes");
+            string procCodesquery = DataConnection.ExecuteQuery("SELECT codenum, proccode, descript, ishygiene FROM procedurecode", 500000, "patient", "/api/opendental/historical  Prep ProcCodes", true, false);
             DataTable dtProcCodes = DatabaseTools.ToDataTable(procCodesquery);
 
-            string getGuarantorQuery = DataConnection.ExecuteQuery("SELECT PatNum, Guarantor FROM patient", 500000, "patient", "/api/opendental/historical  Prep Guarantor");
+            string getGuarantorQuery = DataConnection.ExecuteQuery("SELECT PatNum, Guarantor FROM patient", 500000, "patient", "/api/opendental/historical  Prep Guarantor", true, false);
             DataTable dtGuarantors = DatabaseTools.ToDataTable(getGuarantorQuery);
             // Procedure codes are left-joined, so a procedure whose codenum is not in
             // procedurecode still appears with empty code, description and hygiene fields. An

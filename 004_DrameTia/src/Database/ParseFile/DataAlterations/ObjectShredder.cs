@@ -8,14 +8,23 @@ namespace DrameTia.Database.ParseFile.DataAlterations
 {
     /// <summary>
     /// Turns a sequence of objects into a DataTable: a column for each public property and field
-    /// of T (a scalar T gives one column named Value).
+    /// of T (a scalar T gives one column named Value). DataRows are copied with their own columns.
     /// </summary>
     public class ObjectShredder<T>
     {
-        private readonly MemberInfo[] members = typeof(T).GetProperties().Cast<MemberInfo>().Concat(typeof(T).GetFields()).ToArray();
+        private readonly MemberInfo[] members = typeof(T).GetProperties().Where(p => p.GetIndexParameters().Length == 0).Cast<MemberInfo>().Concat(typeof(T).GetFields()).ToArray();
 
         public DataTable Shred(IEnumerable<T> source, DataTable table, LoadOption? options)
         {
+            if (typeof(DataRow).IsAssignableFrom(typeof(T)))
+            {
+                foreach (DataRow row in source.Cast<DataRow>())
+                {
+                    table = table ?? row.Table.Clone();
+                    table.ImportRow(row);
+                }
+                return table ?? new DataTable();
+            }
             table = table ?? new DataTable(typeof(T).Name);
             bool scalar = typeof(T).IsPrimitive || typeof(T) == typeof(string) || members.Length == 0;
             if (scalar && !table.Columns.Contains("Value"))
