@@ -1,7 +1,7 @@
 -- Stand-in for an OpenDental practice database (MariaDB): the tables and columns the service's
 -- OpenDental SQL reads, with sample rows. Loaded by start.sh into the database opendental.
 DROP TABLE IF EXISTS provider, operatory, definition, appointmenttype, patient, appointment, histappointment, securitylog,
-  procedurelog, procedurecode, fee, recall, recalltype, userod, userquery;
+  procedurelog, procedurecode, fee, recall, recalltype, userod, userquery, insplan, benefit, covcat, covspan, carrier;
 
 CREATE TABLE provider (
   ProvNum bigint PRIMARY KEY, Abbr varchar(255), LName varchar(100), FName varchar(100), Suffix varchar(100),
@@ -89,3 +89,22 @@ INSERT INTO userod VALUES (1, 'Admin', 0), (2, 'FrontDesk', 0), (3, 'Former', 1)
 
 CREATE TABLE userquery (QueryNum bigint PRIMARY KEY, Description varchar(255), FileName varchar(255), QueryText text);
 INSERT INTO userquery VALUES (1, 'Patients by city', '', 'SELECT City, COUNT(*) FROM patient GROUP BY City');
+
+CREATE TABLE carrier (CarrierNum bigint PRIMARY KEY, CarrierName varchar(255), Address varchar(255), Address2 varchar(255) DEFAULT '', City varchar(255), State varchar(255),
+  Zip varchar(255), Phone varchar(255), ElectID varchar(255));
+INSERT INTO carrier VALUES (1, 'Delta Dental', '1 Main St', '', 'Springfield', 'IL', '62701', '555-0200', '94276');
+
+CREATE TABLE insplan (PlanNum bigint PRIMARY KEY, GroupName varchar(255), GroupNum varchar(255), MonthRenew tinyint, FeeSched bigint,
+  PlanNote text, SecDateEntry date, SecDateTEdit timestamp DEFAULT CURRENT_TIMESTAMP, CarrierNum bigint, PlanType varchar(255));
+INSERT INTO insplan (PlanNum, GroupName, GroupNum, MonthRenew, FeeSched, PlanNote, SecDateEntry, CarrierNum, PlanType) VALUES
+  (5, 'Acme Corp', 'G-100', 1, 1, '', '2020-01-01', 1, ''), (6, 'Beta LLC', 'G-200', 7, 1, '', '2021-05-01', 1, 'p');
+
+CREATE TABLE covcat (CovCatNum bigint PRIMARY KEY, Description varchar(255), IsHidden tinyint DEFAULT 0);
+INSERT INTO covcat VALUES (1, 'Diagnostic', 0), (2, 'Preventive', 0);
+
+CREATE TABLE covspan (CovSpanNum bigint PRIMARY KEY, CovCatNum bigint, FromCode varchar(15), ToCode varchar(15));
+INSERT INTO covspan VALUES (1, 1, 'D0100', 'D0999'), (2, 2, 'D1000', 'D1999');
+
+CREATE TABLE benefit (BenefitNum bigint PRIMARY KEY, PlanNum bigint, CovCatNum bigint, BenefitType tinyint, Percent tinyint,
+  MonetaryAmt double, TimePeriod tinyint, QuantityQualifier tinyint, Quantity tinyint, CodeNum bigint DEFAULT 0, CoverageLevel int);
+INSERT INTO benefit VALUES (1, 5, 1, 1, 100, -1, 1, 0, 0, 0, 0), (2, 5, 2, 1, 80, -1, 1, 0, 0, 0, 2), (3, 6, 0, 2, -1, 1500, 1, 0, 0, 0, 1);

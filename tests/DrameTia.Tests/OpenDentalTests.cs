@@ -32,6 +32,7 @@ namespace DrameTia.Tests
         [InlineData("HistoricalData.GetAppointments", "/api/opendental/historical_appointments", "total_fee", "1200,95")]
         [InlineData("ProcedureCodes.GetProcedureCodes", "/api/opendental/procedure_codes", "code", "D2740,D1110,D0150")]
         [InlineData("TreatmentPlans.GetTreatmentPlans", "/api/opendental/treatment_plan", "reference_id", "1003")]
+        [InlineData("Insurance.GetInsurance", "/api/opendental/insurance", "group_name", "Acme Corp,Beta LLC")]
         [InlineData("UserQueries.GetUserQueries", "/api/opendental/favorite_reports_s", "LogText", "SELECT * FROM patient")]
         public void EachJobReadsTheDatabaseAndPostsItsRows(string tasks, string url, string field, string expected)
         {
