@@ -33,12 +33,16 @@ namespace DrameTia.Tests
         [InlineData("ProcedureCodes.GetProcedureCodes", "/api/opendental/procedure_codes", "code", "D2740,D1110,D0150")]
         [InlineData("TreatmentPlans.GetTreatmentPlans", "/api/opendental/treatment_plan", "reference_id", "1003")]
         [InlineData("Insurance.GetInsurance", "/api/opendental/insurance", "group_name", "Acme Corp,Beta LLC")]
+        [InlineData("Patients.GetPatients CleanOld.CleanIt", "/api/practicemanagement/sync/appointments", "reference_id", "101,102,103")]
+        [InlineData("Patients.GetPatients CleanOld.CleanIt", "/api/practicemanagement/sync/providers", "reference_id", "1,2")]
+        [InlineData("Patients.GetPatients CleanOld.CleanIt", "/api/practicemanagement/sandbox/patients", "reference_id", "1,1,2,2,3,3")]
         [InlineData("UserQueries.GetUserQueries", "/api/opendental/favorite_reports_s", "LogText", "SELECT * FROM patient")]
         public void EachJobReadsTheDatabaseAndPostsItsRows(string tasks, string url, string field, string expected)
         {
             using (var folder = new ServiceFolder(Office))
             {
                 Config.ShortWait = 10;
+                Config.SyncCounter = 5;
                 Assert.True(Run(tasks));
                 var rows = folder.Received(url).SelectMany(page => (JArray)JObject.Parse(page)["data"]).Select(row => (string)row[field]);
                 Assert.Equal(expected.Split(','), rows.OrderBy(r => System.Array.IndexOf(expected.Split(','), r)));

@@ -147,8 +147,6 @@ namespace DrameTia.Database.OpenDental
                 // and 300 become the batches [5, 40] and [300].
                 int gapThreshold = 100;
 
-                // PartitionDataTable reads a "patnum" column, but the column in cPatients is named
-                // reference_id.
                 List<DataTable> smallerDataTables =
                     PartitionDataTable(cPatients, gapThreshold);
                 var smallerTables = new List<DataTable>();
@@ -160,7 +158,7 @@ namespace DrameTia.Database.OpenDental
                     {
                         // Only the id is copied, as a string, into a fresh reference_id table,
                         // which is the single column the clear endpoint receives.
-                        t2.Rows.Add(row["patnum"].ToString());
+                        t2.Rows.Add(row["reference_id"].ToString());
                     }
                     smallerTables.Add(t2);
                 }
@@ -203,8 +201,8 @@ namespace DrameTia.Database.OpenDental
 
 
         /// <summary>
-        /// Splits rows into runs in which each patnum is within gapThreshold of the one before it.
-        /// Rows are expected in ascending patnum order. An unsorted input can produce negative gaps
+        /// Splits rows into runs in which each patient id (reference_id) is within gapThreshold of
+        /// the one before it. Rows are expected in ascending order. An unsorted input can produce negative gaps
         /// that join the same run. An empty table gives an empty list.
         /// </summary>
         public static List<DataTable> PartitionDataTable(DataTable dt, int gapThreshold)
@@ -217,7 +215,7 @@ namespace DrameTia.Database.OpenDental
 
             foreach (DataRow row in dt.Rows)
             {
-                int patnum = Convert.ToInt32(row["patnum"]);
+                int patnum = Convert.ToInt32(row["reference_id"]);
 
                 if (isFirstRow)
                 {
