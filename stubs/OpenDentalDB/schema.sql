@@ -1,7 +1,8 @@
 -- Stand-in for an OpenDental practice database (MariaDB): the tables and columns the service's
 -- OpenDental SQL reads, with sample rows. Loaded by start.sh into the database opendental.
 DROP TABLE IF EXISTS provider, operatory, definition, appointmenttype, patient, appointment, histappointment, securitylog,
-  procedurelog, procedurecode, fee, recall, recalltype, userod, userquery, insplan, benefit, covcat, covspan, carrier;
+  procedurelog, procedurecode, fee, recall, recalltype, userod, userquery, insplan, benefit, covcat, covspan, carrier,
+  inssub, patplan, claim;
 
 CREATE TABLE provider (
   ProvNum bigint PRIMARY KEY, Abbr varchar(255), LName varchar(100), FName varchar(100), Suffix varchar(100),
@@ -24,7 +25,7 @@ INSERT INTO appointmenttype VALUES (1, 'New patient', -256, 0), (2, 'Retired typ
 
 CREATE TABLE patient (
   PatNum bigint PRIMARY KEY, Guarantor bigint, LName varchar(100), FName varchar(100), Preferred varchar(100),
-  PatStatus tinyint DEFAULT 0, Gender tinyint DEFAULT 0, Birthdate date, Language varchar(100) DEFAULT '',
+  PatStatus tinyint DEFAULT 0, Gender tinyint DEFAULT 0, Position tinyint DEFAULT 0, Birthdate date, Language varchar(100) DEFAULT '',
   Address varchar(100) DEFAULT '', Address2 varchar(100) DEFAULT '', City varchar(100) DEFAULT '', State varchar(100) DEFAULT '',
   Zip varchar(100) DEFAULT '', HmPhone varchar(30) DEFAULT '', WkPhone varchar(30) DEFAULT '', WirelessPhone varchar(30) DEFAULT '',
   Email varchar(100) DEFAULT '', SSN varchar(100) DEFAULT '', PreferConfirmMethod tinyint DEFAULT 0, PreferContactMethod tinyint DEFAULT 0,
@@ -108,3 +109,15 @@ INSERT INTO covspan VALUES (1, 1, 'D0100', 'D0999'), (2, 2, 'D1000', 'D1999');
 CREATE TABLE benefit (BenefitNum bigint PRIMARY KEY, PlanNum bigint, CovCatNum bigint, BenefitType tinyint, Percent tinyint,
   MonetaryAmt double, TimePeriod tinyint, QuantityQualifier tinyint, Quantity tinyint, CodeNum bigint DEFAULT 0, CoverageLevel int);
 INSERT INTO benefit VALUES (1, 5, 1, 1, 100, -1, 1, 0, 0, 0, 0), (2, 5, 2, 1, 80, -1, 1, 0, 0, 0, 2), (3, 6, 0, 2, -1, 1500, 1, 0, 0, 0, 1);
+
+CREATE TABLE inssub (InsSubNum bigint PRIMARY KEY, PlanNum bigint, Subscriber bigint, SubscriberID varchar(255), DateEffective date, DateTerm date);
+INSERT INTO inssub VALUES (1, 5, 1, 'S-1', '2020-01-01', '0001-01-01'), (2, 6, 3, 'S-3', '2021-05-01', '0001-01-01');
+
+CREATE TABLE patplan (PatPlanNum bigint PRIMARY KEY, PatNum bigint, Ordinal tinyint, Relationship tinyint, InsSubNum bigint);
+INSERT INTO patplan VALUES (1, 1, 1, 0, 1), (2, 2, 1, 2, 1), (3, 3, 1, 0, 2);
+
+CREATE TABLE claim (ClaimNum bigint PRIMARY KEY, PatNum bigint, PlanNum bigint, PlanNum2 bigint DEFAULT 0, InsSubNum bigint, DateService date,
+  ClaimStatus char(1), ClaimType varchar(255) DEFAULT 'P', InsPayAmt double, InsPayEst double DEFAULT 0, WriteOff double DEFAULT 0, ClaimFee double,
+  DedApplied double DEFAULT 0, DateTStamp timestamp DEFAULT CURRENT_TIMESTAMP);
+INSERT INTO claim (ClaimNum, PatNum, PlanNum, InsSubNum, DateService, ClaimStatus, InsPayAmt, InsPayEst, ClaimFee) VALUES
+  (1, 1, 5, 1, CURDATE() - INTERVAL 30 DAY, 'R', 80, 80, 100), (2, 3, 6, 2, CURDATE() - INTERVAL 400 DAY, 'R', 50, 50, 75);

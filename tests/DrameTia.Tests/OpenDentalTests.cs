@@ -36,6 +36,7 @@ namespace DrameTia.Tests
         [InlineData("Patients.GetPatients CleanOld.CleanIt", "/api/practicemanagement/sync/appointments", "reference_id", "101,102,103")]
         [InlineData("Patients.GetPatients CleanOld.CleanIt", "/api/practicemanagement/sync/providers", "reference_id", "1,2")]
         [InlineData("Patients.GetPatients CleanOld.CleanIt", "/api/practicemanagement/sandbox/patients", "reference_id", "1,1,2,2,3,3")]
+        [InlineData("InsuranceUtilization.GetInsuranceUtilization", "/api/opendental/insurance_utilization", "patient_reference_id", "1,2,3")]
         [InlineData("UserQueries.GetUserQueries", "/api/opendental/favorite_reports_s", "LogText", "SELECT * FROM patient")]
         public void EachJobReadsTheDatabaseAndPostsItsRows(string tasks, string url, string field, string expected)
         {

@@ -1,6 +1,6 @@
 using System;
 
-namespace DrameTia.Database.PracticeWorks
+namespace DrameTia.Database.OpenDental
 {
     /// <summary>
     /// Builds the insurance utilization rows for each patient who has a primary or secondary plan
