@@ -51,6 +51,28 @@ namespace DrameTia.Tests
         }
 
         [Fact]
+        public void AnIncrementalSyncSendsOnlyWhatChangedSinceTheLastUpdate()
+        {
+            using (var folder = new ServiceFolder(Office))
+            {
+                Config.ShortWait = 10;
+                Scheduling.LastUpdate = System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+                string task = "[{\"NameSpace\":\"DrameTia.Database.OpenDental\",\"Tasks\":[{\"Class\":\"Appointments\",\"Method\":\"GetAppointments\",\"InitialSync\":0}]}]";
+                Assert.True(General.RunTaskFromJson(task, Settings.Office.GetOffice(1)));
+                using (var connection = new MySql.Data.MySqlClient.MySqlConnection("server=127.0.0.1;Uid=opendental;database=opendental;SslMode=none"))
+                {
+                    connection.Open();
+                    new MySql.Data.MySqlClient.MySqlCommand("UPDATE appointment SET Confirmed = 11, DateTStamp = NOW() + INTERVAL 1 MINUTE WHERE AptNum = 103", connection).ExecuteNonQuery();
+                    Assert.True(General.RunTaskFromJson(task, Settings.Office.GetOffice(1)));
+                    new MySql.Data.MySqlClient.MySqlCommand("UPDATE appointment SET Confirmed = 10 WHERE AptNum = 103", connection).ExecuteNonQuery();
+                }
+                string[] pages = folder.Received("/api/opendental/appointments");
+                Assert.Equal(new[] { "101", "102" }, JObject.Parse(pages[0])["data"].Select(row => (string)row["reference_id"]));
+                Assert.Equal(new[] { "103" }, JObject.Parse(pages[1])["data"].Select(row => (string)row["reference_id"]));
+            }
+        }
+
+        [Fact]
         public void ADatabaseThatRefusesTheConnectionFailsTheJob()
         {
             using (var folder = new ServiceFolder(Office.Replace("DbPort=3306", "DbPort=3399")))
