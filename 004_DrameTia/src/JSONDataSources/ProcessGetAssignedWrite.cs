@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using PridaNor.Helpers.Common;
 using PridaNor;
-using DrameTia.PluginManagement;
 using DrameTia.Settings;
 using DrameTia.Database;
 using DrameTia.JSONDataSources;

@@ -1,7 +1,6 @@
 using Newtonsoft.Json.Linq;
 using PridaNor.Helpers;
 using DrameTia.JSONDataSources;
-using DrameTia.Message;
 using System;
 using System.Data.Common;
 

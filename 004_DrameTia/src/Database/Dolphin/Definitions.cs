@@ -1,7 +1,6 @@
 using Quartz;
 using DrameTia.JSONDataOutput;
 using System;
-using PridaNor.Http.Objects.Out.GarleVan.Connector;
 using DrameTia.Settings;
 
 namespace DrameTia.Database.Dolphin

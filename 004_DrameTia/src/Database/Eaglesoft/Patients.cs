@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Linq;
 using Newtonsoft.Json;
-using DrameTia.Misc;
 
 namespace DrameTia.Database.Eaglesoft
 {

@@ -1,4 +1,3 @@
-using DrameTia.Misc;
 
 namespace DrameTia.Database.Eaglesoft
 {

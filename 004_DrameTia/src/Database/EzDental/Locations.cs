@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Linq;
 using PridaNor;
-using DrameTia.DataSet;
 using DrameTia.Database.ParseFile;
 using DrameTia.JSONDataOutput;
 using DrameTia.Jobs;

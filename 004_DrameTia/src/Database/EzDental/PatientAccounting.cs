@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 using System.Globalization;
 using System.Linq;
 using PridaNor;
-using DrameTia.DataSet;
 using DrameTia.Database.ParseFile;
 using DrameTia.JSONDataOutput;
 using DrameTia.Jobs;

@@ -7,9 +7,7 @@ using DrameTia.Database;
 using DrameTia.Database.ParseFile;
 using static DrameTia.Database.ParseFile.SQLiteStorage;
 using System.Globalization;
-using DependentDapperFix;
 using DrameTia.Settings;
-using DrameTia.Database.Reports;
 
 namespace DrameTia.Database.EzDental
 {

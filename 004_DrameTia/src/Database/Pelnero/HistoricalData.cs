@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using DrameTia.Database.ParseFile;
 using DrameTia.Jobs;
-using ReminderRESTService.Config;
 
 namespace DrameTia.Database.Pelnero
 {

@@ -1,6 +1,5 @@
 using System;
 using DrameTia.Jobs;
-using ReminderRESTService.Config;
 
 namespace DrameTia.Database.Pelnero
 {

@@ -1,6 +1,4 @@
 using Newtonsoft.Json;
-using DrameTia.Database.Elements;
-using DrameTia.Rest;
 using DrameTia.Settings;
 using System;
 using System.Data;

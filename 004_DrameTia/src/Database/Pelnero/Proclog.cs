@@ -1,8 +1,6 @@
 using System;
 using System.Data.Odbc;
 using System.Net.NetworkInformation;
-using DrameTia.Database.Elements;
-using DrameTia.Rest;
 using DrameTia.Settings;
 
 namespace DrameTia.Database.Pelnero

@@ -1,5 +1,3 @@
-using DrameTia.Api.GarleVan.Models;
-using DrameTia.Api.GarleVan.Services;
 using System;
 using System.Linq;
 

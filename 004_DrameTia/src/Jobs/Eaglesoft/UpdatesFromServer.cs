@@ -1,7 +1,6 @@
 using System.Threading.Tasks;
 using Quartz;
 using DrameTia.JSONDataSources;
-using DrameTia.RESTSource;
 using DrameTia.Settings;
 
 namespace DrameTia.Jobs.Eaglesoft

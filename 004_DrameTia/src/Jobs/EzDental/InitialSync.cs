@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Quartz;
 using DrameTia.Database.EzDental;
 using DrameTia.Helpers;
-using DrameTia.RESTSource;
 using DrameTia.Settings;
 
 namespace DrameTia.Jobs.EzDental

@@ -5,7 +5,6 @@ using Quartz;
 using DrameTia.Database.EzDental;
 using DrameTia.Database.ParseFile;
 using DrameTia.Helpers;
-using DrameTia.RESTSource;
 using DrameTia.Settings;
 
 namespace DrameTia.Jobs.EzDental

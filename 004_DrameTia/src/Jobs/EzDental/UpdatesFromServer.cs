@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Quartz;
 using DrameTia.JSONDataSources;
-using DrameTia.RESTSource;
 using DrameTia.Settings;
 
 namespace DrameTia.Jobs.EzDental

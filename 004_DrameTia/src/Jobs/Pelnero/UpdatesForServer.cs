@@ -4,8 +4,6 @@ using Quartz.Impl;
 using PridaNor;
 using PridaNor.Helpers;
 using DrameTia.Database.Pelnero;
-using DrameTia.Database.DataReturn;
-using DrameTia.Database.DataSend;
 using DrameTia.Helpers;
 using DrameTia.JSONDataSources;
 using DrameTia.Settings;

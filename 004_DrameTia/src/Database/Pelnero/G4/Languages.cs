@@ -20,7 +20,7 @@ namespace DrameTia.Database.Pelnero.G4
             try
             {
                 string response = "";
-                response = PostJsonToServer.PostJSONData(DrameTia.Settings.SyncSettings.GarleVan.AssignedSyncServer + "/api/pelnero/languages", languages);
+                response = PostJsonToServer.PostJSONData(DrameTia.SyncSettings.GarleVan.AssignedSyncServer + "/api/pelnero/languages", languages);
                 // Any response other than the exact string "OK" is treated as a failure.
                 if (response != "OK")
                 {

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Data.SQLite;
 using System.Data;
 using System.Globalization;
-using DrameTia.Api;
 
 namespace DrameTia.Database.Pelnero.G4
 {

@@ -1,4 +1,3 @@
-using ReminderBridge.Addons;
 using DrameTia.Database.ParseFile;
 using System;
 using System.Data;
