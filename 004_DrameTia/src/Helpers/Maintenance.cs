@@ -51,4 +51,15 @@ namespace DrameTia
     {
         public const int Medium = 5;
     }
+
+    /// <summary>
+    /// EzDental treatment-log states that are no appointment: a pinned entry and the unscheduled
+    /// and scheduled treatment lists.
+    /// </summary>
+    public enum LogConstants
+    {
+        pinned = 6,
+        unscheduledTreatmentList = 7,
+        scheduledTreatmentList = 8
+    }
 }

@@ -4,6 +4,7 @@ using System.Data.Odbc;
 using System.Data.SqlClient;
 using DrameTia.Settings;
 using PridaNor.Helpers;
+using PridaNor;
 
 namespace DrameTia.Database.Dolphin
 {

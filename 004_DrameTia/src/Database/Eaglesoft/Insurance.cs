@@ -20,7 +20,7 @@ namespace DrameTia.Database.Eaglesoft
             // SET group_concat_max_len must run in the same batch, before the SELECT. GROUP_CONCAT
             // output longer than 20000 bytes is cut off, which leaves the benefits text as broken
             // JSON for a plan with many benefit rows.
-            if (DataConnection.ExecuteQuery(query:
+            if (DataConnection.ExecuteQuery(strQuery:
                     @"SET group_concat_max_len = 20000;
                     SELECT DISTINCT
                     iplan.plannum                                   AS reference_id,
@@ -137,7 +137,7 @@ namespace DrameTia.Database.Eaglesoft
                     LEFT JOIN carrier AS carrier ON carrier.CarrierNum = iplan.carriernum",
                 pageSize: SyncSettings.GarleVan.PageSize,
                 tableName: "Insurance",
-                url: "/api/practicemanagement/insurance"
+                postUrl: "/api/practicemanagement/insurance"
                 ).ToLower().Contains("error")
             ) return false;
 
@@ -157,7 +157,7 @@ namespace DrameTia.Database.Eaglesoft
             // JSON_OBJECT escapes quotes in descriptions and keeps numbers unquoted, unlike the
             // CONCAT text built in GetInsurance. The two methods can send different value types
             // for the same benefit.
-            if (DataConnection.ExecuteQuery(query:
+            if (DataConnection.ExecuteQuery(strQuery:
                     @"SET group_concat_max_len = 20000;
                     SELECT DISTINCT
                     iplan.plannum AS reference_id,
@@ -275,7 +275,7 @@ namespace DrameTia.Database.Eaglesoft
                     WHERE iplan.SecDateTEdit > '"+ Convert.ToString(Scheduling.LastInsuranceUpdate)?.Replace("\\", "\\\\").Replace("'", "''") + "'",
                 pageSize: SyncSettings.GarleVan.PageSize,
                 tableName: "Insurance",
-                url: "/api/practicemanagement/insurance"
+                postUrl: "/api/practicemanagement/insurance"
                 ).ToLower().Contains("error")
             ) return false;
 

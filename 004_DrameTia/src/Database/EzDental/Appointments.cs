@@ -208,7 +208,7 @@ namespace DrameTia.Database.EzDental
             // A null result also counts as success, so the stamp is written even when nothing was
             // sent.
             if (generic1 == "Success" || generic1 == "No Results" || generic1 == null)
-                SyncSuccess.Sync("appointments", timedate, istartid: 0, iappts: 0);
+                SyncSuccess.Sync("appointments", timedate, RecordsSent: 0, SendingErrors: 0);
 
 
             // Broken appointments are those with RscType "0", no Date, and a ModifiedDate within

@@ -92,7 +92,7 @@ namespace DrameTia.Database.EzDental
 												new Func<DataRow, DataRow, bool>[] {
 													(row1, row2) => row1.Field<string>("RscId") == row2.Field<string>("reference_id"),
 
-													})
+													}).AsEnumerable()
 					   where row1.Field<string>("Type") == "1"
 					   select new
 					   {

@@ -138,7 +138,7 @@ namespace DrameTia.Database.EzDental
                     DatabaseTools.GenericReader(null, 5000, "quarera/AGINGDATA", 0, false, true, "", finalAgingData,
                         "EZQuareraAging",clinicopen);
                     // This stamp is written whatever the upload returned.
-                    SyncSuccess.Sync("quarera/AGINGDATA", timedate, istartid: 0, iappts: 0);
+                    SyncSuccess.Sync("quarera/AGINGDATA", timedate, RecordsSent: 0, SendingErrors: 0);
 
 
                     // Written after the aging upload; the initial path writes it again once the
@@ -185,7 +185,7 @@ namespace DrameTia.Database.EzDental
                         DatabaseTools.GenericReader(null, 5000, "quarera/APPOINTDATA", 0, false, true,
                                                     "", liteAppts, "EZQuareraAppt", clinicopen);
 
-                        SyncSuccess.Sync("quarera/APPOINTDATA", timedate, istartid: 0, iappts: 0);
+                        SyncSuccess.Sync("quarera/APPOINTDATA", timedate, RecordsSent: 0, SendingErrors: 0);
 
                         SyncSettings.Quarera.LastDailyUpdate = DateTime.Now.ToString("yyyy-MM-dd");
                     }
@@ -234,7 +234,7 @@ namespace DrameTia.Database.EzDental
                     DatabaseTools.GenericReader(null, 5000, "quarera/APPOINTDATA", 0, false, true, "",
                                                 liteAppts, "EZQuareraAppt", clinicopen);
 
-                    SyncSuccess.Sync("quarera/APPOINTDATA", timedate, istartid: 0, iappts: 0);
+                    SyncSuccess.Sync("quarera/APPOINTDATA", timedate, RecordsSent: 0, SendingErrors: 0);
                     
                 }
             }

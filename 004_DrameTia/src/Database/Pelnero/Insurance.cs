@@ -48,7 +48,7 @@ namespace DrameTia.Database.Pelnero
                     admin.v_insurance_plans
                     LEFT JOIN admin.instab2 AS insurance_table ON insurance_table.instabid = admin.v_insurance_plans.insurance_table_id
                     inner join admin.inscarrier as carrier on carrier.insid =  admin.v_insurance_plans.ins_id
-                    left join admin.v_insurance_plan_notes as notes on notes.carrier_id = carrier.insid", SyncSettings.GarleVan.PageSize, "Insurance", "/api/opendental/insurance", sync: false);
+                    left join admin.v_insurance_plan_notes as notes on notes.carrier_id = carrier.insid", SyncSettings.GarleVan.PageSize, "Insurance", "/api/opendental/insurance");
             if (result =="Error")
             {
                 return false;
@@ -98,7 +98,7 @@ namespace DrameTia.Database.Pelnero
                     LEFT JOIN admin.instab2 AS insurance_table ON insurance_table.instabid = admin.v_insurance_plans.insurance_table_id
                     inner join admin.inscarrier as carrier on carrier.insid =  admin.v_insurance_plans.ins_id
                     left join admin.v_insurance_plan_notes as notes on notes.carrier_id = carrier.insid
-                    WHERE admin.v_insurance_plans.last_update > '" + ("" + Scheduling.LastInsuranceUpdate).Replace("'", "''") + @"'", SyncSettings.GarleVan.PageSize, "Insurance", "/api/opendental/insurance", sync: false);
+                    WHERE admin.v_insurance_plans.last_update > '" + ("" + Scheduling.LastInsuranceUpdate).Replace("'", "''") + @"'", SyncSettings.GarleVan.PageSize, "Insurance", "/api/opendental/insurance");
             if (result == "Error")
             {
                 return false;

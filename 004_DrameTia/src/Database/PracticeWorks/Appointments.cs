@@ -119,7 +119,7 @@ namespace DrameTia.Database.PracticeWorks
             }
 
             // Records the synced appointment ids for other jobs to read.
-            ShortList = System.Linq.Enumerable.Select(table1.AsEnumerable(), t1 => new o<object>(t1["reference_id"])).Distinct().ToDataTable();
+            ShortList = System.Linq.Enumerable.Select(table1.AsEnumerable(), t1 => new { reference_id = t1["reference_id"] }).Distinct().ToDataTable();
             // End Combine Data ###########################################
 
             var response = DatabaseTools.GenericReader(null, 500, "/api/practicemanagement/appointments",

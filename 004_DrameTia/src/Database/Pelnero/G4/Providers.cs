@@ -113,7 +113,7 @@ namespace DrameTia.Database.Pelnero.G4
                         color = row["color"].ToString().Length > 0 ? row["color"] : ""
                     }).Distinct().ToDataTable();
                 // The whole provider list is sent in one call to the providers endpoint.
-                DatabaseTools.GenericReader(null,  500, "/api/practicemanagement/providers", sendusers: false, Testing: true, fileName: "", dataTable: t6);
+                DatabaseTools.GenericReader(null, 500, "/api/practicemanagement/providers", 0, rawData: t6, tableName: "Providers");
             }
             catch (Exception ex)
             {

@@ -2,7 +2,7 @@ using PridaNor;
 
 using Sap.Data.SQLAnywhere;
 
-using SystemTrayApp.Settings;
+using DrameTia.Settings;
 
 using System;
 using System.Data;
@@ -10,9 +10,9 @@ using System.Data.Common;
 using System.Text.RegularExpressions;
 using System.Threading;
 
-namespace SystemTrayApp.Database.Eaglesoft
+namespace DrameTia.Database.Eaglesoft
 {
-    public class DataConnectionNew
+    public class DataConnection
     {
         /// <summary>
         /// Defines Sybase ConnectionString
