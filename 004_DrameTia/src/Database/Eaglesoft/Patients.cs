@@ -47,13 +47,13 @@ namespace DrameTia.Database.Eaglesoft
                                 FROM   appointment AS a
                                 WHERE CAST(a.start_time AS TIMESTAMP) >=  cast('" + SyncSettings.GarleVan.HistoricalMinimumRecordDate + @"' AS TIMESTAMP)
                                     AND patient_id REGEXP '^[0-9]{1,6}$'
-                            AND a.patient_id >=1", 100000, "PatientIdList", "/api/practicemanagement/patientlist prepare");
+                            AND a.patient_id >=1", 100000, "PatientIdList", "/api/practicemanagement/patientlist prepare", true, false);
 
             #endregion
             Statistics.Start(stat, "processing", "");
             // The result comes back as text and is turned into a table here. The joins below read
             // reference_id from it as a string.
-            PatientList = PatientListRaw.ToDataTable();
+            PatientList = DatabaseTools.ToDataTable(PatientListRaw);
 
             // A stop request returns true, so callers treat the run as finished and not as failed.
             if (Config.stopProcess == true)
@@ -103,9 +103,9 @@ namespace DrameTia.Database.Eaglesoft
                                     WHERE patient_id REGEXP '^[0-9]{1,6}$'
                                     GROUP  BY patient_id) AS a_total
                               ON a_total.patient_id = p.patient_id
-                      WHERE p.patient_id REGEXP '^[0-9]{1,6}$'", 50000, "patients", "/api/practicemanagement/patients", true);
+                      WHERE p.patient_id REGEXP '^[0-9]{1,6}$'", 50000, "patients", "/api/practicemanagement/patients", true, false);
             Statistics.Start(stat, "processing", "");
-            DataTable PatientTable = PatientRaw.ToDataTable();
+            DataTable PatientTable = DatabaseTools.ToDataTable(PatientRaw);
 
             // Keeps a patient whose own id or responsible party appears in PatientList. The cross
             // join yields one row for each match, and Distinct drops the duplicates. Both columns

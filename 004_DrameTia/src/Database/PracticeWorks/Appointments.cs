@@ -98,7 +98,7 @@ namespace DrameTia.Database.PracticeWorks
 
 
             //Combine Data #################################################
-            var table1 = queryResponse1.ToDataTable();
+            var table1 = DatabaseTools.ToDataTable(queryResponse1);
             // Initial sync keeps appointments whose patient is in the full patient id list; later
             // runs use the short list only. Distinct removes duplicate rows created when a patient
             // id appears more than once in the patient list.

@@ -73,7 +73,7 @@ namespace DrameTia.Database.PracticeWorks
                     500000, "CleanPatient", "/api/practicemanagement/sync/patients", true, false, 0, "");
 
 
-                var table1 = queryResponse.ToDataTable();
+                var table1 = DatabaseTools.ToDataTable(queryResponse);
                 Office Office = Office.GetOffice(1);
 
                 var response = DatabaseTools.GenericReader(null, 500000, "/api/practicemanagement/sync/patients",

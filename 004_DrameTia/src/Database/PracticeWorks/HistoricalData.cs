@@ -62,7 +62,7 @@ namespace DrameTia.Database.PracticeWorks
 
             // Rows for patients missing from the full patient list are dropped; Distinct undoes
             // duplicates from repeated patient ids.
-            var table1 = queryResponse1.ToDataTable();
+            var table1 = DatabaseTools.ToDataTable(queryResponse1);
             // End Query Database ########################################
 
             table1 = CustomLINQtoDataSetMethods.ToDataTable((from DataRow t1 in Patients.PatIdList.AsEnumerable()
@@ -119,7 +119,7 @@ namespace DrameTia.Database.PracticeWorks
                 WHERE  Date >= '" + SqlText.Escape(Scheduling.LastUpdate) + "' AND Date <='" + thirtyDays + "'"
                 , 50000, "HistoricalData", "/api/practicemanagement/historical_appointments", true, false, 0, "");
             // End Query Database ########################################
-            var table1 = queryResponse1.ToDataTable();
+            var table1 = DatabaseTools.ToDataTable(queryResponse1);
             // Filters by the full patient list, not the short list used for regular appointment
             // updates.
             table1 = CustomLINQtoDataSetMethods.ToDataTable((from DataRow t1 in Patients.PatIdList.AsEnumerable()
