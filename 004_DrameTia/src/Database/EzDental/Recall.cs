@@ -1,0 +1,13 @@
+namespace DrameTia.Database.EzDental
+{
+    /// <summary>
+    /// EzDental keeps its recalls in RECPEND and RECTYPE as Pelnero G4 does; G4's Recall does the work.
+    /// </summary>
+    class Recall
+    {
+        public static bool GetRecall(bool initialSync = false, int CurrentClinic = 1)
+        {
+            return Pelnero.G4.Recall.GetRecall(initialSync);
+        }
+    }
+}
