@@ -1,9 +1,36 @@
+using DrameTia.Jobs;
 using System;
+using System.Threading;
 
 namespace DrameTia
 {
     public static class Program
     {
+        /// <summary>
+        /// The service's start: the settings from Configuration.ini in the install folder (its
+        /// working folder too), the table layouts of offices read from data files, then the
+        /// schedule, which runs until the process is stopped.
+        /// </summary>
+        public static void Main()
+        {
+            Environment.CurrentDirectory = Config.InstallPath;
+            Config.GetConfig();
+            foreach (Settings.Office office in Config.Offices)
+            {
+                Database.ParseFile.Definitions.LoadTableDefinitions(office);
+            }
+            ScheduleManager.SetScheduleOptions();
+            Scheduling.CurrentSchedule = Scheduling.ScheduleFactory.GetScheduler().Result;
+            ScheduleManager.Initialize();
+            Thread.Sleep(Timeout.Infinite);
+        }
+
+        /// <summary>Rebuilds the schedule (the ReInitialize job).</summary>
+        public static void RestartSchedule()
+        {
+            ScheduleManager.Reinitialize("Program.RestartSchedule");
+        }
+
         /// <summary>
         /// Writes to the console and DrameTia.log through PridaNor.Log. A message of several lines
         /// is written line by line unless doNotSplitLines is set; WriteToLogs writes the file

@@ -25,7 +25,7 @@ namespace DrameTia.Jobs
 
                 // Needs at least one office to be configured; otherwise this throws into the
                 // catch.
-                bool webResponse = PridaNor.ProcessManagement.WelfareCheck.ServerResponse(Settings.Config.Offices[0].RdOfficeId, "DrameTia.log");
+                bool webResponse = PridaNor.ProcessManagement.WelfareCheck.ServerResponse(Config.Offices[0].RdOfficeId, "DrameTia.log");
 
                 if (trayResponse == false)
                 {

@@ -104,7 +104,7 @@ namespace DrameTia.Jobs.OpenDental
                         Config.CurrentTask = "OpenDental InitialSync";
 
                         Program.WriteLine("Starting tasks, doing clinic: " + office.ClinicName, false, 5, true);
-                        Process = General.RunTaskFromJson(jsonTasks, office);
+                        Process = Helpers.General.RunTaskFromJson(jsonTasks, office);
                         Program.WriteLine("Tasks done for clinic: " + office.ClinicName + ". Updates are next.", false, 5, true);
 
                         // Returns before LastFullUpdate is written, so a failed office is picked
@@ -166,7 +166,7 @@ namespace DrameTia.Jobs.OpenDental
                 {
                     try
                     {
-                        string res1 = DataConnection.ExecuteQuery("Show global variables where variable_name = \"datadir\"", 1, "datadir");
+                        string res1 = DataConnection.ExecuteQuery("Show global variables where variable_name = \"datadir\"", 1, "datadir", null, true, false);
                         dynamic jsonObject = JArray.Parse(res1);
 
                         string datadir = @jsonObject[0].Value;

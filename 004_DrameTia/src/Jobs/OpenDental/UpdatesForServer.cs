@@ -89,7 +89,7 @@ namespace DrameTia.Jobs.OpenDental
                             Config.CurrentTask = "OpenDental UpdatesForServer";
                             Config.TaskInProgress = true;
 
-                            Process = General.RunTaskFromJson(jsonTasks, office);
+                            Process = Helpers.General.RunTaskFromJson(jsonTasks, office);
 
                             // Missing patient ids are filled in, then appointments are fetched
                             // again so those that lacked a patient can be sent.

@@ -96,7 +96,7 @@ namespace DrameTia.Jobs.Pelnero
                     Config.TaskInProgress = true;
                     Config.CurrentTask = "Pelnero InitialSync";
                     Program.WriteLine("Starting tasks, doing clinic: " + o.ClinicName, false, 5, true);
-                    doDefs = General.RunTaskFromJson(tasks_DataScope_Job, o);
+                    doDefs = Helpers.General.RunTaskFromJson(tasks_DataScope_Job, o);
                     Program.WriteLine("Tasks done for clinic: " + o.ClinicName + ". Updates are next.", false, 5, true);
 
                     if (doDefs == false || Config.stopProcess)

@@ -69,7 +69,7 @@ namespace DrameTia.Jobs.Pelnero
 
                         // doDefs is overwritten for each office, so the final success report
                         // reflects only the last office that reached this line.
-                        doDefs = General.RunTaskFromJson(tasks_Main_Job, o);
+                        doDefs = Helpers.General.RunTaskFromJson(tasks_Main_Job, o);
 
                         // Cleanup runs on every 5th run, and on every run while the app has been
                         // up less than 5 minutes. Minutes is the minutes part of a TimeSpan, so it

@@ -112,7 +112,7 @@ namespace DrameTia.Jobs.PracticeWorks
 
                         Program.WriteLine("Starting tasks, doing clinic: " + office.ClinicName, false, 5, true);
 
-                        tasksSucceeded = General.RunTaskFromJson(tasksAndMethods, office);
+                        tasksSucceeded = Helpers.General.RunTaskFromJson(tasksAndMethods, office);
 
                         Program.WriteLine("Tasks done for clinic: " + office.ClinicName + ". Updates are next.", false, 5, true);
 

@@ -27,7 +27,7 @@ namespace DrameTia.Jobs.PracticeWorks
 
             // Failures are only logged; the second pull and the success record still run.
             if (!DrameTia.Database.PracticeWorks.Insurance.GetInsurance()) ErrorLogging.ScheduledTaskError("Insurance");
-            if (!DrameTia.Database.PracticeWorks.InsuranceUtilization.GetInsuranceUtilization()) ErrorLogging.ScheduledTaskError("GetInsuranceUtilization");
+            if (!DrameTia.Database.OpenDental.InsuranceUtilization.GetInsuranceUtilization()) ErrorLogging.ScheduledTaskError("GetInsuranceUtilization");
 
             Program.WriteLine("======================= End InsuranceSync ==============================", false);
 
