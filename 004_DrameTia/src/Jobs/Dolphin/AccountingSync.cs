@@ -8,11 +8,12 @@ namespace DrameTia.Jobs.Dolphin
     {
         public virtual Task Execute(IJobExecutionContext context)
         {
-            // Every job is removed; the body only logs, and then Reinitialize restores the
+            // Every job is removed; accounting is sent, and then Reinitialize restores the
             // schedule.
             ScheduleManager.RemoveAllJobs("AccountingJob");
             ScheduleManager.ScheduleBanner("AccountingSync", "*", false);
             Program.WriteLine("Min Date: " + SyncSettings.GarleVan.MinimumRecordDate, false);
+            Database.Dolphin.PatientAccounting.GetPatientAccounting(false, 1);
             Program.WriteLine(string.Format("Finished at: {0}", DateTime.Now), false);
             // The closing banner says AppointmentsSync even though this job is AccountingSync.
             Program.WriteLine("****************************** End AppointmentsSync **********************************", false);

@@ -94,7 +94,7 @@ namespace DrameTia.Jobs.OpenDental
                 }
                 else
                 {
-                    PridaNor.Http.Post.PostMessage("https://api.example/api/connector/officeinfo", "{\"data\": [{\"Message\":\"Starting InitialSync\",\"type\":\"Success\"}]}", office.BearerToken, "PridaNor.log");
+                    PridaNor.Http.Post.PostMessage(PridaNor.BasicInfo.ServerUrl + "/api/connector/officeinfo", "{\"data\": [{\"Message\":\"Starting InitialSync\",\"type\":\"Success\"}]}", office.BearerToken, "PridaNor.log");
                     Program.WriteLine("Doing clinic: " + office.ClinicName, false, 5);
 
                     try
