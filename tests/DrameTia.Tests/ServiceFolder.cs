@@ -33,7 +33,7 @@ namespace DrameTia.Tests
             Server = new SyncServer.Server(Path + "server");
             Server.Start(ServerUrl + "/");
             File.WriteAllText(Path + "server/offices/token-1.json", "{\"data\": {\"host\": \"\", \"pagination_limit\": \"2\", \"office_id\": \"77\"}}");
-            File.WriteAllText(Path + "Configuration.ini", "[SyncOptions]\nSyncServer=" + ServerUrl + "\nOverrideReadFrequency=\n" + syncOptions + "\n" + clinics);
+            File.WriteAllText(Path + "Configuration.ini", "[SyncOptions]\nSyncServer=" + ServerUrl + "\nOverrideWriteFrequency=false\nOverrideReadFrequency=false\n" + syncOptions + "\n" + clinics);
             BasicInfo.RDPath = Config.InstallPath = Path;
             Environment.CurrentDirectory = Path;
             Config.Offices.Clear();
