@@ -3,6 +3,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 
 namespace DrameTia.Helpers
 {
@@ -11,7 +12,7 @@ namespace DrameTia.Helpers
         /// <summary>
         /// Runs the tasks of a task list, [{NameSpace, Tasks:[{Class, Method, InitialSync, IgnoreErrors}]}],
         /// in order, each as Class.Method(InitialSync, office id). A task that fails (throws or returns
-        /// false) is reported and ends the list as failed, unless it ignores errors.
+        /// false) is reported and counted, and ends the list as failed unless it ignores errors.
         /// </summary>
         public static bool RunTaskFromJson(string json, Office office)
         {
@@ -61,6 +62,7 @@ namespace DrameTia.Helpers
                 object result = method.Invoke(null, arguments);
                 if (result is bool succeeded && !succeeded)
                 {
+                    Interlocked.Increment(ref Config.ErrorCount);
                     Program.WriteLine("Task " + className + "." + methodName + " failed for office " + officeId, false, 1);
                     return false;
                 }
@@ -68,6 +70,7 @@ namespace DrameTia.Helpers
             }
             catch (Exception ex)
             {
+                Interlocked.Increment(ref Config.ErrorCount);
                 Exception error = ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex;
                 PridaNor.Errors.GeneralException(error, "RunTask", NameSpace + "." + className + "." + methodName, "", Office.GetOffice(officeId)?.BearerToken, "DrameTia.log");
                 return false;
