@@ -391,9 +391,8 @@ namespace DrameTia.Database.Pelnero
             SQLiteStorage.ImportDataToSQLiteDatabase("PreProcedureCodes", dtPreProcedureCodes);
             Program.WriteLine("Historical Stage 2. Rows: " + dtPreProcedureCodes.Rows.Count, false, 5, false);
 
-            // Drops empty slots, whose CodeId is "0" or empty. This reads appointment_length,
-            // total_fee and patid, column names that the stage 2 projection does not produce (it
-            // has apptlen, amt and patient_reference_id).
+            // Drops empty slots, whose CodeId is "0" or empty. The stage 2 columns apptlen, amt and
+            // patient_reference_id go on as appointment_length, total_fee and patid.
             var dtHistoricalData2 = CustomLINQtoDataSetMethods.ToDataTable(dtPreProcedureCodes
                 .AsEnumerable().Where(t1 => t1["CodeId"].ToString() != "0").Where(t1 => t1["CodeId"].ToString() != "").
                 Where(t1 => !string.IsNullOrEmpty(t1["CodeId"].ToString()))
@@ -402,9 +401,9 @@ namespace DrameTia.Database.Pelnero
                     CodeId = t1["CodeId"],
                     CodeType = t1["CodeType"],
                     reference_id = t1["reference_id"],
-                    appointment_length = t1["appointment_length"],
-                    total_fee = t1["total_fee"],
-                    patid = t1["patid"],
+                    appointment_length = t1["apptlen"],
+                    total_fee = t1["amt"],
+                    patid = t1["patient_reference_id"],
                     reference_status = t1["reference_status"],
                     reference_state = t1["reference_state"],
                     start_at = t1["start_at"],
@@ -566,7 +565,7 @@ namespace DrameTia.Database.Pelnero
                     new
                     {
                         reference_id = b.t1["reference_id"],
-                        patient_reference_id = b.t1["patient_reference_id"],
+                        patient_reference_id = b.t1["patid"],
                         provider_reference_id = b.t1["provider_reference_id"],
                         reference_status = b.t1["reference_status"],
                         reference_state = b.t1["reference_state"],
