@@ -8,6 +8,7 @@ using System;
 using System.Data;
 using System.Data.Common;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 namespace iAnywhere.Data.SQLAnywhere
 {
@@ -128,12 +129,27 @@ namespace iAnywhere.Data.SQLAnywhere
         }
     }
 
-    /// <summary>The SQL Anywhere forms that MariaDB lacks, rewritten before a query is handed on.</summary>
+    /// <summary>
+    /// The SQL Anywhere forms that MariaDB lacks, rewritten before a query is handed on: CAST to
+    /// TIMESTAMP or INT, convert(varchar(n), x), + between strings, DATEDIFF(unit, a, b), the column
+    /// name interval (a reserved word in MariaDB). DATEFORMAT
+    /// and INTTOHEX are stored functions of the practice database's stand-in.
+    /// </summary>
     public static class SqlDialect
     {
+        private const string Operand = @"(?:CAST\([^()]*\)|'[^']*')";
+
         public static string ToMariaDb(string sql)
         {
-            return sql ?? "";
+            sql = sql ?? "";
+            sql = Regex.Replace(sql, @"\bAS\s+TIMESTAMP\s*\)", "AS DATETIME)", RegexOptions.IgnoreCase);
+            sql = Regex.Replace(sql, @"\bAS\s+INT(EGER)?\s*\)", "AS SIGNED)", RegexOptions.IgnoreCase);
+            sql = Regex.Replace(sql, @"\bconvert\s*\(\s*varchar\s*\(\s*\d+\s*\)\s*,\s*([^()]+?)\s*\)", "CAST($1 AS CHAR)", RegexOptions.IgnoreCase);
+            sql = Regex.Replace(sql, Operand + @"(?:\s*\+\s*" + Operand + ")+",
+                m => "CONCAT(" + string.Join(", ", Regex.Split(m.Value, @"\s*\+\s*(?=" + Operand + ")")) + ")");
+            sql = Regex.Replace(sql, @"\binterval\b(?!\s*[-'0-9(])", "`interval`", RegexOptions.IgnoreCase);
+            sql = Regex.Replace(sql, @"\bDATEDIFF\s*\(\s*(minute|hour|day)\s*,", "TIMESTAMPDIFF($1,", RegexOptions.IgnoreCase);
+            return sql;
         }
     }
 }
