@@ -1,0 +1,42 @@
+using DrameTia.Helpers;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Linq;
+using Xunit;
+
+namespace DrameTia.Tests
+{
+    /// <summary>
+    /// PracticeWorks jobs over ODBC through the driver name "Pervasive ODBC Client Interface" against the
+    /// practice database's stand-in (stubs/PracticeWorksDB/start.sh), whose login comes from the PG* settings.
+    /// The queries in Pervasive forms no stand-in runs are listed in the README.
+    /// </summary>
+    [Collection("service")]
+    public class PracticeWorksTests
+    {
+        [Theory]
+        [InlineData("Providers.GetProviders", "/api/practicemanagement/providers", "credentials", "DDS,RDH")]
+        [InlineData("Locations.GetLocations", "/api/opendental/locations", "title", "Operatory 1,Hygiene room")]
+        [InlineData("Languages.GetLanguages", "/api/opendental/languages", "codes", "eng")]
+        [InlineData("Users.GetUsers", "/api/opendental/pm_users", "name", "Alma Reyes,Bo Sato")]
+        [InlineData("ProcedureCodes.GetProcedureCodes", "/api/practicemanagement/procedure_codes", "is_hygiene", "0,1")]
+        [InlineData("PatientAccounting.GetPatientAccounting", "/api/practicemanagement/patient_accounting", "patient_portion", "220.00")]
+        [InlineData("CleanOld.CleanIt", "/api/practicemanagement/sync/patients", "reference_id", "21,22")]
+        public void EachJobTheStandInRunsReadsTheDatabaseAndPostsItsRows(string task, string url, string field, string expected)
+        {
+            foreach (string setting in new[] { "PGPORT=6597", "PGDATABASE=PWDATA", "PGUSER=ddpuser", "PGPASSWORD=YOUR_DB_PASSWORD" })
+            {
+                Environment.SetEnvironmentVariable(setting.Split('=')[0], setting.Split('=')[1]);
+            }
+            using (var folder = new ServiceFolder("[Clinic-1]\nSoftwareName=PracticeWorks\nAPIToken=token-1\nDbHostname=127.0.0.1\n"))
+            {
+                Config.ShortWait = 10;
+                Config.SyncCounter = 5;
+                string json = "[{\"NameSpace\":\"DrameTia.Database.PracticeWorks\",\"Tasks\":[{\"Class\":\"" + task.Split('.')[0] + "\",\"Method\":\"" + task.Split('.')[1] + "\",\"InitialSync\":1}]}]";
+                Assert.True(General.RunTaskFromJson(json, Settings.Office.GetOffice(1)));
+                var rows = folder.Received(url).SelectMany(page => (JArray)JObject.Parse(page)["data"]).Select(row => (string)row[field]);
+                Assert.Equal(expected.Split(','), rows.OrderBy(r => Array.IndexOf(expected.Split(','), r)));
+            }
+        }
+    }
+}
