@@ -22,6 +22,7 @@ namespace DrameTia.Tests
         [InlineData("ProcedureCodes.GetProcedureCodes", "/api/practicemanagement/procedure_codes", "is_hygiene", "0,1")]
         [InlineData("PatientAccounting.GetPatientAccounting", "/api/practicemanagement/patient_accounting", "patient_portion", "220.00")]
         [InlineData("CleanOld.CleanIt", "/api/practicemanagement/sync/patients", "reference_id", "21,22")]
+        [InlineData("Definitions.GetDefinitions", "/api/practicemanagement/appointment_statuses", "code", "Unconfirmed,Confirmed,Texted,Emailed,LeftMessage")]
         public void EachJobTheStandInRunsReadsTheDatabaseAndPostsItsRows(string task, string url, string field, string expected)
         {
             foreach (string setting in new[] { "PGPORT=6597", "PGDATABASE=PWDATA", "PGUSER=ddpuser", "PGPASSWORD=YOUR_DB_PASSWORD" })
