@@ -2,7 +2,8 @@
 -- stubs/SQLAnywhere): the tables and columns the Eaglesoft SQL reads, sample rows, and the SQL
 -- Anywhere functions it uses. Loaded by start.sh into the database eaglesoft.
 DROP TABLE IF EXISTS patient, appointment, provider, services, planned_services, patient_recalls, appt_types, chairs,
-  patient_balance, claims, insplan, benefit, covcat, covspan, carrier, procedurecode;
+  patient_balance, claims;
+DROP VIEW IF EXISTS insplan, benefit, covcat, covspan, carrier, procedurecode;
 DROP FUNCTION IF EXISTS DATEFORMAT;
 DROP FUNCTION IF EXISTS INTTOHEX;
 CREATE FUNCTION DATEFORMAT(d DATETIME, f VARCHAR(40)) RETURNS VARCHAR(40) DETERMINISTIC
@@ -48,24 +49,10 @@ INSERT INTO patient_balance VALUES ('11', 200, 50, 0, 0, 120, NOW()), ('13', 0, 
 
 CREATE TABLE claims (patient_id varchar(10), insurance_company_id int, date_of_claim datetime, total_paid decimal(10,2));
 INSERT INTO claims VALUES ('11', 7, NOW() - INTERVAL 20 DAY, 300), ('11', 7, NOW() - INTERVAL 400 DAY, 150);
-CREATE TABLE carrier (CarrierNum bigint PRIMARY KEY, CarrierName varchar(255), Address varchar(255), Address2 varchar(255) DEFAULT '', City varchar(255), State varchar(255),
-  Zip varchar(255), Phone varchar(255), ElectID varchar(255));
-INSERT INTO carrier VALUES (1, 'Delta Dental', '1 Main St', '', 'Springfield', 'IL', '62701', '555-0200', '94276');
-
-CREATE TABLE insplan (PlanNum bigint PRIMARY KEY, GroupName varchar(255), GroupNum varchar(255), MonthRenew tinyint, FeeSched bigint,
-  PlanNote text, SecDateEntry date, SecDateTEdit timestamp DEFAULT CURRENT_TIMESTAMP, CarrierNum bigint, PlanType varchar(255));
-INSERT INTO insplan (PlanNum, GroupName, GroupNum, MonthRenew, FeeSched, PlanNote, SecDateEntry, CarrierNum, PlanType) VALUES
-  (5, 'Acme Corp', 'G-100', 1, 1, '', '2020-01-01', 1, ''), (6, 'Beta LLC', 'G-200', 7, 1, '', '2021-05-01', 1, 'p');
-
-CREATE TABLE covcat (CovCatNum bigint PRIMARY KEY, Description varchar(255), IsHidden tinyint DEFAULT 0);
-INSERT INTO covcat VALUES (1, 'Diagnostic', 0), (2, 'Preventive', 0);
-
-CREATE TABLE covspan (CovSpanNum bigint PRIMARY KEY, CovCatNum bigint, FromCode varchar(15), ToCode varchar(15));
-INSERT INTO covspan VALUES (1, 1, 'D0100', 'D0999'), (2, 2, 'D1000', 'D1999');
-
-CREATE TABLE benefit (BenefitNum bigint PRIMARY KEY, PlanNum bigint, CovCatNum bigint, BenefitType tinyint, Percent tinyint,
-  MonetaryAmt double, TimePeriod tinyint, QuantityQualifier tinyint, Quantity tinyint, CodeNum bigint DEFAULT 0, CoverageLevel int);
-INSERT INTO benefit VALUES (1, 5, 1, 1, 100, -1, 1, 0, 0, 0, 0), (2, 5, 2, 1, 80, -1, 1, 0, 0, 0, 2), (3, 6, 0, 2, -1, 1500, 1, 0, 0, 0, 1);
-
-CREATE TABLE procedurecode (CodeNum bigint PRIMARY KEY, ProcCode varchar(15), Descript varchar(255), AbbrDesc varchar(50), IsHygiene tinyint DEFAULT 0);
-INSERT INTO procedurecode VALUES (1, 'D2740', 'Crown - porcelain/ceramic', 'PFM', 0), (2, 'D1110', 'Prophylaxis - adult', 'Pro', 1), (3, 'D0150', 'Comprehensive oral evaluation', 'CompEx', 0);
+-- Eaglesoft's insurance SQL reads the plan tables as OpenDental's does: they are the OpenDental stand-in's.
+CREATE VIEW carrier AS SELECT * FROM opendental.carrier;
+CREATE VIEW insplan AS SELECT * FROM opendental.insplan;
+CREATE VIEW covcat AS SELECT * FROM opendental.covcat;
+CREATE VIEW covspan AS SELECT * FROM opendental.covspan;
+CREATE VIEW benefit AS SELECT * FROM opendental.benefit;
+CREATE VIEW procedurecode AS SELECT * FROM opendental.procedurecode;

@@ -1,5 +1,3 @@
-using DrameTia.Helpers;
-using Newtonsoft.Json.Linq;
 using System.Linq;
 using Xunit;
 
@@ -37,10 +35,8 @@ namespace DrameTia.Tests
             using (var folder = new ServiceFolder(Office))
             {
                 Config.ShortWait = 10;
-                string json = "[{\"NameSpace\":\"DrameTia.Database.Eaglesoft\",\"Tasks\":[{\"Class\":\"" + task.Split('.')[0] + "\",\"Method\":\"" + task.Split('.')[1] + "\",\"InitialSync\":1}]}]";
-                Assert.True(General.RunTaskFromJson(json, Settings.Office.GetOffice(1)));
-                var rows = folder.Received(url).SelectMany(page => (JArray)JObject.Parse(page)["data"]).Select(row => (string)row[field]);
-                Assert.Equal(expected.Split(','), rows.OrderBy(r => System.Array.IndexOf(expected.Split(','), r)));
+                Assert.True(folder.Run("DrameTia.Database.Eaglesoft", task));
+                Assert.Equal(expected.Split(','), folder.Values(url, field).OrderBy(r => System.Array.IndexOf(expected.Split(','), r)));
             }
         }
     }

@@ -1,5 +1,3 @@
-using DrameTia.Helpers;
-using DrameTia.Settings;
 using Newtonsoft.Json.Linq;
 using System.Linq;
 using Xunit;
@@ -11,12 +9,6 @@ namespace DrameTia.Tests
     public class OpenDentalTests
     {
         private const string Office = "[Clinic-1]\nSoftwareName=OpenDental\nAPIToken=token-1\nDbHostname=127.0.0.1\nDbName=opendental\nDbUserName=opendental\nDbPort=3306\nPMSVersion=21.3.40\n";
-
-        private static bool Run(string methods)
-        {
-            string tasks = string.Join(",", methods.Split(' ').Select(m => "{\"Class\":\"" + m.Split('.')[0] + "\",\"Method\":\"" + m.Split('.')[1] + "\",\"InitialSync\":1}"));
-            return General.RunTaskFromJson("[{\"NameSpace\":\"DrameTia.Database.OpenDental\",\"Tasks\":[" + tasks + "]}]", Settings.Office.GetOffice(1));
-        }
 
         [Theory]
         [InlineData("Providers.GetProviders", "/api/opendental/providers", "last_name", "Smith,Jones")]
@@ -44,9 +36,8 @@ namespace DrameTia.Tests
             {
                 Config.ShortWait = 10;
                 Config.SyncCounter = 5;
-                Assert.True(Run(tasks));
-                var rows = folder.Received(url).SelectMany(page => (JArray)JObject.Parse(page)["data"]).Select(row => (string)row[field]);
-                Assert.Equal(expected.Split(','), rows.OrderBy(r => System.Array.IndexOf(expected.Split(','), r)));
+                Assert.True(folder.Run("DrameTia.Database.OpenDental", tasks));
+                Assert.Equal(expected.Split(','), folder.Values(url, field).OrderBy(r => System.Array.IndexOf(expected.Split(','), r)));
             }
         }
 
@@ -57,13 +48,12 @@ namespace DrameTia.Tests
             {
                 Config.ShortWait = 10;
                 Scheduling.LastUpdate = System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-                string task = "[{\"NameSpace\":\"DrameTia.Database.OpenDental\",\"Tasks\":[{\"Class\":\"Appointments\",\"Method\":\"GetAppointments\",\"InitialSync\":0}]}]";
-                Assert.True(General.RunTaskFromJson(task, Settings.Office.GetOffice(1)));
+                Assert.True(folder.Run("DrameTia.Database.OpenDental", "Appointments.GetAppointments", 0));
                 using (var connection = new MySql.Data.MySqlClient.MySqlConnection("server=127.0.0.1;Uid=opendental;database=opendental;SslMode=none"))
                 {
                     connection.Open();
                     new MySql.Data.MySqlClient.MySqlCommand("UPDATE appointment SET Confirmed = 11, DateTStamp = NOW() + INTERVAL 1 MINUTE WHERE AptNum = 103", connection).ExecuteNonQuery();
-                    Assert.True(General.RunTaskFromJson(task, Settings.Office.GetOffice(1)));
+                    Assert.True(folder.Run("DrameTia.Database.OpenDental", "Appointments.GetAppointments", 0));
                     new MySql.Data.MySqlClient.MySqlCommand("UPDATE appointment SET Confirmed = 10 WHERE AptNum = 103", connection).ExecuteNonQuery();
                 }
                 string[] pages = folder.Received("/api/opendental/appointments");
@@ -79,7 +69,7 @@ namespace DrameTia.Tests
             {
                 Config.ShortWait = 10;
                 Config.LongWait = 10;
-                Assert.False(Run("Providers.GetProviders"));
+                Assert.False(folder.Run("DrameTia.Database.OpenDental", "Providers.GetProviders"));
                 Assert.Empty(folder.Received("/api/opendental/providers"));
             }
         }

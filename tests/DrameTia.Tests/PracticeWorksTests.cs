@@ -1,5 +1,3 @@
-using DrameTia.Helpers;
-using Newtonsoft.Json.Linq;
 using System;
 using System.Linq;
 using Xunit;
@@ -33,10 +31,8 @@ namespace DrameTia.Tests
             {
                 Config.ShortWait = 10;
                 Config.SyncCounter = 5;
-                string json = "[{\"NameSpace\":\"DrameTia.Database.PracticeWorks\",\"Tasks\":[{\"Class\":\"" + task.Split('.')[0] + "\",\"Method\":\"" + task.Split('.')[1] + "\",\"InitialSync\":1}]}]";
-                Assert.True(General.RunTaskFromJson(json, Settings.Office.GetOffice(1)));
-                var rows = folder.Received(url).SelectMany(page => (JArray)JObject.Parse(page)["data"]).Select(row => (string)row[field]);
-                Assert.Equal(expected.Split(','), rows.OrderBy(r => Array.IndexOf(expected.Split(','), r)));
+                Assert.True(folder.Run("DrameTia.Database.PracticeWorks", task));
+                Assert.Equal(expected.Split(','), folder.Values(url, field).OrderBy(r => Array.IndexOf(expected.Split(','), r)));
             }
         }
     }

@@ -42,6 +42,22 @@ namespace DrameTia.Tests
             Config.GetConfig();
         }
 
+        /// <summary>
+        /// Runs "Class.Method Class.Method ..." of the namespace as a task list of the office, as the
+        /// jobs run theirs.
+        /// </summary>
+        public bool Run(string nameSpace, string tasks, int initialSync = 1)
+        {
+            string list = string.Join(",", tasks.Split(' ').Select(t => "{\"Class\":\"" + t.Split('.')[0] + "\",\"Method\":\"" + t.Split('.')[1] + "\",\"InitialSync\":" + initialSync + "}"));
+            return Helpers.General.RunTaskFromJson("[{\"NameSpace\":\"" + nameSpace + "\",\"Tasks\":[" + list + "]}]", Settings.Office.GetOffice(1));
+        }
+
+        /// <summary>The values of a field in the rows the stand-in received at that path.</summary>
+        public string[] Values(string path, string field)
+        {
+            return Received(path).SelectMany(page => (Newtonsoft.Json.Linq.JArray)Newtonsoft.Json.Linq.JObject.Parse(page)["data"]).Select(row => (string)row[field]).ToArray();
+        }
+
         /// <summary>The JSON bodies the stand-in received at that path, in order.</summary>
         public string[] Received(string path)
         {
