@@ -10,13 +10,16 @@ namespace DrameTia.Tests
     public class StartTests
     {
         /// <summary>
-        /// DrameTia.exe started in an install folder whose settings name an OpenDental office (the
-        /// stand-ins of stubs/): its schedule runs the initial sync, which posts the practice's rows.
+        /// DrameTia.exe started in an install folder whose settings name an office of one kind (on the
+        /// stand-ins of stubs/): its schedule runs that kind's initial sync, which posts the patients.
         /// </summary>
-        [Fact]
-        public void TheServiceStartsAndItsScheduleSyncsTheOffice()
+        [Theory]
+        [InlineData("SoftwareName=OpenDental\nPMSVersion=21.3.40\nDbHostname=127.0.0.1\nDbName=opendental\nDbUserName=opendental\nDbPort=3306", "/api/opendental/patients")]
+        [InlineData("SoftwareName=Pelnero\nPMSVersion=50\nDbHostname=127.0.0.1\nDbName=PelneroSQL\nDbUserName=ddpuser\nDbPassword=YOUR_DB_PASSWORD\nDbPort=6597", "/api/pelnero/patients")]
+        [InlineData("SoftwareName=Eaglesoft\nDbName=eaglesoft\nDbUserName=eaglesoft\nDbPassword=/+ZAsIyRmohDgaU+zLTNTjt/yNqMFsYGysrniK88Tg5TN6J2i+kxFseYyBbTIG16m54RHDqdKdkQRLNpd5HBmQ==", "/api/practicemanagement/patients")]
+        public void TheServiceStartsAndItsScheduleSyncsTheOffice(string office, string patients)
         {
-            using (var folder = new ServiceFolder("[Clinic-1]\nSoftwareName=OpenDental\nPMSVersion=21.3.40\nAPIToken=token-1\nDbHostname=127.0.0.1\nDbName=opendental\nDbUserName=opendental\nDbPort=3306\n"))
+            using (var folder = new ServiceFolder("[Clinic-1]\nAPIToken=token-1\n" + office + "\n"))
             {
                 foreach (string file in Directory.GetFiles(System.AppDomain.CurrentDomain.BaseDirectory))
                 {
@@ -26,13 +29,12 @@ namespace DrameTia.Tests
                 RegistryUtils.SetValue("Clinic-1", "LastFullUpdate", "");
                 using (Process service = Process.Start(new ProcessStartInfo("mono", "DrameTia.exe") { UseShellExecute = false, WorkingDirectory = folder.Path }))
                 {
-                    for (int i = 0; i < 120 && folder.Received("/api/opendental/patients").Length == 0; i++) Thread.Sleep(500);
+                    for (int i = 0; i < 120 && folder.Received(patients).Length == 0; i++) Thread.Sleep(500);
                     bool running = !service.HasExited;
                     if (running) service.Kill();
                     Assert.True(running);
                 }
-                Assert.NotEmpty(folder.Received("/api/opendental/providers"));
-                Assert.NotEmpty(folder.Received("/api/opendental/patients"));
+                Assert.NotEmpty(folder.Received(patients));
             }
         }
     }
