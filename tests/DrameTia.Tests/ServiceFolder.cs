@@ -22,7 +22,7 @@ namespace DrameTia.Tests
         public ServiceFolder(string clinics = "[Clinic-1]\nSoftwareName=OpenDental\nAPIToken=token-1\n", string syncOptions = "")
         {
             Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "DrameTiaTest" + Guid.NewGuid().ToString("N")) + System.IO.Path.DirectorySeparatorChar;
-            foreach (string folder in new[] { "server/offices", "server/updates", "server/messages", "server/refused", "server/files" })
+            foreach (string folder in new[] { "server/offices", "server/updates", "server/messages", "server/refused", "server/files", "server/trayapp" })
             {
                 Directory.CreateDirectory(Path + folder);
             }
