@@ -17,7 +17,14 @@ namespace DrameTia
             Config.GetConfig();
             foreach (Settings.Office office in Config.Offices)
             {
-                Database.ParseFile.Definitions.LoadTableDefinitions(office);
+                try
+                {
+                    Database.ParseFile.Definitions.LoadTableDefinitions(office);
+                }
+                catch (Exception ex)
+                {
+                    Program.WriteLine("Table layouts for " + office.ClinicName + " could not be loaded: " + ex.Message, true, 1);
+                }
             }
             ScheduleManager.SetScheduleOptions();
             Scheduling.CurrentSchedule = Scheduling.ScheduleFactory.GetScheduler().Result;

@@ -33,7 +33,7 @@ namespace DrameTia.Database.Pelnero
                     conn.Open();
                     string result = DatabaseTools.OdbcExecuteQuery(conn, strQuery, pageSize, tableName, postUrl, returnResults, postResults, currentIndex, specialFlags, CurrentClinic);
                     Config.DbAccessError = false;
-                    return result == "Success" && returnResults ? "Success" : result;
+                    return result;
                 }
             }
             catch (Exception ex)
