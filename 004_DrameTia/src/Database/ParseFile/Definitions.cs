@@ -39,14 +39,14 @@ namespace DrameTia.Database.ParseFile
                 // Software names are compared case-insensitively by lowercasing.
                 if (CurrentOffice.SoftwareName.ToLower() == "ezdental")
                 {
-                    zipFile = Assembly.GetEntryAssembly().GetManifestResourceStream("DrameTia.Resources.EZ.zip");
+                    zipFile = typeof(Definitions).Assembly.GetManifestResourceStream("DrameTia.Resources.EZ.zip");
                 }
                 else
                 {
                     // Pelnero is handled only for version 40.
                     if (CurrentOffice.SoftwareName.ToLower() == "pelnero" && CurrentOffice.PMSVersion == 40)
                     {
-                        zipFile = Assembly.GetEntryAssembly().GetManifestResourceStream("DrameTia.Resources.json.zip");
+                        zipFile = typeof(Definitions).Assembly.GetManifestResourceStream("DrameTia.Resources.json.zip");
                     }
                     else
                     {

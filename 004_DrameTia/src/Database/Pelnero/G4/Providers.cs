@@ -80,24 +80,21 @@ namespace DrameTia.Database.Pelnero.G4
   from oj in outerjoin.DefaultIfEmpty()
   select new
   {
-      RscId = stat1["RscId"],
-      Last = stat1["Last"],
-      First = stat1["First"],
-      Title = stat1["Title"],
-      Color = (oj == null ? "" : oj["color"]),
-      ColorVal = (oj == null ? "" : oj["colorvalue"])
+      reference_id = stat1["RscId"],
+      last_name = stat1["Last"],
+      first_name = stat1["First"],
+      credentials = stat1["Title"],
+      color = (oj == null ? "" : oj["color"]),
+      colorvalue = (oj == null ? "" : oj["colorvalue"])
   };
                 DataTable t4 = best.Distinct().ToDataTable();
-                // The columns read here differ from those of the join above, so t4 has to expose
-                // reference_id, last_name, first_name, credentials and color. Otherwise the
-                // indexer throws and the catch swallows it.
                 DataTable t5 = t4.AsEnumerable().GroupBy(d => d.GetColumn(3).Max()).First().AsEnumerable().Select(
                 row => new
                 {
-                    Id = row["reference_id"],
-                    lastname = row["last_name"],
-                    firstname = row["first_name"],
-                    credential = row["credentials"],
+                    reference_id = row["reference_id"],
+                    last_name = row["last_name"],
+                    first_name = row["first_name"],
+                    credentials = row["credentials"],
                     color = row["color"].ToString().Length > 0 ? row["color"] : ""
                 }).Distinct().ToDataTable();
 

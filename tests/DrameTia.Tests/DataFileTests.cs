@@ -1,0 +1,46 @@
+using System.IO;
+using System.Linq;
+using Xunit;
+using static DrameTia.Tests.DataFiles;
+
+namespace DrameTia.Tests
+{
+    /// <summary>
+    /// EzDental and Pelnero G4 jobs that read the practice's data files by the table layouts the
+    /// service embeds (004_DrameTia/Resources/Layouts), from files the test writes in that layout.
+    /// </summary>
+    [Collection("service")]
+    public class DataFileTests
+    {
+        [Theory]
+        [InlineData("EzDental", "Locations.GetLocations", "/api/practicemanagement/locations", "Label", "Op One,Op Two")]
+        [InlineData("EzDental", "Definitions.GetDefinitions", "/api/practicemanagement/appointment_statuses", "Code", "Confirmed,Left_msg")]
+        [InlineData("EzDental", "Providers.GetProviders", "/api/practicemanagement/providers", "last_name", "Smith")]
+        [InlineData("EzDental", "ProcedureCodes.GetProcedureCodes", "/api/practicemanagement/procedure_codes", "hygiene", "1,0")]
+        [InlineData("Pelnero\nPMSVersion=40", "Locations.GetLocations", "/api/practicemanagement/locations", "Label", "Op One,Op Two")]
+        [InlineData("Pelnero\nPMSVersion=40", "Definitions.GetDefinitions", "/api/practicemanagement/appointment_statuses", "code", "CF,LM")]
+        [InlineData("Pelnero\nPMSVersion=40", "Providers.GetProviders", "/api/practicemanagement/providers", "lastname", "Smith")]
+        [InlineData("Pelnero\nPMSVersion=40", "ProcedureCodes.GetProcedures", "/api/practicemanagement/procedure_codes", "CodeId", "D1110,D2740")]
+        public void EachJobReadsThePracticeFilesAndPostsItsRows(string kind, string task, string url, string field, string expected)
+        {
+            string data = Path.Combine(Path.GetTempPath(), "practicefiles") + Path.DirectorySeparatorChar;
+            Directory.CreateDirectory(data);
+            using (var folder = new ServiceFolder("[Clinic-1]\nAPIToken=token-1\nRawDataPath=" + data.TrimEnd(Path.DirectorySeparatorChar) + "\nSoftwareName=" + kind + "\n"))
+            {
+                Write(data, "RSC_DAT", Row("RscId", 1, "Type", 3, "Title", "Op One"), Row("RscId", 2, "Type", 1, "Title", "DDS", "Last", "Smith", "First", "Sam"), Row("RscId", 3, "Type", 3, "Title", "Op Two"));
+                Write(data, "RSCUSE", Row("UseId", 1, "RscId", 2, "Red", 255, "Green", 0, "Blue", 0));
+                Write(data, "DEF_DAT", Row("DefId", 1, "Type", 7, "SubType", "CONF", "Name", "Confirmed"), Row("DefId", 2, "Type", 7, "SubType", "LM", "Name", "Left msg"),
+                    Row("DefId", 3, "Type", 120, "Code", "CF", "Description", "Confirmed", "Status", 1), Row("DefId", 4, "Type", 120, "Code", "LM", "Description", "Left msg", "Status", 2));
+                Write(data, "PROC_CO2", Row("CodeId", 10, "ADACode", "D1110", "AbbrevDesc", "Prophy", "Description", "Prophylaxis", "ApptType", 1),
+                    Row("CodeId", 11, "ADACode", "D2740", "AbbrevDesc", "Crown", "Description", "Crown", "ApptType", 2));
+                Write(data, "FEESCHED", Row("FeeId", 1, "ProcCodeId", 10, "FeeSchedId", 1, "Amt", 95.5m));
+                Database.ParseFile.Definitions.LoadTableDefinitions(Settings.Office.GetOffice(1));
+                Config.ShortWait = 10;
+
+                Assert.True(folder.Run(kind.StartsWith("Pelnero") ? "DrameTia.Database.Pelnero.G4" : "DrameTia.Database.EzDental", task));
+                Assert.Equal(expected.Split(','), folder.Values(url, field).OrderBy(r => System.Array.IndexOf(expected.Split(','), r)));
+            }
+            Directory.Delete(data, true);
+        }
+    }
+}
