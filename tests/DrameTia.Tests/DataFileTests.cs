@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -39,6 +40,37 @@ namespace DrameTia.Tests
 
                 Assert.True(folder.Run(kind.StartsWith("Pelnero") ? "DrameTia.Database.Pelnero.G4" : "DrameTia.Database.EzDental", task));
                 Assert.Equal(expected.Split(','), folder.Values(url, field).OrderBy(r => System.Array.IndexOf(expected.Split(','), r)));
+            }
+            Directory.Delete(data, true);
+        }
+
+        /// <summary>The EzDental jobs over the day's working set (GetFreshData: APPT, PAT_DAT, PROC_LOG, ADDRESS, AGING_DA).</summary>
+        [Theory]
+        [InlineData("PatientAccounting.GetPatientAccounting", "/api/opendental/patient_accounting", "patient_portion", "90")]
+        [InlineData("CleanOld.CleanIt", "/api/practicemanagement/sync/appointments", "reference_id", "41,42")]
+        public void EachEzDentalJobReadsTheDaysFilesAndPostsItsRows(string task, string url, string field, string expected)
+        {
+            string data = Path.Combine(Path.GetTempPath(), "practicefiles") + Path.DirectorySeparatorChar;
+            Directory.CreateDirectory(data);
+            using (var folder = new ServiceFolder("[Clinic-1]\nAPIToken=token-1\nRawDataPath=" + data.TrimEnd(Path.DirectorySeparatorChar) + "\nSoftwareName=EzDental\n"))
+            {
+                DateTime today = DateTime.Today;
+                Write(data, "APPT", Row("AppointmentId", 41, "PatientId", 31, "Date", today.AddDays(3), "Time", new TimeSpan(9, 30, 0), "AppointLen", 60, "ProviderId", 2, "OperatoryId", 1, "Status", 1, "CreatedDate", today.AddDays(-5), "ModifiedDate", today, "Amount", 95m),
+                    Row("AppointmentId", 42, "PatientId", 32, "Date", today.AddDays(-20), "Time", new TimeSpan(14, 0, 0), "AppointLen", 30, "ProviderId", 2, "OperatoryId", 3, "Status", 1, "CreatedDate", today.AddDays(-40), "ModifiedDate", today.AddDays(-20)));
+                Write(data, "PAT_DAT", Row("PatientId", 31, "FamilyId", 31, "GuarId", 31, "LastName", "Hale", "FirstName", "Hope", "BirthDate", new DateTime(1988, 8, 8), "AddressId", 51),
+                    Row("PatientId", 32, "FamilyId", 31, "GuarId", 31, "LastName", "Hale", "FirstName", "Hank", "BirthDate", new DateTime(2012, 2, 2), "AddressId", 51));
+                Write(data, "ADDRESS", Row("AddressId", 51, "Street", "4 Pine", "City", "Springfield", "PtrCount", 2));
+                Write(data, "AGING_DA", Row("GuaratorId", 31, "Aging0to30", 120m, "Aging31to60", 30m, "LastPayDate", today.AddDays(-3)));
+                Write(data, "PROC_LOG", Row("ProcedureId", 61, "PatientId", 31, "AppointmentId", 41, "ProcCodeId", 10, "Date", today.AddDays(-1), "Status", 1, "Amount", 95m));
+                Write(data, "CLAIM", Row("ClaimId", 71, "GuarId", 31, "TotalBilled", 95m, "Estimate", 60m));
+                Write(data, "PROC_CO2", Row("CodeId", 10, "ADACode", "D1110", "Description", "Prophylaxis", "ApptType", 1));
+                Database.ParseFile.Definitions.LoadTableDefinitions(Settings.Office.GetOffice(1));
+                Config.ShortWait = 10;
+                SyncSettings.GarleVan.MinimumRecordDate = DateTime.Now.AddMonths(-3).ToString("yyyy-MM-dd HH:mm:ss");
+                Database.EzDental.DataQuickStore.GetFreshData();
+
+                Assert.True(folder.Run("DrameTia.Database.EzDental", task));
+                Assert.Equal(expected.Split(','), folder.Values(url, field).OrderBy(r => Array.IndexOf(expected.Split(','), r)));
             }
             Directory.Delete(data, true);
         }
