@@ -61,9 +61,9 @@ namespace DrameTia.Database.EzDental
                                             {
                                                 PatientId = t1["PatientId"],
                                                 TotalAppointments = tableGroup.Count(),
-                                                FirstVisit = tableGroup.Min(e => (string)e["Date"]),
-                                                MissedAppt = Convert.ToInt32(t1["MissedAppt"]),
-                                                ShowRate = tableGroup.Count() > 0 ? Math.Round( 1 - ((double)Convert.ToInt32(t1["MissedAppt"]) / (double)tableGroup.Count()),2) : 0,
+                                                FirstVisitFromAppt = tableGroup.Min(e => (string)e["Date"]),
+                                                appointment_missed = Convert.ToInt32(t1["MissedAppt"]),
+                                                appointment_show_rate = tableGroup.Count() > 0 ? Math.Round( 1 - ((double)Convert.ToInt32(t1["MissedAppt"]) / (double)tableGroup.Count()),2) : 0,
                                                 OffsetValue = t1["OffsetValue"]
                                             };
 
