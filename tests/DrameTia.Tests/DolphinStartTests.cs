@@ -1,7 +1,6 @@
 using PridaNor.Helpers;
 using System;
 using System.Diagnostics;
-using System.IO;
 using System.Threading;
 using Xunit;
 
@@ -21,14 +20,10 @@ namespace DrameTia.Tests
         {
             using (var folder = new ServiceFolder("[Clinic-1]\nSoftwareName=Dolphin\nAPIToken=token-1\nDbHostname=127.0.0.1\n"))
             {
-                foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
-                {
-                    if (!File.Exists(folder.Path + Path.GetFileName(file))) File.Copy(file, folder.Path + Path.GetFileName(file));
-                }
                 RegistryUtils.SetValue("Clinic-1", "InitialSyncCompleted", initialSyncCompleted);
                 RegistryUtils.SetValue("Clinic-1", "LastFullUpdate", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                 string output = "";
-                using (Process service = Process.Start(new ProcessStartInfo("mono", "DrameTia.exe") { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = folder.Path }))
+                using (Process service = folder.StartService(true))
                 {
                     service.OutputDataReceived += (sender, e) => { lock (folder) output += e.Data + "\n"; };
                     service.BeginOutputReadLine();

@@ -1,6 +1,7 @@
 using DrameTia.Database;
 using PridaNor;
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -50,6 +51,16 @@ namespace DrameTia.Tests
         {
             string list = string.Join(",", tasks.Split(' ').Select(t => "{\"Class\":\"" + t.Split('.')[0] + "\",\"Method\":\"" + t.Split('.')[1] + "\",\"InitialSync\":" + initialSync + "}"));
             return Helpers.General.RunTaskFromJson("[{\"NameSpace\":\"" + nameSpace + "\",\"Tasks\":[" + list + "]}]", Settings.Office.GetOffice(1));
+        }
+
+        /// <summary>Starts DrameTia.exe under mono in this folder, with the built service copied in.</summary>
+        public Process StartService(bool redirectOutput = false)
+        {
+            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
+            {
+                if (!File.Exists(Path + System.IO.Path.GetFileName(file))) File.Copy(file, Path + System.IO.Path.GetFileName(file));
+            }
+            return Process.Start(new ProcessStartInfo("mono", "DrameTia.exe") { UseShellExecute = false, RedirectStandardOutput = redirectOutput, WorkingDirectory = Path });
         }
 
         /// <summary>The values of a field in the rows the stand-in received at that path.</summary>

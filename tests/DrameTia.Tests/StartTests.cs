@@ -1,6 +1,5 @@
 using PridaNor.Helpers;
 using System.Diagnostics;
-using System.IO;
 using System.Threading;
 using Xunit;
 
@@ -21,13 +20,9 @@ namespace DrameTia.Tests
         {
             using (var folder = new ServiceFolder("[Clinic-1]\nAPIToken=token-1\n" + office + "\n"))
             {
-                foreach (string file in Directory.GetFiles(System.AppDomain.CurrentDomain.BaseDirectory))
-                {
-                    if (!File.Exists(folder.Path + Path.GetFileName(file))) File.Copy(file, folder.Path + Path.GetFileName(file));
-                }
                 RegistryUtils.SetValue("Clinic-1", "InitialSyncCompleted", "false");
                 RegistryUtils.SetValue("Clinic-1", "LastFullUpdate", "");
-                using (Process service = Process.Start(new ProcessStartInfo("mono", "DrameTia.exe") { UseShellExecute = false, WorkingDirectory = folder.Path }))
+                using (Process service = folder.StartService())
                 {
                     for (int i = 0; i < 120 && folder.Received(patients).Length == 0; i++) Thread.Sleep(500);
                     bool running = !service.HasExited;

@@ -11,15 +11,18 @@ namespace DrameTia.Jobs.Eaglesoft
     /// </summary>
     public class InitialSync : IJob
     {
+        /// <summary>The kind whose Database namespace the tasks run in (Dolphin's job runs the same sync).</summary>
+        protected virtual string Kind => "Eaglesoft";
+
         public virtual Task Execute(IJobExecutionContext context)
         {
             while (Config.TaskInProgress) System.Threading.Thread.Sleep(Config.ShortWait);
 
             // Removes scheduled jobs first so incremental jobs cannot run during the full sync.
-            ScheduleManager.RemoveAllJobs("EagleSoft InititalSync");
+            ScheduleManager.RemoveAllJobs(Kind + " InititalSync");
 
             Config.TaskInProgress = true;
-            Config.CurrentTask = "Eaglesoft InitialSync";
+            Config.CurrentTask = Kind + " InitialSync";
             ScheduleManager.ScheduleBanner("InitialSync", "*", true);
 
 
@@ -34,7 +37,7 @@ namespace DrameTia.Jobs.Eaglesoft
             string syncLocalTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
             string tasksAndMethods = @"[
-                    {""NameSpace"":""DrameTia.Database.Eaglesoft"",""Tasks"":[
+                    {""NameSpace"":""DrameTia.Database." + Kind + @""",""Tasks"":[
                         {""Class"":""Definitions"",             ""Method"":""GetDefinitions"",		     ""ForceRestart"":0,	""InitialSync"":1},
                         {""Class"":""Providers"",               ""Method"":""GetProviders"",		     ""ForceRestart"":0,	""InitialSync"":1},
                         {""Class"":""Locations"",               ""Method"":""GetLocations"",		     ""ForceRestart"":0,	""InitialSync"":1},
