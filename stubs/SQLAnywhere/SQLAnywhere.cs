@@ -132,7 +132,7 @@ namespace iAnywhere.Data.SQLAnywhere
     /// <summary>
     /// The SQL Anywhere forms that MariaDB lacks, rewritten before a query is handed on: CAST to
     /// TIMESTAMP or INT, convert(varchar(n), x), + between strings, DATEDIFF(unit, a, b), the column
-    /// name interval (a reserved word in MariaDB). DATEFORMAT
+    /// name interval (a reserved word in MariaDB), the ? placeholders (as @p0, @p1 ...). DATEFORMAT
     /// and INTTOHEX are stored functions of the practice database's stand-in.
     /// </summary>
     public static class SqlDialect
@@ -148,6 +148,8 @@ namespace iAnywhere.Data.SQLAnywhere
             sql = Regex.Replace(sql, Operand + @"(?:\s*\+\s*" + Operand + ")+",
                 m => "CONCAT(" + string.Join(", ", Regex.Split(m.Value, @"\s*\+\s*(?=" + Operand + ")")) + ")");
             sql = Regex.Replace(sql, @"\binterval\b(?!\s*[-'0-9(])", "`interval`", RegexOptions.IgnoreCase);
+            int value = 0;
+            sql = Regex.Replace(sql, @"'[^']*'|\?", m => m.Value == "?" ? "@p" + value++ : m.Value);
             sql = Regex.Replace(sql, @"\bDATEDIFF\s*\(\s*(minute|hour|day)\s*,", "TIMESTAMPDIFF($1,", RegexOptions.IgnoreCase);
             return sql;
         }

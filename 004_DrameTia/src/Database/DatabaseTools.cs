@@ -134,7 +134,20 @@ namespace DrameTia.Database
             conn.Close();
             return "Success";
         }
-        public static string OdbcExecuteQuery(OdbcConnection conn, string strQuery, int pageSize, string tableName, string postUrl, bool returnResults = false, bool postResults = true, int currentIndex = 0, string specialFlags = "", int CurrentClinic = 1)
+        /// <summary>Binds the values of the query's placeholders in order: ?, or @p0, @p1 ... for MySQL.</summary>
+        private static DbCommand WithValues(DbCommand command, object[] values)
+        {
+            for (int i = 0; values != null && i < values.Length; i++)
+            {
+                DbParameter parameter = command.CreateParameter();
+                parameter.ParameterName = "@p" + i;
+                parameter.Value = values[i];
+                command.Parameters.Add(parameter);
+            }
+            return command;
+        }
+
+        public static string OdbcExecuteQuery(OdbcConnection conn, string strQuery, int pageSize, string tableName, string postUrl, bool returnResults = false, bool postResults = true, int currentIndex = 0, string specialFlags = "", int CurrentClinic = 1, object[] values = null)
         {
             Office Local_CurrentOffice = Office.GetOffice(CurrentClinic);
             CurrentQuery = strQuery;
@@ -142,7 +155,7 @@ namespace DrameTia.Database
             {
                 QueryStart = DateTime.Now;
 
-                using (DbCommand OdbcDatabaseCommand = new OdbcCommand(strQuery, conn))
+                using (DbCommand OdbcDatabaseCommand = WithValues(new OdbcCommand(strQuery, conn), values))
                 {
                     {
                         Program.WriteLine("ReturnResults for " + postUrl + " set to: " + returnResults + ", PostResults Set to: " + postResults, false, 1);
@@ -193,14 +206,14 @@ namespace DrameTia.Database
             conn.Close();
             return "Success";
         }
-        public static string MySqlExecuteQuery(MySqlConnection MyConnection, string strQuery, int pageSize, string tableName, string postUrl, bool returnResults = false, bool postResults = true, int currentIndex = 0, string specialFlags = "", Office CurrentOffice = null)
+        public static string MySqlExecuteQuery(MySqlConnection MyConnection, string strQuery, int pageSize, string tableName, string postUrl, bool returnResults = false, bool postResults = true, int currentIndex = 0, string specialFlags = "", Office CurrentOffice = null, object[] values = null)
         {
             CurrentQuery = strQuery;
             try
             {
                 QueryStart = DateTime.Now;
 
-                using (DbCommand MySqlDatabaseCommand = new MySqlCommand(strQuery, MyConnection))
+                using (DbCommand MySqlDatabaseCommand = WithValues(new MySqlCommand(strQuery, MyConnection), values))
                 {
                     string Results = GenericReader(MySqlDatabaseCommand, pageSize, postUrl, currentIndex, returnResults, postResults, specialFlags, tableName: tableName, CurrentOffice: CurrentOffice);
                     if (Results == "Error")
@@ -285,14 +298,14 @@ namespace DrameTia.Database
             return "Success";
 
         }
-        public static string SybaseExecuteQueryNew(Sap.Data.SQLAnywhere.SAConnection conn, string strQuery, int pageSize, string tableName, string postUrl, bool returnResults = false, bool postResults = true, int currentIndex = 0, string specialFlags = "")
+        public static string SybaseExecuteQueryNew(Sap.Data.SQLAnywhere.SAConnection conn, string strQuery, int pageSize, string tableName, string postUrl, bool returnResults = false, bool postResults = true, int currentIndex = 0, string specialFlags = "", object[] values = null)
         {
             Program.WriteLine("SybaseExecuteQueryNew() starting: " + strQuery, false, 11);
             CurrentQuery = strQuery;
             try
             {
                 QueryStart = DateTime.Now;
-                using (DbCommand SybaseDatabaseCommand = new Sap.Data.SQLAnywhere.SACommand(strQuery, conn))
+                using (DbCommand SybaseDatabaseCommand = WithValues(new Sap.Data.SQLAnywhere.SACommand(strQuery, conn), values))
                 {
                     string Results = GenericReader(SybaseDatabaseCommand, pageSize, postUrl, currentIndex, returnResults, postResults, specialFlags, tableName: tableName);
                     if (Results == "Error")

@@ -25,7 +25,7 @@ namespace DrameTia.Database.Eaglesoft
         /// <param name="strQuery">The Query String to run</param>
         /// <param name="tableName">The Name of the Table to return the data in</param>
         /// <returns>String of Sybase data or a status message</returns>
-        public static string ExecuteQuery(string strQuery, int pageSize, string tableName, string postUrl, bool returnResults = false, bool postResults = true,bool nonQuery =false, string user = null, string password = null)
+        public static string ExecuteQuery(string strQuery, int pageSize, string tableName, string postUrl, bool returnResults = false, bool postResults = true,bool nonQuery =false, string user = null, string password = null, params object[] values)
         {
             Program.WriteLine($"Eaglesoft.DataConnectionNew.ExecuteQuery initializing for: {tableName}" ,false,10);
             Config.GetConfig();
@@ -137,7 +137,7 @@ namespace DrameTia.Database.Eaglesoft
                         while (returnString == "ConnectionClosed")
                         {
                             Thread.Sleep(100);
-                            returnString = DatabaseTools.SybaseExecuteQueryNew(conn, strQuery, pageSize, tableName, postUrl, returnResults, postResults,0,"");
+                            returnString = DatabaseTools.SybaseExecuteQueryNew(conn, strQuery, pageSize, tableName, postUrl, returnResults, postResults,0,"", values);
 
                             conn.Close();
 

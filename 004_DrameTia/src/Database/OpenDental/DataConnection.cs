@@ -23,7 +23,7 @@ namespace DrameTia.Database.OpenDental
         /// "Success", "No Results", "Error", an error message, or the result text when
         /// returnResults is set. Config.QueryInProgress is cleared on every exit.
         /// </summary>
-        public static string ExecuteQuery(string strQuery, int pageSize, string tableName, string postUrl, bool returnResults = false, bool postResults = true, int CurrentIndex = 0, string specialFlags = "", int CurrentClinic = 1)
+        public static string ExecuteQuery(string strQuery, int pageSize, string tableName, string postUrl, bool returnResults = false, bool postResults = true, int CurrentIndex = 0, string specialFlags = "", int CurrentClinic = 1, params object[] values)
         {
             var off = Office.GetOffice(CurrentClinic);
             //Strip newlines, tabs and line feeds to make logs more readable
@@ -95,7 +95,7 @@ namespace DrameTia.Database.OpenDental
                         }
                     }
 
-                    var result = DatabaseTools.MySqlExecuteQuery(conn, strQuery, pageSize, tableName, postUrl, returnResults, postResults, CurrentIndex, specialFlags, off);
+                    var result = DatabaseTools.MySqlExecuteQuery(conn, strQuery, pageSize, tableName, postUrl, returnResults, postResults, CurrentIndex, specialFlags, off, values);
                     conn.Close();
                     // Cleared only when the query returns without throwing; both catch blocks set
                     // it.

@@ -23,9 +23,9 @@ namespace DrameTia.Database.OpenDental
                         p.InsEst AS unbilled_insurance, p.BalTotal AS balance_total_current
                    FROM patient p
                   WHERE p.Guarantor = p.PatNum AND (p.BalTotal != 0 OR p.InsEst != 0)"
-                + (initialSync ? "" : " AND p.DateTStamp >= DATE_FORMAT('" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(Scheduling.LastUpdate ?? "") + "','%Y-%m-%d %T')")
-                + (Config.MultiClinic ? " AND p.ClinicNum = " + office.ReferenceId : "");
-            string result = DataConnection.ExecuteQuery(query, SyncSettings.GarleVan.PageSize, "PatientAccounting" + CurrentClinic, "/api/opendental/patient_accounting", false, true, 0, null, office.id);
+                + (initialSync ? "" : " AND p.DateTStamp >= @p0")
+                + (Config.MultiClinic ? " AND p.ClinicNum = @p1" : "");
+            string result = DataConnection.ExecuteQuery(query, SyncSettings.GarleVan.PageSize, "PatientAccounting" + CurrentClinic, "/api/opendental/patient_accounting", false, true, 0, null, office.id, Scheduling.LastUpdate, office.ReferenceId);
             if (result.ToLower().Contains("error")) return false;
 
             SyncSuccess.Sync("patient_accounting", dateSaved, 0, 0, CurrentClinic);

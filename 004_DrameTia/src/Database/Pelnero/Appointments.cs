@@ -13,6 +13,7 @@ namespace DrameTia.Database.Pelnero
         {
             if (Config.stopProcess) return true;
             string lastUpdate = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+            bool since = !initialSync && !string.IsNullOrEmpty(Scheduling.LastUpdate);
             string result = PelneroDB.ExecuteAndPostQuery(@"SELECT Cast(apptid AS BIGINT) AS reference_id,
                         patid AS patient_reference_id,
                         CASE
@@ -29,8 +30,9 @@ namespace DrameTia.Database.Pelnero
                         apptlen AS appointment_length,
                         To_char(apptdate, 'YYYY-MM-DD') + ' ' + Replace(To_char(timehr) + ':' + Lpad(Replace(To_char(timemin), ' ', ''), 2, '0') + ':00', ' ', '') AS start_at
                    FROM admin.appt
-                  WHERE status != 100 AND patid != 0 AND apptdate >= '" + SyncSettings.GarleVan.MinimumRecordDate + "'" + (initialSync || string.IsNullOrEmpty(Scheduling.LastUpdate) ? "" : " AND automodifiedtimestamp > '" + Scheduling.LastUpdate.Replace("'", "''") + "'"),
-                SyncSettings.GarleVan.PageSize, "Appointments" + CurrentClinic, "/api/pelnero/appointments", false, true, 0, "", CurrentClinic);
+                  WHERE status != 100 AND patid != 0 AND apptdate >= ?" + (since ? " AND automodifiedtimestamp > ?" : ""),
+                SyncSettings.GarleVan.PageSize, "Appointments" + CurrentClinic, "/api/pelnero/appointments", false, true, 0, "", CurrentClinic,
+                since ? new object[] { DateTime.Parse(SyncSettings.GarleVan.MinimumRecordDate, System.Globalization.CultureInfo.InvariantCulture), DateTime.Parse(Scheduling.LastUpdate, System.Globalization.CultureInfo.InvariantCulture) } : new object[] { DateTime.Parse(SyncSettings.GarleVan.MinimumRecordDate, System.Globalization.CultureInfo.InvariantCulture) });
             if (result.ToLower().Contains("error")) return false;
             SyncSuccess.Sync("appointments", lastUpdate, 0, 0, CurrentClinic);
             return true;

@@ -13,6 +13,7 @@ namespace DrameTia.Database.Pelnero
         {
             if (Config.stopProcess) return true;
             string lastUpdate = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+            bool since = !initialSync && !string.IsNullOrEmpty(Scheduling.LastUpdate);
             string result = PelneroDB.ExecuteAndPostQuery(@"SELECT patid AS reference_id,
                         CASE WHEN patid != guarid THEN guarid ELSE NULL END AS parent_id,
                         guarid AS family_id,
@@ -31,8 +32,9 @@ namespace DrameTia.Database.Pelnero
                         Trim(email) AS email,
                         status AS reference_status
                    FROM admin.patient
-                  WHERE patid != 0" + (initialSync || string.IsNullOrEmpty(Scheduling.LastUpdate) ? "" : " AND automodifiedtimestamp > '" + Scheduling.LastUpdate.Replace("'", "''") + "'"),
-                SyncSettings.GarleVan.PageSize, "Patients" + CurrentClinic, "/api/pelnero/patients", false, true, 0, "", CurrentClinic);
+                  WHERE patid != 0" + (since ? " AND automodifiedtimestamp > ?" : ""),
+                SyncSettings.GarleVan.PageSize, "Patients" + CurrentClinic, "/api/pelnero/patients", false, true, 0, "", CurrentClinic,
+                since ? new object[] { DateTime.Parse(Scheduling.LastUpdate, System.Globalization.CultureInfo.InvariantCulture) } : new object[0]);
             if (result.ToLower().Contains("error")) return false;
             SyncSuccess.Sync("patients", lastUpdate, 0, 0, CurrentClinic);
             return true;

@@ -17,7 +17,7 @@ namespace DrameTia.Database.Pelnero
         /// Runs the query and posts its rows, or returns them when returnResults is set. Returns
         /// "Error", "TryAgain", "No Results", "Success" or the rows, as DatabaseTools reports them.
         /// </summary>
-        public static string ExecuteAndPostQuery(string strQuery, int pageSize, string tableName, string postUrl, bool returnResults = false, bool postResults = true, int currentIndex = 0, string specialFlags = "", int CurrentClinic = 1)
+        public static string ExecuteAndPostQuery(string strQuery, int pageSize, string tableName, string postUrl, bool returnResults = false, bool postResults = true, int currentIndex = 0, string specialFlags = "", int CurrentClinic = 1, params object[] values)
         {
             Office office = Office.GetOffice(CurrentClinic);
             strQuery = Regex.Replace(strQuery, @"\t|\n|\r", " ");
@@ -31,7 +31,7 @@ namespace DrameTia.Database.Pelnero
                 using (var conn = new OdbcConnection(connString))
                 {
                     conn.Open();
-                    string result = DatabaseTools.OdbcExecuteQuery(conn, strQuery, pageSize, tableName, postUrl, returnResults, postResults, currentIndex, specialFlags, CurrentClinic);
+                    string result = DatabaseTools.OdbcExecuteQuery(conn, strQuery, pageSize, tableName, postUrl, returnResults, postResults, currentIndex, specialFlags, CurrentClinic, values);
                     Config.DbAccessError = false;
                     return result;
                 }

@@ -17,7 +17,7 @@ namespace DrameTia.Database.PracticeWorks
         /// Returns "Error", "TryAgain", "No Results", "Success", or the raw result set when
         /// returnResults is true; callers compare these strings exactly.
         /// </summary>
-        public static string ExecuteQuery(string strQuery, int pageSize, string tableName, string postUrl, bool returnResults = false, bool postResults = true, int currentIndex = 0, string specialFlags = "")
+        public static string ExecuteQuery(string strQuery, int pageSize, string tableName, string postUrl, bool returnResults = false, bool postResults = true, int currentIndex = 0, string specialFlags = "", params object[] values)
         {
             Config.GetConfig();
             // Tabs and line breaks become spaces so multi-line query literals reach the driver,
@@ -61,7 +61,7 @@ namespace DrameTia.Database.PracticeWorks
                     String resultset = "";
 
                     Program.WriteLine(DateTime.Now + " [info] Running Query for: " + tableName + ". Query is: " + strQuery, false, consoleLogLevel.Medium);
-                    resultset = DatabaseTools.OdbcExecuteQuery(odbcConn, strQuery, pageSize, tableName, postUrl, returnResults, postResults, currentIndex, specialFlags);
+                    resultset = DatabaseTools.OdbcExecuteQuery(odbcConn, strQuery, pageSize, tableName, postUrl, returnResults, postResults, currentIndex, specialFlags, values: values);
 
                     // The flag is cleared as soon as a query runs, even when the result is "Error"
                     // or "TryAgain", since the connection itself worked.

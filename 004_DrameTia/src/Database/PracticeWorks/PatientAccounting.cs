@@ -24,8 +24,8 @@ namespace DrameTia.Database.PracticeWorks
         {
             if (Config.stopProcess) return true;
             string lastUpdate = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-            string result = DataConnection.ExecuteQuery(Query(@" WHERE ""last changed"" >= '" + SqlText.Escape(Scheduling.LastUpdate) + "'"),
-                SyncSettings.GarleVan.PageSize, "PatientAccounting", "/api/practicemanagement/patient_accounting", false, true);
+            string result = DataConnection.ExecuteQuery(Query(@" WHERE ""last changed"" >= ?"),
+                SyncSettings.GarleVan.PageSize, "PatientAccounting", "/api/practicemanagement/patient_accounting", false, true, 0, "", DateTime.Parse(Scheduling.LastUpdate, System.Globalization.CultureInfo.InvariantCulture));
             if (result.ToLower().Contains("error")) return false;
             if (result == "Success" || result == "No Results")
             {
