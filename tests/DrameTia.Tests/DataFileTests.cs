@@ -47,6 +47,9 @@ namespace DrameTia.Tests
         /// <summary>The EzDental jobs over the day's working set (GetFreshData: APPT, PAT_DAT, PROC_LOG, ADDRESS, AGING_DA).</summary>
         [Theory]
         [InlineData("PatientAccounting.GetPatientAccounting", "/api/opendental/patient_accounting", "patient_portion", "90")]
+        [InlineData("Patients.GetPatients", "/api/practicemanagement/patients", "reference_id", "31,32")]
+        [InlineData("Patients.GetPatients Appointments.GetAppointments", "/api/pelnero/appointments", "reference_id", "41,42")]
+        [InlineData("Patients.GetPatients Appointments.GetAppointments", "/api/pelnero/ez_broken_appointments", "reference_id", "43")]
         [InlineData("CleanOld.CleanIt", "/api/practicemanagement/sync/appointments", "reference_id", "41,42")]
         public void EachEzDentalJobReadsTheDaysFilesAndPostsItsRows(string task, string url, string field, string expected)
         {
@@ -56,7 +59,8 @@ namespace DrameTia.Tests
             {
                 DateTime today = DateTime.Today;
                 Write(data, "APPT", Row("AppointmentId", 41, "PatientId", 31, "Date", today.AddDays(3), "Time", new TimeSpan(9, 30, 0), "AppointLen", 60, "ProviderId", 2, "OperatoryId", 1, "Status", 1, "CreatedDate", today.AddDays(-5), "ModifiedDate", today, "Amount", 95m),
-                    Row("AppointmentId", 42, "PatientId", 32, "Date", today.AddDays(-20), "Time", new TimeSpan(14, 0, 0), "AppointLen", 30, "ProviderId", 2, "OperatoryId", 3, "Status", 1, "CreatedDate", today.AddDays(-40), "ModifiedDate", today.AddDays(-20)));
+                    Row("AppointmentId", 42, "PatientId", 32, "Date", today.AddDays(-20), "Time", new TimeSpan(14, 0, 0), "AppointLen", 30, "ProviderId", 2, "OperatoryId", 3, "Status", 1, "CreatedDate", today.AddDays(-40), "ModifiedDate", today.AddDays(-20)),
+                    Row("AppointmentId", 43, "PatientId", 31, "ProviderId", 2, "Status", 100, "CreatedDate", today.AddDays(-9), "ModifiedDate", today.AddDays(-1)));
                 Write(data, "PAT_DAT", Row("PatientId", 31, "FamilyId", 31, "GuarId", 31, "LastName", "Hale", "FirstName", "Hope", "BirthDate", new DateTime(1988, 8, 8), "AddressId", 51),
                     Row("PatientId", 32, "FamilyId", 31, "GuarId", 31, "LastName", "Hale", "FirstName", "Hank", "BirthDate", new DateTime(2012, 2, 2), "AddressId", 51));
                 Write(data, "ADDRESS", Row("AddressId", 51, "Street", "4 Pine", "City", "Springfield", "PtrCount", 2));

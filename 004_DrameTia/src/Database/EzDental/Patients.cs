@@ -109,23 +109,23 @@ namespace DrameTia.Database.EzDental
                                            {
                                                PatientId = pat["PatientId"],
                                                PatientCode = pat["PatientId"] == pat["FamilyId"] ? "" : pat["FamilyId"],
-                                               GuarId = pat["FamilyId"],
-                                               OrtoCalendarGuaratorId = pat["GuarId"],
+                                               FamilyId = pat["FamilyId"],
+                                               GuarId = pat["GuarId"],
                                                LastName = pat["LastName"],
                                                FirstName = pat["FirstName"],
-                                               PreferredName = pat["PrefName"],
-                                               PatientStatus = pat["Status"],
+                                               PrefName = pat["PrefName"],
+                                               Status = pat["Status"],
                                                Gender = pat["Gender"],
                                                Email = pat["Email"],
                                                Street = b == null ? "" : (object)b["Street"],
                                                Address2 = b == null ? "" : (object)b["Address2"],
                                                City = b == null ? "" : (object)b["City"],
                                                State = b == null ? "" : (object)b["State"],
-                                               ZipCode = b == null ? "" : (object)b["Zip"],
+                                               Zip = b == null ? "" : (object)b["Zip"],
                                                Phone = b == null ? "" : (object)b["Phone"],
                                                Pager = pat["Pager"],
-                                               MissedAppt = pat["appointment_missed"],
-                                               ShowRate = pat["appointment_show_rate"],
+                                               appointment_missed = pat["appointment_missed"],
+                                               appointment_show_rate = pat["appointment_show_rate"],
                                                TotalAppointments = pat["TotalAppointments"],
                                                FirstVisit = String.IsNullOrEmpty(pat["FirstVisit"].ToString()) ? (String.IsNullOrEmpty(pat["FirstVisitFromAppt"].ToString()) ? "" : pat["FirstVisitFromAppt"]) : pat["FirstVisit"],
                                                BirthDate = (String)pat["BirthDate"] == "" ? null : (object)pat["BirthDate"],
@@ -144,11 +144,11 @@ namespace DrameTia.Database.EzDental
             var newAging = (from table1 in aging.AsEnumerable()
                                 select new
                                 {
-                                    GuaratorId = table1["GuaratorId"],
-                                    Aging0to30 = table1["Aging0to30"],
-                                    Aging31to60 = table1["Aging31to60"],
-                                    Aging61to90 = table1["Aging61to90"],
-                                    Aging91plus = table1["Aging91plus"],
+                                    guarantor = table1["GuaratorId"],
+                                    billing_0_30 = table1["Aging0to30"],
+                                    billing_31_60 = table1["Aging31to60"],
+                                    billing_61_90 = table1["Aging61to90"],
+                                    billing_over_90 = table1["Aging91plus"],
                                 }).ToDataTable();
 
             DataTable finalResults = null;
@@ -180,7 +180,7 @@ namespace DrameTia.Database.EzDental
                                                 from b in cs.DefaultIfEmpty()
                                                 select new
                                                 {
-                                                    PatientId = pat["PatientId"],
+                                                    reference_id = pat["PatientId"],
                                                     PatientCode = pat["PatientId"] == pat["FamilyId"] ? "" : pat["FamilyId"],
                                                     GuarId = pat["FamilyId"],
                                                     OrtoCalendarGuaratorId = pat["GuarId"],
@@ -225,7 +225,7 @@ namespace DrameTia.Database.EzDental
                                                 from b in cs.DefaultIfEmpty()
                                                 select new
                                                 {
-                                                    PatientId = pat["PatientId"],
+                                                    reference_id = pat["PatientId"],
                                                     PatientCode = pat["PatientId"] == pat["FamilyId"] ? "" : pat["FamilyId"],
                                                     GuarId = pat["FamilyId"],
                                                     OrtoCalendarGuaratorId = pat["GuarId"],
