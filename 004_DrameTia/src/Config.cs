@@ -80,6 +80,7 @@ namespace DrameTia
                 // Points the sync server's fixed hosts at another address, e.g. its stand-in.
                 SyncSettings.GarleVan.AssignedWrite = server.TrimEnd('/') + "/api/servers/assigned_write";
                 SyncSettings.GarleVan.AssignedSyncServer = server.TrimEnd('/');
+                SyncSettings.Quarera.AssignedSyncServer = server.TrimEnd('/') + new Uri(SyncSettings.Quarera.AssignedSyncServer).AbsolutePath;
                 if (PridaNor.Helpers.RegistryUtils.GetValue("Settings", "ServerUrl") != server.TrimEnd('/'))
                 {
                     PridaNor.Helpers.RegistryUtils.SetValue("Settings", "ServerUrl", server.TrimEnd('/'));

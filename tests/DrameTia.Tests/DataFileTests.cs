@@ -44,39 +44,61 @@ namespace DrameTia.Tests
             Directory.Delete(data, true);
         }
 
-        /// <summary>The EzDental jobs over the day's working set (GetFreshData: APPT, PAT_DAT, PROC_LOG, ADDRESS, AGING_DA).</summary>
+        private const string G4 = "Pelnero\nPMSVersion=40";
+
+        /// <summary>The EzDental and G4 jobs over the day's working set (GetFreshData: APPT, PAT_DAT, PROC_LOG, ADDRESS, AGING_DA).</summary>
         [Theory]
-        [InlineData("PatientAccounting.GetPatientAccounting", "/api/opendental/patient_accounting", "patient_portion", "90")]
-        [InlineData("Patients.GetPatients", "/api/practicemanagement/patients", "reference_id", "31,32")]
-        [InlineData("Patients.GetPatients Appointments.GetAppointments", "/api/pelnero/appointments", "reference_id", "41,42")]
-        [InlineData("Patients.GetPatients Appointments.GetAppointments", "/api/pelnero/ez_broken_appointments", "reference_id", "43")]
-        [InlineData("CleanOld.CleanIt", "/api/practicemanagement/sync/appointments", "reference_id", "41,42")]
-        public void EachEzDentalJobReadsTheDaysFilesAndPostsItsRows(string task, string url, string field, string expected)
+        [InlineData("EzDental", "PatientAccounting.GetPatientAccounting", "/api/opendental/patient_accounting", "patient_portion", "90")]
+        [InlineData("EzDental", "Patients.GetPatients", "/api/practicemanagement/patients", "reference_id", "31,32")]
+        [InlineData("EzDental", "Patients.GetPatients Appointments.GetAppointments", "/api/pelnero/appointments", "reference_id", "41,42")]
+        [InlineData("EzDental", "Patients.GetPatients Appointments.GetAppointments", "/api/pelnero/ez_broken_appointments", "reference_id", "43")]
+        [InlineData("EzDental", "Procedures.GetProcedures", "/api/pelnero/appointments/procedures", "ADA_code", "D1110")]
+        [InlineData("EzDental", "HistoricalData.GetAppointments", "/api/practicemanagement/historical_appointments", "procedures", Prophylaxis)]
+        [InlineData("EzDental", "Recall.GetRecall", "/api/practicemanagement/recalls", "PatId_RecallId", "31.1")]
+        [InlineData("EzDental", "CleanOld.CleanIt", "/api/practicemanagement/sync/appointments", "reference_id", "41,42")]
+        [InlineData(G4, "Patients.GetPatients", "/api/practicemanagement/patients", "reference_id", "31,32")]
+        [InlineData(G4, "Appointments.GetAppointments", "/api/pelnero/appointments", "reference_id", "41,42")]
+        [InlineData(G4, "Procedures.GetProcedures", "/api/pelnero/appointments/procedures", "CodeId", "D1110")]
+        [InlineData(G4, "PatientAccounting.GetPatientAccounting", "/api/opendental/patient_accounting", "total_due", "150")]
+        [InlineData(G4, "HistoricalData.GetAppointments", "/api/practicemanagement/historical_appointments", "procedures", Prophylaxis)]
+        [InlineData(G4, "Recall.GetRecall", "/api/practicemanagement/recalls", "PatId_RecallId", "31.1")]
+        [InlineData(G4, "CleanOld.CleanIt", "/api/practicemanagement/sync/appointments", "appointment_id", "41,42")]
+        public void EachJobReadsTheDaysFilesAndPostsItsRows(string kind, string task, string url, string field, string expected)
         {
             string data = Path.Combine(Path.GetTempPath(), "practicefiles") + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(data);
-            using (var folder = new ServiceFolder("[Clinic-1]\nAPIToken=token-1\nRawDataPath=" + data.TrimEnd(Path.DirectorySeparatorChar) + "\nSoftwareName=EzDental\n"))
+            using (var folder = new ServiceFolder("[Clinic-1]\nAPIToken=token-1\nRawDataPath=" + data.TrimEnd(Path.DirectorySeparatorChar) + "\nSoftwareName=" + kind + "\n"))
             {
-                DateTime today = DateTime.Today;
-                Write(data, "APPT", Row("AppointmentId", 41, "PatientId", 31, "Date", today.AddDays(3), "Time", new TimeSpan(9, 30, 0), "AppointLen", 60, "ProviderId", 2, "OperatoryId", 1, "Status", 1, "CreatedDate", today.AddDays(-5), "ModifiedDate", today, "Amount", 95m),
-                    Row("AppointmentId", 42, "PatientId", 32, "Date", today.AddDays(-20), "Time", new TimeSpan(14, 0, 0), "AppointLen", 30, "ProviderId", 2, "OperatoryId", 3, "Status", 1, "CreatedDate", today.AddDays(-40), "ModifiedDate", today.AddDays(-20)),
-                    Row("AppointmentId", 43, "PatientId", 31, "ProviderId", 2, "Status", 100, "CreatedDate", today.AddDays(-9), "ModifiedDate", today.AddDays(-1)));
-                Write(data, "PAT_DAT", Row("PatientId", 31, "FamilyId", 31, "GuarId", 31, "LastName", "Hale", "FirstName", "Hope", "BirthDate", new DateTime(1988, 8, 8), "AddressId", 51),
-                    Row("PatientId", 32, "FamilyId", 31, "GuarId", 31, "LastName", "Hale", "FirstName", "Hank", "BirthDate", new DateTime(2012, 2, 2), "AddressId", 51));
-                Write(data, "ADDRESS", Row("AddressId", 51, "Street", "4 Pine", "City", "Springfield", "PtrCount", 2));
-                Write(data, "AGING_DA", Row("GuaratorId", 31, "Aging0to30", 120m, "Aging31to60", 30m, "LastPayDate", today.AddDays(-3)));
-                Write(data, "PROC_LOG", Row("ProcedureId", 61, "PatientId", 31, "AppointmentId", 41, "ProcCodeId", 10, "Date", today.AddDays(-1), "Status", 1, "Amount", 95m));
-                Write(data, "CLAIM", Row("ClaimId", 71, "GuarId", 31, "TotalBilled", 95m, "Estimate", 60m));
-                Write(data, "PROC_CO2", Row("CodeId", 10, "ADACode", "D1110", "Description", "Prophylaxis", "ApptType", 1));
+                WriteDaysFiles(data);
                 Database.ParseFile.Definitions.LoadTableDefinitions(Settings.Office.GetOffice(1));
                 Config.ShortWait = 10;
                 SyncSettings.GarleVan.MinimumRecordDate = DateTime.Now.AddMonths(-3).ToString("yyyy-MM-dd HH:mm:ss");
-                Database.EzDental.DataQuickStore.GetFreshData();
+                if (kind == G4) Database.Pelnero.G4.DataQuickStore.GetFreshData(); else Database.EzDental.DataQuickStore.GetFreshData();
 
-                Assert.True(folder.Run("DrameTia.Database.EzDental", task));
-                Assert.Equal(expected.Split(','), folder.Values(url, field).OrderBy(r => Array.IndexOf(expected.Split(','), r)));
+                Assert.True(folder.Run(kind == G4 ? "DrameTia.Database.Pelnero.G4" : "DrameTia.Database.EzDental", task));
+                Assert.Equal(expected, string.Join(",", folder.Values(url, field).OrderBy(r => r)));
             }
             Directory.Delete(data, true);
+        }
+
+        private const string Prophylaxis = "[{\"code\":\"D1110\",\"description\":\"Prophylaxis\",\"procedure_fee\":\"\",\"is_hygiene\":\"0\"}]";
+
+        /// <summary>A family of two with an appointment ahead, one past and one broken, their address, aging, procedure log, claim and recall.</summary>
+        private static void WriteDaysFiles(string data)
+        {
+            DateTime today = DateTime.Today;
+            Write(data, "APPT", Row("AppointmentId", 41, "PatientId", 31, "Date", today.AddDays(3), "Time", new TimeSpan(9, 30, 0), "AppointLen", 60, "ProviderId", 2, "OperatoryId", 1, "Status", 1, "CreatedDate", today.AddDays(-5), "ModifiedDate", today, "Amount", 95m, "CodeId1", 10, "CodeType1", 0),
+                Row("AppointmentId", 42, "PatientId", 32, "Date", today.AddDays(-20), "Time", new TimeSpan(14, 0, 0), "AppointLen", 30, "ProviderId", 2, "OperatoryId", 3, "Status", 1, "CreatedDate", today.AddDays(-40), "ModifiedDate", today.AddDays(-20)),
+                Row("AppointmentId", 43, "PatientId", 31, "ProviderId", 2, "Status", 100, "CreatedDate", today.AddDays(-9), "ModifiedDate", today.AddDays(-1)));
+            Write(data, "PAT_DAT", Row("PatientId", 31, "FamilyId", 31, "GuarId", 31, "LastName", "Hale", "FirstName", "Hope", "BirthDate", new DateTime(1988, 8, 8), "AddressId", 51),
+                Row("PatientId", 32, "FamilyId", 31, "GuarId", 31, "LastName", "Hale", "FirstName", "Hank", "BirthDate", new DateTime(2012, 2, 2), "AddressId", 51));
+            Write(data, "ADDRESS", Row("AddressId", 51, "Street", "4 Pine", "City", "Springfield", "PtrCount", 2));
+            Write(data, "AGING_DA", Row("GuaratorId", 31, "Aging0to30", 120m, "Aging31to60", 30m, "LastPayDate", today.AddDays(-3)));
+            Write(data, "PROC_LOG", Row("ProcedureId", 61, "PatientId", 31, "AppointmentId", 41, "ProcCodeId", 10, "Date", today.AddDays(-1), "Status", 1, "Amount", 95m));
+            Write(data, "CLAIM", Row("ClaimId", 71, "GuarId", 31, "TotalBilled", 95m, "Estimate", 60m));
+            Write(data, "PROC_CO2", Row("CodeId", 10, "ADACode", "D1110", "Description", "Prophylaxis", "ApptType", 1));
+            Write(data, "RECPEND", Row("PatId", 31, "RecallId", 1, "SetDate", today.AddDays(-2), "DueDate", today.AddMonths(5), "PriorDate", today.AddMonths(-1)), Row("PatId", 77, "RecallId", 1, "SetDate", today.AddDays(-2)));
+            Write(data, "RECTYPE", Row("RecallId", 1, "PatId", 0, "Name", "Prophy", "Qty", 6, "Status", 1));
         }
     }
 }

@@ -16,6 +16,11 @@ namespace DrameTia.JSONDataOutput
             {
                 url = SyncSettings.GarleVan.AssignedSyncServer + url;
             }
+            else if (url.StartsWith("quarera/"))
+            {
+                // Quarera takes every kind at one address; the JSON's PostType names the kind.
+                url = SyncSettings.Quarera.AssignedSyncServer;
+            }
             Office office = Office.GetOffice(CurrentClinic);
             string token = string.IsNullOrEmpty(office?.BearerToken) ? Config.BearerToken : office.BearerToken;
             bool compressed = Config.INIConfig?["SyncOptions"]["PostCompressed"] == "true";

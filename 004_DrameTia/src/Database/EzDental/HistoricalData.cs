@@ -399,13 +399,13 @@ namespace DrameTia.Database.EzDental
                     .SelectMany(b => b.joinedT.DefaultIfEmpty(), (b, oj) => new
                     {
                         reference_id = b.t1["reference_id"],
-                        patid = b.t1["patid"],
+                        patient_reference_id = b.t1["patid"],
                         provider_reference_id = b.t1["provider_reference_id"],
                         reference_status = b.t1["reference_status"],
                         start_at = b.t1["start_at"],
                         appointment_length = b.t1["appointment_length"],
                         total_fee = b.t1["total_fee"],
-                        procedures = oj == null ? "" : (string)b.t1["CodeType"] == "1" ? oj["procedures"] : oj["procedures0"],
+                        procedures = oj == null ? "" : (string)b.t1["CodeType"] == "1" ? oj["appointment_reference_id"] : oj["procedures"],
                     }).Distinct().ToDataTable();
 
 
@@ -414,18 +414,18 @@ namespace DrameTia.Database.EzDental
                 // different column and reverses the CodeType choice of the pass above, so each
                 // appointment code is looked up both ways.
                 var HygFilterStep2Y = FinalResults.AsEnumerable()
-              .GroupJoin(CanonicalProcedures2.AsEnumerable().DefaultIfEmpty(), t1 => (string)t1["CodeId"], t3 => (string)t3["ProcedureId"], (t1, joinedT)
+              .GroupJoin(CanonicalProcedures2.AsEnumerable().DefaultIfEmpty(), t1 => (string)t1["CodeId"], t3 => (string)t3["procedure_reference_id"], (t1, joinedT)
                   => new { t1, joinedT })
                     .SelectMany(b => b.joinedT.DefaultIfEmpty(), (b, oj) => new
                     {
                         reference_id = b.t1["reference_id"],
-                        patid = b.t1["patid"],
+                        patient_reference_id = b.t1["patid"],
                         provider_reference_id = b.t1["provider_reference_id"],
                         reference_status = b.t1["reference_status"],
                         start_at = b.t1["start_at"],
                         appointment_length = b.t1["appointment_length"],
                         total_fee = b.t1["total_fee"],
-                        procedures = oj == null ? "" : (string)b.t1["CodeType"] == "1" ? oj["procedures0"] : oj["procedures"],
+                        procedures = oj == null ? "" : (string)b.t1["CodeType"] == "1" ? oj["procedures"] : oj["appointment_reference_id"],
                     }).Distinct().ToDataTable();
 
                 // The two passes share the same columns, so their rows are appended into one
@@ -489,7 +489,7 @@ namespace DrameTia.Database.EzDental
                             reference_id = row["AppointmentId"],
                             appointment_length = row["AppointLen"],
                             total_fee = row["Amount"],
-                            patid = row["PatientId"],
+                            patient_reference_id = row["PatientId"],
                             reference_status = row["Status"],
                             start_at = ((string)row["Date"] + " " + (string)row["Time"]).ToString().Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
                             provider_reference_id = row["ProviderId"]

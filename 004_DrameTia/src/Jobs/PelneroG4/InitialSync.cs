@@ -32,6 +32,7 @@ namespace DrameTia.Jobs.PelneroG4
             Config.RecordsSent = 0;
             Config.RecordsSentErrors = 0;
             Office.GetOffice(1);
+            DataQuickStore.GetFreshData();
 
             // Each row names a class, a method, a string flag and a second string flag, in that
             // order. The list runs in order, so definitions and reference data come before the

@@ -37,6 +37,7 @@ namespace DrameTia.Jobs.PelneroG4
                 ScheduleManager.Reinitialize("UpdatesForServer Config.ErrorCount >= 10");
                 return Task.CompletedTask;
             }
+            DataQuickStore.GetFreshData();
             Array[,] tasks =
             {
                 {
@@ -93,7 +94,7 @@ namespace DrameTia.Jobs.PelneroG4
                         {
                         new[]
                         {
-                            "ProcedureCodes", "GetProcedureCodes","false"
+                            "ProcedureCodes", "GetProcedures","false"
                             , "false"
                         }
                         },

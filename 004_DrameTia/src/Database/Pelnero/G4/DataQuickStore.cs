@@ -99,7 +99,7 @@ namespace DrameTia.Database.Pelnero.G4
                 > DateTime.Now.AddMonths(-3))
                 .Select(t1 => new
                 {
-                    appointment_id = t1["AppointmentId"].ToString().Trim()
+                    AppointmentId = t1["AppointmentId"].ToString().Trim()
                 }).Distinct().ToDataTable();
         }
     }

@@ -33,11 +33,11 @@ namespace DrameTia.Database.Pelnero.G4
 			var agingTable = DataQuickStore.aging.AsEnumerable().Select(table1 => new
 
 			{
-				GuaratorId = table1["GuaratorId"],
-				Aging0to30 = table1["Aging0to30"],
-				Aging31to60 = table1["Aging31to60"],
-				Aging61to90 = table1["Aging61to90"],
-				Aging91plus = table1["Aging91plus"],
+				guarantor = table1["GuaratorId"],
+				billing_0_30 = table1["Aging0to30"],
+				billing_31_60 = table1["Aging31to60"],
+				billing_61_90 = table1["Aging61to90"],
+				billing_over_90 = table1["Aging91plus"],
 				LastPayDate = table1["LastPayDate"],
 				LastInsurancePayDate = table1["LastInsurancePayDate"],
 				LastBillingDate = table1["LastBillingDate"]

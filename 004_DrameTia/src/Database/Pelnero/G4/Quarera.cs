@@ -60,7 +60,7 @@ namespace DrameTia.Database.Pelnero.G4
                     // refer to them by these names.
                     DataTable dtParseDAView = dtParseDA.AsEnumerable().Select(table1 => new
                     {
-                        GuaratorId = table1["GuaratorId"],
+                        guarantor = table1["GuaratorId"],
                         billing_0_30 = table1["Aging0to30"],
                         billing_31_60 = table1["Aging31to60"],
                         billing_61_90 = table1["Aging61to90"],
