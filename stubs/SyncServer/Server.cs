@@ -10,6 +10,7 @@
 //                                 and answered "OK"; 500 when data/refused/{last path part}
 //                                 exists; /api/opendental/new_appointments answers
 //                                 data/new_appointments.json
+//   POST /flow/saveCustomerData/ -> stored the same way: Quarera's address, pointed here too
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -88,7 +89,7 @@ namespace SyncServer
                 File.Delete(file);
                 Reply(context.Response, 200, queued);
             }
-            else if (context.Request.HttpMethod == "POST" && path.StartsWith("/api/"))
+            else if (context.Request.HttpMethod == "POST" && (path.StartsWith("/api/") || path == "/flow/saveCustomerData/"))
             {
                 Receive(context, path);
             }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Data;
 using Xunit;
 using static DrameTia.Tests.DataFiles;
 
@@ -18,6 +19,8 @@ namespace DrameTia.Tests
         [InlineData("EzDental", "Definitions.GetDefinitions", "/api/practicemanagement/appointment_statuses", "Code", "Confirmed,Left_msg")]
         [InlineData("EzDental", "Providers.GetProviders", "/api/practicemanagement/providers", "last_name", "Smith")]
         [InlineData("EzDental", "ProcedureCodes.GetProcedureCodes", "/api/practicemanagement/procedure_codes", "hygiene", "1,0")]
+        [InlineData("EzDental", "Languages.GetLanguages", "/api/practicemanagement/languages", "codes", "eng")]
+        [InlineData("Pelnero\nPMSVersion=40", "Languages.GetLanguages", "/api/pelnero/languages", "codes", "eng")]
         [InlineData("Pelnero\nPMSVersion=40", "Locations.GetLocations", "/api/practicemanagement/locations", "Label", "Op One,Op Two")]
         [InlineData("Pelnero\nPMSVersion=40", "Definitions.GetDefinitions", "/api/practicemanagement/appointment_statuses", "code", "CF,LM")]
         [InlineData("Pelnero\nPMSVersion=40", "Providers.GetProviders", "/api/practicemanagement/providers", "lastname", "Smith")]
@@ -81,13 +84,62 @@ namespace DrameTia.Tests
             Directory.Delete(data, true);
         }
 
+        /// <summary>Quarera's initial run sends the families' aging and then the appointments, each under its PostType.</summary>
+        [Theory]
+        [InlineData("EzDental", "DrameTia.Database.EzDental.Quarera")]
+        [InlineData(G4, "DrameTia.Database.Pelnero.G4.Quarera")]
+        public void QuareraGetsTheFamiliesAgingAndTheAppointments(string kind, string type)
+        {
+            string data = Path.Combine(Path.GetTempPath(), "practicefiles") + Path.DirectorySeparatorChar;
+            Directory.CreateDirectory(data);
+            using (var folder = new ServiceFolder("[Clinic-1]\nAPIToken=token-1\nRawDataPath=" + data.TrimEnd(Path.DirectorySeparatorChar) + "\nSoftwareName=" + kind + "\n"))
+            {
+                WriteDaysFiles(data);
+                Database.ParseFile.Definitions.LoadTableDefinitions(Settings.Office.GetOffice(1));
+
+                Assert.True((bool)typeof(Program).Assembly.GetType(type).GetMethod("DoQuarera").Invoke(null, new object[] { "Initial" }));
+                var posts = folder.Received("/flow/saveCustomerData/").Select(Newtonsoft.Json.Linq.JObject.Parse).ToArray();
+                Assert.Equal(new[] { "AGINGDATA", "APPOINTDATA" }, posts.Select(p => (string)p["AcctDetails"]["PostType"]));
+                Assert.Equal("31,32", string.Join(",", posts[0]["Results"].Select(r => (string)r["PatientId"]).OrderBy(r => r)));
+                Assert.Equal("150", (string)posts[0]["Results"].First(r => (string)r["PatientId"] == "31")[kind == G4 ? "age_all_int" : "Balance"]);
+            }
+            Directory.Delete(data, true);
+        }
+
+        /// <summary>
+        /// After the initial sync has indexed what it sent, EzDental's incremental run reads the
+        /// files from the first row in that index, not from the top.
+        /// </summary>
+        [Fact]
+        public void TheIncrementalRunResumesFromTheIndexTheInitialSyncSaved()
+        {
+            string data = Path.Combine(Path.GetTempPath(), "practicefiles") + Path.DirectorySeparatorChar;
+            Directory.CreateDirectory(data);
+            using (var folder = new ServiceFolder("[Clinic-1]\nAPIToken=token-1\nRawDataPath=" + data.TrimEnd(Path.DirectorySeparatorChar) + "\nSoftwareName=EzDental\nClinicEnabled=true\n"))
+            {
+                WriteDaysFiles(data);
+                Database.ParseFile.Definitions.LoadTableDefinitions(Settings.Office.GetOffice(1));
+                Config.ShortWait = 10;
+                SyncSettings.GarleVan.MinimumRecordDate = DateTime.Now.AddMonths(-3).ToString("yyyy-MM-dd HH:mm:ss");
+                Database.EzDental.DataQuickStore.UpdateOnly = false;
+                Database.EzDental.DataQuickStore.GetFreshData();
+                Assert.True(folder.Run("DrameTia.Database.EzDental", "Patients.GetPatients Appointments.GetAppointments"));
+                Assert.Equal("40,41,42,43", string.Join(",", Database.EzDental.DataQuickStore.appointments.Rows.Cast<DataRow>().Select(r => (string)r["AppointmentId"])));
+
+                new Jobs.EzDental.UpdatesForServer().Execute(null).Wait();
+                Assert.Equal("41,42,43", string.Join(",", Database.EzDental.DataQuickStore.appointments.Rows.Cast<DataRow>().Select(r => (string)r["AppointmentId"])));
+            }
+            Directory.Delete(data, true);
+        }
+
         private const string Prophylaxis = "[{\"code\":\"D1110\",\"description\":\"Prophylaxis\",\"procedure_fee\":\"\",\"is_hygiene\":\"0\"}]";
 
-        /// <summary>A family of two with an appointment ahead, one past and one broken, their address, aging, procedure log, claim and recall.</summary>
+        /// <summary>A family of two with an old appointment, one ahead, one past and one broken, their address, aging, procedure log, claim and recall.</summary>
         private static void WriteDaysFiles(string data)
         {
             DateTime today = DateTime.Today;
-            Write(data, "APPT", Row("AppointmentId", 41, "PatientId", 31, "Date", today.AddDays(3), "Time", new TimeSpan(9, 30, 0), "AppointLen", 60, "ProviderId", 2, "OperatoryId", 1, "Status", 1, "CreatedDate", today.AddDays(-5), "ModifiedDate", today, "Amount", 95m, "CodeId1", 10, "CodeType1", 0),
+            Write(data, "APPT", Row("AppointmentId", 40, "PatientId", 31, "Date", today.AddYears(-4), "Time", new TimeSpan(8, 0, 0), "AppointLen", 30, "ProviderId", 2, "OperatoryId", 1, "Status", 1, "CreatedDate", today.AddYears(-4), "ModifiedDate", today.AddYears(-4)),
+                Row("AppointmentId", 41, "PatientId", 31, "Date", today.AddDays(3), "Time", new TimeSpan(9, 30, 0), "AppointLen", 60, "ProviderId", 2, "OperatoryId", 1, "Status", 1, "CreatedDate", today.AddDays(-5), "ModifiedDate", today, "Amount", 95m, "CodeId1", 10, "CodeType1", 0),
                 Row("AppointmentId", 42, "PatientId", 32, "Date", today.AddDays(-20), "Time", new TimeSpan(14, 0, 0), "AppointLen", 30, "ProviderId", 2, "OperatoryId", 3, "Status", 1, "CreatedDate", today.AddDays(-40), "ModifiedDate", today.AddDays(-20)),
                 Row("AppointmentId", 43, "PatientId", 31, "ProviderId", 2, "Status", 100, "CreatedDate", today.AddDays(-9), "ModifiedDate", today.AddDays(-1)));
             Write(data, "PAT_DAT", Row("PatientId", 31, "FamilyId", 31, "GuarId", 31, "LastName", "Hale", "FirstName", "Hope", "BirthDate", new DateTime(1988, 8, 8), "AddressId", 51),
