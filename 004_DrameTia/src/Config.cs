@@ -118,6 +118,8 @@ namespace DrameTia
             {
                 program_name = first.SoftwareName;
                 RawDataPath = first.RawDataPath;
+                // The incremental jobs resume from the last update SyncSuccess recorded.
+                Scheduling.LastUpdate = PridaNor.TimeDate.LastUpdate.Date(first.id.ToString()).ToString("yyyy-MM-dd HH:mm:ss");
                 GetPMSVersion.SearchPMSVersion("DrameTia.log", false);
             }
         }

@@ -108,13 +108,15 @@ namespace DrameTia.Tests
 
         /// <summary>
         /// After the initial sync has indexed what it sent, EzDental's incremental run reads the
-        /// files from the first row in that index, not from the top.
+        /// files from the first row in that index, not from the top, and sends the appointment that changed.
         /// </summary>
         [Fact]
         public void TheIncrementalRunResumesFromTheIndexTheInitialSyncSaved()
         {
             string data = Path.Combine(Path.GetTempPath(), "practicefiles") + Path.DirectorySeparatorChar;
             Directory.CreateDirectory(data);
+            Scheduling.LastUpdate = "";
+            PridaNor.Helpers.RegistryUtils.SetValue("Clinic-1", "LastUpdate", DateTime.Now.AddHours(-1).ToString("yyyy-MM-dd HH:mm:ss"));
             using (var folder = new ServiceFolder("[Clinic-1]\nAPIToken=token-1\nRawDataPath=" + data.TrimEnd(Path.DirectorySeparatorChar) + "\nSoftwareName=EzDental\nClinicEnabled=true\n"))
             {
                 WriteDaysFiles(data);
@@ -126,8 +128,11 @@ namespace DrameTia.Tests
                 Assert.True(folder.Run("DrameTia.Database.EzDental", "Patients.GetPatients Appointments.GetAppointments"));
                 Assert.Equal("40,41,42,43", string.Join(",", Database.EzDental.DataQuickStore.appointments.Rows.Cast<DataRow>().Select(r => (string)r["AppointmentId"])));
 
+                WriteDaysFiles(data, firstHour: 10);
                 new Jobs.EzDental.UpdatesForServer().Execute(null).Wait();
                 Assert.Equal("41,42,43", string.Join(",", Database.EzDental.DataQuickStore.appointments.Rows.Cast<DataRow>().Select(r => (string)r["AppointmentId"])));
+                Assert.Equal(new[] { "41", "42", "41" }, folder.Values("/api/pelnero/appointments", "reference_id"));
+                Assert.EndsWith(" 10:00:00", folder.Values("/api/pelnero/appointments", "start_at").Last());
             }
             Directory.Delete(data, true);
         }
@@ -135,11 +140,11 @@ namespace DrameTia.Tests
         private const string Prophylaxis = "[{\"code\":\"D1110\",\"description\":\"Prophylaxis\",\"procedure_fee\":\"\",\"is_hygiene\":\"0\"}]";
 
         /// <summary>A family of two with an old appointment, one ahead, one past and one broken, their address, aging, procedure log, claim and recall.</summary>
-        private static void WriteDaysFiles(string data)
+        private static void WriteDaysFiles(string data, int firstHour = 9)
         {
             DateTime today = DateTime.Today;
             Write(data, "APPT", Row("AppointmentId", 40, "PatientId", 31, "Date", today.AddYears(-4), "Time", new TimeSpan(8, 0, 0), "AppointLen", 30, "ProviderId", 2, "OperatoryId", 1, "Status", 1, "CreatedDate", today.AddYears(-4), "ModifiedDate", today.AddYears(-4)),
-                Row("AppointmentId", 41, "PatientId", 31, "Date", today.AddDays(3), "Time", new TimeSpan(9, 30, 0), "AppointLen", 60, "ProviderId", 2, "OperatoryId", 1, "Status", 1, "CreatedDate", today.AddDays(-5), "ModifiedDate", today, "Amount", 95m, "CodeId1", 10, "CodeType1", 0),
+                Row("AppointmentId", 41, "PatientId", 31, "Date", today.AddDays(3), "Time", new TimeSpan(firstHour, 0, 0), "AppointLen", 60, "ProviderId", 2, "OperatoryId", 1, "Status", 1, "CreatedDate", today.AddDays(-5), "ModifiedDate", today, "Amount", 95m, "CodeId1", 10, "CodeType1", 0),
                 Row("AppointmentId", 42, "PatientId", 32, "Date", today.AddDays(-20), "Time", new TimeSpan(14, 0, 0), "AppointLen", 30, "ProviderId", 2, "OperatoryId", 3, "Status", 1, "CreatedDate", today.AddDays(-40), "ModifiedDate", today.AddDays(-20)),
                 Row("AppointmentId", 43, "PatientId", 31, "ProviderId", 2, "Status", 100, "CreatedDate", today.AddDays(-9), "ModifiedDate", today.AddDays(-1)));
             Write(data, "PAT_DAT", Row("PatientId", 31, "FamilyId", 31, "GuarId", 31, "LastName", "Hale", "FirstName", "Hope", "BirthDate", new DateTime(1988, 8, 8), "AddressId", 51),

@@ -204,9 +204,7 @@ namespace DrameTia.Database.EzDental
             {
                 try
                 {
-                    // The result table has no reference_id column (it was renamed to
-                    // procedure_id), so the key names a column that does not appear in it.
-                    SQLiteStorage.SaveIndex(Procedures_JOIN_ProcCodeList, "PROC_LOGIndex", new string[] { "reference_id" });
+                    SQLiteStorage.SaveIndex(Procedures_JOIN_ProcCodeList, "PROC_LOGIndex", new string[] { "procedure_id" });
 
                 }
                 catch (Exception e)
