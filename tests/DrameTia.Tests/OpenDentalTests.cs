@@ -62,6 +62,20 @@ namespace DrameTia.Tests
             }
         }
 
+        /// <summary>The server's web-scheduled appointments and custom reports are fetched and read.</summary>
+        [Fact]
+        public void TheServersNewAppointmentsAndCustomReportsAreFetched()
+        {
+            using (var folder = new ServiceFolder(Office))
+            {
+                System.IO.File.WriteAllText(folder.Path + "server/new_appointments.json", "{\"data\":[{\"reference_id\":\"od-1-42\",\"patient_id\":\"1\"," +
+                    "\"start_at\":\"2027-01-15T10:00:00.000000Z\",\"end_at\":\"2027-01-15T10:45:00.000000Z\"}]}");
+                Assert.True(folder.Run("DrameTia.Database.OpenDental", "WebScheduleAppointments.GetAppointments GetCustomReports.GetReports"));
+                Assert.Single(folder.Received("/api/opendental/new_appointments"));
+                Assert.Single(folder.Received("/api/opendental/custom_reports"));
+            }
+        }
+
         [Fact]
         public void ADatabaseThatRefusesTheConnectionFailsTheJob()
         {
