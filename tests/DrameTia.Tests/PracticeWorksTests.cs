@@ -23,10 +23,6 @@ namespace DrameTia.Tests
         [InlineData("Definitions.GetDefinitions", "/api/practicemanagement/appointment_statuses", "code", "Unconfirmed,Confirmed,Texted,Emailed,LeftMessage")]
         public void EachJobTheStandInRunsReadsTheDatabaseAndPostsItsRows(string task, string url, string field, string expected)
         {
-            foreach (string setting in new[] { "PGPORT=6597", "PGDATABASE=PWDATA", "PGUSER=ddpuser", "PGPASSWORD=YOUR_DB_PASSWORD" })
-            {
-                Environment.SetEnvironmentVariable(setting.Split('=')[0], setting.Split('=')[1]);
-            }
             using (var folder = new ServiceFolder("[Clinic-1]\nSoftwareName=PracticeWorks\nAPIToken=token-1\nDbHostname=127.0.0.1\n"))
             {
                 Config.ShortWait = 10;

@@ -23,6 +23,11 @@ namespace DrameTia.Tests
         public ServiceFolder(string clinics = "[Clinic-1]\nSoftwareName=OpenDental\nAPIToken=token-1\n", string syncOptions = "")
         {
             Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "DrameTiaTest" + Guid.NewGuid().ToString("N")) + System.IO.Path.DirectorySeparatorChar;
+            // The PracticeWorks stand-in's login (stubs/PracticeWorksDB), as the driver reads it.
+            foreach (string setting in new[] { "PGPORT=6597", "PGDATABASE=PWDATA", "PGUSER=ddpuser", "PGPASSWORD=YOUR_DB_PASSWORD" })
+            {
+                Environment.SetEnvironmentVariable(setting.Split('=')[0], setting.Split('=')[1]);
+            }
             foreach (string folder in new[] { "server/offices", "server/updates", "server/messages", "server/refused", "server/files", "server/trayapp" })
             {
                 Directory.CreateDirectory(Path + folder);
