@@ -97,13 +97,14 @@ namespace DrameTia.Tests
             }
         }
 
-        /// <summary>The sync value the server sends runs its manual mode for the office's kind, then the schedule is rebuilt.</summary>
+        /// <summary>The sync value the server sends runs its manual mode for the office's kind, then the schedule is rebuilt (macconflict: the basic one).</summary>
         [Theory]
         [InlineData("minisync", OpenDental, "/api/opendental/patient_accounting")]
         [InlineData("minisync", G4, "/api/pelnero/appointments")]
         [InlineData("historical", Eaglesoft, "/api/practicemanagement/historical_procedures")]
         [InlineData("insurance", Pelnero, "/api/opendental/insurance")]
         [InlineData("syncmaint", EzDental, "/api/practicemanagement/sync/appointments")]
+        [InlineData("macconflict", OpenDental, null)]
         public void TheServersSyncValueRunsItsManualMode(string mode, string office, string url)
         {
             using (var folder = Office(office))
@@ -112,7 +113,7 @@ namespace DrameTia.Tests
                 WithSchedule(() =>
                 {
                     JSONDataSources.SyncCommands.SyncCommand(mode, null);
-                    Assert.NotEmpty(folder.Received(url));
+                    if (url != null) Assert.NotEmpty(folder.Received(url));
                     Assert.Contains("ReInitialize", Scheduled());
                 });
             }
