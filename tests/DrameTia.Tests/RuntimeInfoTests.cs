@@ -37,6 +37,21 @@ namespace DrameTia.Tests
             }
         }
 
+        /// <summary>An updater_url from the server replaces the updater in the install folder with the file there.</summary>
+        [Fact]
+        public void GetRuntimeInfoDownloadsTheUpdaterTheServerNames()
+        {
+            using (var folder = new ServiceFolder())
+            {
+                File.WriteAllText(folder.Path + "server/offices/token-1.json", "{\"data\": {\"host\": \"\", \"office_id\": \"77\", \"updater_url\": \"" + folder.ServerUrl + "/files/EvviVex.exe\"}}");
+                File.WriteAllText(folder.Path + "server/files/EvviVex.exe", "updater build");
+
+                new GetRuntimeInfo().Execute(null).Wait();
+
+                Assert.Equal("updater build", File.ReadAllText(folder.Path + "EvviVex.exe"));
+            }
+        }
+
         [Fact]
         public void SyncSuccessMarksTheInitialSyncDoneOnlyWhenRecordsWentOutWithoutErrors()
         {
