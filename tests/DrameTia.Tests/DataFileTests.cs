@@ -27,24 +27,19 @@ namespace DrameTia.Tests
         [InlineData("Pelnero\nPMSVersion=40", "ProcedureCodes.GetProcedures", "/api/practicemanagement/procedure_codes", "CodeId", "D1110,D2740")]
         public void EachJobReadsThePracticeFilesAndPostsItsRows(string kind, string task, string url, string field, string expected)
         {
-            string data = Path.Combine(Path.GetTempPath(), "practicefiles") + Path.DirectorySeparatorChar;
-            Directory.CreateDirectory(data);
-            using (var folder = new ServiceFolder("[Clinic-1]\nAPIToken=token-1\nRawDataPath=" + data.TrimEnd(Path.DirectorySeparatorChar) + "\nSoftwareName=" + kind + "\n"))
+            using (var folder = Practice(kind))
             {
-                Write(data, "RSC_DAT", Row("RscId", 1, "Type", 3, "Title", "Op One"), Row("RscId", 2, "Type", 1, "Title", "DDS", "Last", "Smith", "First", "Sam"), Row("RscId", 3, "Type", 3, "Title", "Op Two"));
-                Write(data, "RSCUSE", Row("UseId", 1, "RscId", 2, "Red", 255, "Green", 0, "Blue", 0));
-                Write(data, "DEF_DAT", Row("DefId", 1, "Type", 7, "SubType", "CONF", "Name", "Confirmed"), Row("DefId", 2, "Type", 7, "SubType", "LM", "Name", "Left msg"),
+                Write(Data, "RSC_DAT", Row("RscId", 1, "Type", 3, "Title", "Op One"), Row("RscId", 2, "Type", 1, "Title", "DDS", "Last", "Smith", "First", "Sam"), Row("RscId", 3, "Type", 3, "Title", "Op Two"));
+                Write(Data, "RSCUSE", Row("UseId", 1, "RscId", 2, "Red", 255, "Green", 0, "Blue", 0));
+                Write(Data, "DEF_DAT", Row("DefId", 1, "Type", 7, "SubType", "CONF", "Name", "Confirmed"), Row("DefId", 2, "Type", 7, "SubType", "LM", "Name", "Left msg"),
                     Row("DefId", 3, "Type", 120, "Code", "CF", "Description", "Confirmed", "Status", 1), Row("DefId", 4, "Type", 120, "Code", "LM", "Description", "Left msg", "Status", 2));
-                Write(data, "PROC_CO2", Row("CodeId", 10, "ADACode", "D1110", "AbbrevDesc", "Prophy", "Description", "Prophylaxis", "ApptType", 1),
+                Write(Data, "PROC_CO2", Row("CodeId", 10, "ADACode", "D1110", "AbbrevDesc", "Prophy", "Description", "Prophylaxis", "ApptType", 1),
                     Row("CodeId", 11, "ADACode", "D2740", "AbbrevDesc", "Crown", "Description", "Crown", "ApptType", 2));
-                Write(data, "FEESCHED", Row("FeeId", 1, "ProcCodeId", 10, "FeeSchedId", 1, "Amt", 95.5m));
-                Database.ParseFile.Definitions.LoadTableDefinitions(Settings.Office.GetOffice(1));
-                Config.ShortWait = 10;
+                Write(Data, "FEESCHED", Row("FeeId", 1, "ProcCodeId", 10, "FeeSchedId", 1, "Amt", 95.5m));
 
                 Assert.True(folder.Run(kind.StartsWith("Pelnero") ? "DrameTia.Database.Pelnero.G4" : "DrameTia.Database.EzDental", task));
                 Assert.Equal(expected.Split(','), folder.Values(url, field).OrderBy(r => System.Array.IndexOf(expected.Split(','), r)));
             }
-            Directory.Delete(data, true);
         }
 
         private const string G4 = "Pelnero\nPMSVersion=40";
@@ -68,20 +63,14 @@ namespace DrameTia.Tests
         [InlineData(G4, "CleanOld.CleanIt", "/api/practicemanagement/sync/appointments", "appointment_id", "41,42")]
         public void EachJobReadsTheDaysFilesAndPostsItsRows(string kind, string task, string url, string field, string expected)
         {
-            string data = Path.Combine(Path.GetTempPath(), "practicefiles") + Path.DirectorySeparatorChar;
-            Directory.CreateDirectory(data);
-            using (var folder = new ServiceFolder("[Clinic-1]\nAPIToken=token-1\nRawDataPath=" + data.TrimEnd(Path.DirectorySeparatorChar) + "\nSoftwareName=" + kind + "\n"))
+            using (var folder = Practice(kind))
             {
-                WriteDaysFiles(data);
-                Database.ParseFile.Definitions.LoadTableDefinitions(Settings.Office.GetOffice(1));
-                Config.ShortWait = 10;
-                SyncSettings.GarleVan.MinimumRecordDate = DateTime.Now.AddMonths(-3).ToString("yyyy-MM-dd HH:mm:ss");
+                WriteDaysFiles(Data);
                 if (kind == G4) Database.Pelnero.G4.DataQuickStore.GetFreshData(); else Database.EzDental.DataQuickStore.GetFreshData();
 
                 Assert.True(folder.Run(kind == G4 ? "DrameTia.Database.Pelnero.G4" : "DrameTia.Database.EzDental", task));
                 Assert.Equal(expected, string.Join(",", folder.Values(url, field).OrderBy(r => r)));
             }
-            Directory.Delete(data, true);
         }
 
         /// <summary>Quarera's initial run sends the families' aging and then the appointments, each under its PostType.</summary>
@@ -90,12 +79,9 @@ namespace DrameTia.Tests
         [InlineData(G4, "DrameTia.Database.Pelnero.G4.Quarera")]
         public void QuareraGetsTheFamiliesAgingAndTheAppointments(string kind, string type)
         {
-            string data = Path.Combine(Path.GetTempPath(), "practicefiles") + Path.DirectorySeparatorChar;
-            Directory.CreateDirectory(data);
-            using (var folder = new ServiceFolder("[Clinic-1]\nAPIToken=token-1\nRawDataPath=" + data.TrimEnd(Path.DirectorySeparatorChar) + "\nSoftwareName=" + kind + "\n"))
+            using (var folder = Practice(kind))
             {
-                WriteDaysFiles(data);
-                Database.ParseFile.Definitions.LoadTableDefinitions(Settings.Office.GetOffice(1));
+                WriteDaysFiles(Data);
 
                 Assert.True((bool)typeof(Program).Assembly.GetType(type).GetMethod("DoQuarera").Invoke(null, new object[] { "Initial" }));
                 var posts = folder.Received("/flow/saveCustomerData/").Select(Newtonsoft.Json.Linq.JObject.Parse).ToArray();
@@ -103,7 +89,6 @@ namespace DrameTia.Tests
                 Assert.Equal("31,32", string.Join(",", posts[0]["Results"].Select(r => (string)r["PatientId"]).OrderBy(r => r)));
                 Assert.Equal("150", (string)posts[0]["Results"].First(r => (string)r["PatientId"] == "31")[kind == G4 ? "age_all_int" : "Balance"]);
             }
-            Directory.Delete(data, true);
         }
 
         /// <summary>
@@ -113,28 +98,36 @@ namespace DrameTia.Tests
         [Fact]
         public void TheIncrementalRunResumesFromTheIndexTheInitialSyncSaved()
         {
-            string data = Path.Combine(Path.GetTempPath(), "practicefiles") + Path.DirectorySeparatorChar;
-            Directory.CreateDirectory(data);
             Scheduling.LastUpdate = "";
             PridaNor.Helpers.RegistryUtils.SetValue("Clinic-1", "LastUpdate", DateTime.Now.AddHours(-1).ToString("yyyy-MM-dd HH:mm:ss"));
-            using (var folder = new ServiceFolder("[Clinic-1]\nAPIToken=token-1\nRawDataPath=" + data.TrimEnd(Path.DirectorySeparatorChar) + "\nSoftwareName=EzDental\nClinicEnabled=true\n"))
+            using (var folder = Practice("EzDental"))
             {
-                WriteDaysFiles(data);
-                Database.ParseFile.Definitions.LoadTableDefinitions(Settings.Office.GetOffice(1));
-                Config.ShortWait = 10;
-                SyncSettings.GarleVan.MinimumRecordDate = DateTime.Now.AddMonths(-3).ToString("yyyy-MM-dd HH:mm:ss");
+                WriteDaysFiles(Data);
                 Database.EzDental.DataQuickStore.UpdateOnly = false;
                 Database.EzDental.DataQuickStore.GetFreshData();
                 Assert.True(folder.Run("DrameTia.Database.EzDental", "Patients.GetPatients Appointments.GetAppointments"));
                 Assert.Equal("40,41,42,43", string.Join(",", Database.EzDental.DataQuickStore.appointments.Rows.Cast<DataRow>().Select(r => (string)r["AppointmentId"])));
 
-                WriteDaysFiles(data, firstHour: 10);
+                WriteDaysFiles(Data, firstHour: 10);
                 new Jobs.EzDental.UpdatesForServer().Execute(null).Wait();
                 Assert.Equal("41,42,43", string.Join(",", Database.EzDental.DataQuickStore.appointments.Rows.Cast<DataRow>().Select(r => (string)r["AppointmentId"])));
                 Assert.Equal(new[] { "41", "42", "41" }, folder.Values("/api/pelnero/appointments", "reference_id"));
                 Assert.EndsWith(" 10:00:00", folder.Values("/api/pelnero/appointments", "start_at").Last());
             }
-            Directory.Delete(data, true);
+        }
+
+        private static readonly string Data = Path.Combine(Path.GetTempPath(), "practicefiles") + Path.DirectorySeparatorChar;
+
+        /// <summary>An install folder whose office of the kind reads the (emptied) folder Data, its table layouts loaded.</summary>
+        private static ServiceFolder Practice(string kind)
+        {
+            if (Directory.Exists(Data)) Directory.Delete(Data, true);
+            Directory.CreateDirectory(Data);
+            var folder = new ServiceFolder("[Clinic-1]\nAPIToken=token-1\nClinicEnabled=true\nRawDataPath=" + Data.TrimEnd(Path.DirectorySeparatorChar) + "\nSoftwareName=" + kind + "\n");
+            Database.ParseFile.Definitions.LoadTableDefinitions(Settings.Office.GetOffice(1));
+            Config.ShortWait = 10;
+            SyncSettings.GarleVan.MinimumRecordDate = DateTime.Now.AddMonths(-3).ToString("yyyy-MM-dd HH:mm:ss");
+            return folder;
         }
 
         private const string Prophylaxis = "[{\"code\":\"D1110\",\"description\":\"Prophylaxis\",\"procedure_fee\":\"\",\"is_hygiene\":\"0\"}]";
@@ -143,19 +136,19 @@ namespace DrameTia.Tests
         private static void WriteDaysFiles(string data, int firstHour = 9)
         {
             DateTime today = DateTime.Today;
-            Write(data, "APPT", Row("AppointmentId", 40, "PatientId", 31, "Date", today.AddYears(-4), "Time", new TimeSpan(8, 0, 0), "AppointLen", 30, "ProviderId", 2, "OperatoryId", 1, "Status", 1, "CreatedDate", today.AddYears(-4), "ModifiedDate", today.AddYears(-4)),
+            Write(Data, "APPT", Row("AppointmentId", 40, "PatientId", 31, "Date", today.AddYears(-4), "Time", new TimeSpan(8, 0, 0), "AppointLen", 30, "ProviderId", 2, "OperatoryId", 1, "Status", 1, "CreatedDate", today.AddYears(-4), "ModifiedDate", today.AddYears(-4)),
                 Row("AppointmentId", 41, "PatientId", 31, "Date", today.AddDays(3), "Time", new TimeSpan(firstHour, 0, 0), "AppointLen", 60, "ProviderId", 2, "OperatoryId", 1, "Status", 1, "CreatedDate", today.AddDays(-5), "ModifiedDate", today, "Amount", 95m, "CodeId1", 10, "CodeType1", 0),
                 Row("AppointmentId", 42, "PatientId", 32, "Date", today.AddDays(-20), "Time", new TimeSpan(14, 0, 0), "AppointLen", 30, "ProviderId", 2, "OperatoryId", 3, "Status", 1, "CreatedDate", today.AddDays(-40), "ModifiedDate", today.AddDays(-20)),
                 Row("AppointmentId", 43, "PatientId", 31, "ProviderId", 2, "Status", 100, "CreatedDate", today.AddDays(-9), "ModifiedDate", today.AddDays(-1)));
-            Write(data, "PAT_DAT", Row("PatientId", 31, "FamilyId", 31, "GuarId", 31, "LastName", "Hale", "FirstName", "Hope", "BirthDate", new DateTime(1988, 8, 8), "AddressId", 51),
+            Write(Data, "PAT_DAT", Row("PatientId", 31, "FamilyId", 31, "GuarId", 31, "LastName", "Hale", "FirstName", "Hope", "BirthDate", new DateTime(1988, 8, 8), "AddressId", 51),
                 Row("PatientId", 32, "FamilyId", 31, "GuarId", 31, "LastName", "Hale", "FirstName", "Hank", "BirthDate", new DateTime(2012, 2, 2), "AddressId", 51));
-            Write(data, "ADDRESS", Row("AddressId", 51, "Street", "4 Pine", "City", "Springfield", "PtrCount", 2));
-            Write(data, "AGING_DA", Row("GuaratorId", 31, "Aging0to30", 120m, "Aging31to60", 30m, "LastPayDate", today.AddDays(-3)));
-            Write(data, "PROC_LOG", Row("ProcedureId", 61, "PatientId", 31, "AppointmentId", 41, "ProcCodeId", 10, "Date", today.AddDays(-1), "Status", 1, "Amount", 95m));
-            Write(data, "CLAIM", Row("ClaimId", 71, "GuarId", 31, "TotalBilled", 95m, "Estimate", 60m));
-            Write(data, "PROC_CO2", Row("CodeId", 10, "ADACode", "D1110", "Description", "Prophylaxis", "ApptType", 1));
-            Write(data, "RECPEND", Row("PatId", 31, "RecallId", 1, "SetDate", today.AddDays(-2), "DueDate", today.AddMonths(5), "PriorDate", today.AddMonths(-1)), Row("PatId", 77, "RecallId", 1, "SetDate", today.AddDays(-2)));
-            Write(data, "RECTYPE", Row("RecallId", 1, "PatId", 0, "Name", "Prophy", "Qty", 6, "Status", 1));
+            Write(Data, "ADDRESS", Row("AddressId", 51, "Street", "4 Pine", "City", "Springfield", "PtrCount", 2));
+            Write(Data, "AGING_DA", Row("GuaratorId", 31, "Aging0to30", 120m, "Aging31to60", 30m, "LastPayDate", today.AddDays(-3)));
+            Write(Data, "PROC_LOG", Row("ProcedureId", 61, "PatientId", 31, "AppointmentId", 41, "ProcCodeId", 10, "Date", today.AddDays(-1), "Status", 1, "Amount", 95m));
+            Write(Data, "CLAIM", Row("ClaimId", 71, "GuarId", 31, "TotalBilled", 95m, "Estimate", 60m));
+            Write(Data, "PROC_CO2", Row("CodeId", 10, "ADACode", "D1110", "Description", "Prophylaxis", "ApptType", 1));
+            Write(Data, "RECPEND", Row("PatId", 31, "RecallId", 1, "SetDate", today.AddDays(-2), "DueDate", today.AddMonths(5), "PriorDate", today.AddMonths(-1)), Row("PatId", 77, "RecallId", 1, "SetDate", today.AddDays(-2)));
+            Write(Data, "RECTYPE", Row("RecallId", 1, "PatId", 0, "Name", "Prophy", "Qty", 6, "Status", 1));
         }
     }
 }
