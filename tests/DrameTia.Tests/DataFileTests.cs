@@ -4,6 +4,7 @@ using System.Linq;
 using System.Data;
 using Xunit;
 using static DrameTia.Tests.DataFiles;
+using static DrameTia.Tests.Offices;
 
 namespace DrameTia.Tests
 {
@@ -15,16 +16,16 @@ namespace DrameTia.Tests
     public class DataFileTests
     {
         [Theory]
-        [InlineData("EzDental", "Locations.GetLocations", "/api/practicemanagement/locations", "Label", "Op One,Op Two")]
-        [InlineData("EzDental", "Definitions.GetDefinitions", "/api/practicemanagement/appointment_statuses", "Code", "Confirmed,Left_msg")]
-        [InlineData("EzDental", "Providers.GetProviders", "/api/practicemanagement/providers", "last_name", "Smith")]
-        [InlineData("EzDental", "ProcedureCodes.GetProcedureCodes", "/api/practicemanagement/procedure_codes", "hygiene", "1,0")]
-        [InlineData("EzDental", "Languages.GetLanguages", "/api/practicemanagement/languages", "codes", "eng")]
-        [InlineData("Pelnero\nPMSVersion=40", "Languages.GetLanguages", "/api/pelnero/languages", "codes", "eng")]
-        [InlineData("Pelnero\nPMSVersion=40", "Locations.GetLocations", "/api/practicemanagement/locations", "Label", "Op One,Op Two")]
-        [InlineData("Pelnero\nPMSVersion=40", "Definitions.GetDefinitions", "/api/practicemanagement/appointment_statuses", "code", "CF,LM")]
-        [InlineData("Pelnero\nPMSVersion=40", "Providers.GetProviders", "/api/practicemanagement/providers", "lastname", "Smith")]
-        [InlineData("Pelnero\nPMSVersion=40", "ProcedureCodes.GetProcedures", "/api/practicemanagement/procedure_codes", "CodeId", "D1110,D2740")]
+        [InlineData(EzDental, "Locations.GetLocations", "/api/practicemanagement/locations", "Label", "Op One,Op Two")]
+        [InlineData(EzDental, "Definitions.GetDefinitions", "/api/practicemanagement/appointment_statuses", "Code", "Confirmed,Left_msg")]
+        [InlineData(EzDental, "Providers.GetProviders", "/api/practicemanagement/providers", "last_name", "Smith")]
+        [InlineData(EzDental, "ProcedureCodes.GetProcedureCodes", "/api/practicemanagement/procedure_codes", "hygiene", "1,0")]
+        [InlineData(EzDental, "Languages.GetLanguages", "/api/practicemanagement/languages", "codes", "eng")]
+        [InlineData(G4, "Languages.GetLanguages", "/api/pelnero/languages", "codes", "eng")]
+        [InlineData(G4, "Locations.GetLocations", "/api/practicemanagement/locations", "Label", "Op One,Op Two")]
+        [InlineData(G4, "Definitions.GetDefinitions", "/api/practicemanagement/appointment_statuses", "code", "CF,LM")]
+        [InlineData(G4, "Providers.GetProviders", "/api/practicemanagement/providers", "lastname", "Smith")]
+        [InlineData(G4, "ProcedureCodes.GetProcedures", "/api/practicemanagement/procedure_codes", "CodeId", "D1110,D2740")]
         public void EachJobReadsThePracticeFilesAndPostsItsRows(string kind, string task, string url, string field, string expected)
         {
             using (var folder = Practice(kind))
@@ -37,23 +38,21 @@ namespace DrameTia.Tests
                     Row("CodeId", 11, "ADACode", "D2740", "AbbrevDesc", "Crown", "Description", "Crown", "ApptType", 2));
                 Write(Data, "FEESCHED", Row("FeeId", 1, "ProcCodeId", 10, "FeeSchedId", 1, "Amt", 95.5m));
 
-                Assert.True(folder.Run(kind.StartsWith("Pelnero") ? "DrameTia.Database.Pelnero.G4" : "DrameTia.Database.EzDental", task));
+                Assert.True(folder.Run(kind == G4 ? "DrameTia.Database.Pelnero.G4" : "DrameTia.Database.EzDental", task));
                 Assert.Equal(expected.Split(','), folder.Values(url, field).OrderBy(r => System.Array.IndexOf(expected.Split(','), r)));
             }
         }
 
-        private const string G4 = "Pelnero\nPMSVersion=40";
-
         /// <summary>The EzDental and G4 jobs over the day's working set (GetFreshData: APPT, PAT_DAT, PROC_LOG, ADDRESS, AGING_DA).</summary>
         [Theory]
-        [InlineData("EzDental", "PatientAccounting.GetPatientAccounting", "/api/opendental/patient_accounting", "patient_portion", "90")]
-        [InlineData("EzDental", "Patients.GetPatients", "/api/practicemanagement/patients", "reference_id", "31,32")]
-        [InlineData("EzDental", "Patients.GetPatients Appointments.GetAppointments", "/api/pelnero/appointments", "reference_id", "41,42")]
-        [InlineData("EzDental", "Patients.GetPatients Appointments.GetAppointments", "/api/pelnero/ez_broken_appointments", "reference_id", "43")]
-        [InlineData("EzDental", "Procedures.GetProcedures", "/api/pelnero/appointments/procedures", "ADA_code", "D1110")]
-        [InlineData("EzDental", "HistoricalData.GetAppointments", "/api/practicemanagement/historical_appointments", "procedures", Prophylaxis)]
-        [InlineData("EzDental", "Recall.GetRecall", "/api/practicemanagement/recalls", "PatId_RecallId", "31.1")]
-        [InlineData("EzDental", "CleanOld.CleanIt", "/api/practicemanagement/sync/appointments", "reference_id", "41,42")]
+        [InlineData(EzDental, "PatientAccounting.GetPatientAccounting", "/api/opendental/patient_accounting", "patient_portion", "90")]
+        [InlineData(EzDental, "Patients.GetPatients", "/api/practicemanagement/patients", "reference_id", "31,32")]
+        [InlineData(EzDental, "Patients.GetPatients Appointments.GetAppointments", "/api/pelnero/appointments", "reference_id", "41,42")]
+        [InlineData(EzDental, "Patients.GetPatients Appointments.GetAppointments", "/api/pelnero/ez_broken_appointments", "reference_id", "43")]
+        [InlineData(EzDental, "Procedures.GetProcedures", "/api/pelnero/appointments/procedures", "ADA_code", "D1110")]
+        [InlineData(EzDental, "HistoricalData.GetAppointments", "/api/practicemanagement/historical_appointments", "procedures", Prophylaxis)]
+        [InlineData(EzDental, "Recall.GetRecall", "/api/practicemanagement/recalls", "PatId_RecallId", "31.1")]
+        [InlineData(EzDental, "CleanOld.CleanIt", "/api/practicemanagement/sync/appointments", "reference_id", "41,42")]
         [InlineData(G4, "Patients.GetPatients", "/api/practicemanagement/patients", "reference_id", "31,32")]
         [InlineData(G4, "Appointments.GetAppointments", "/api/pelnero/appointments", "reference_id", "41,42")]
         [InlineData(G4, "Procedures.GetProcedures", "/api/pelnero/appointments/procedures", "CodeId", "D1110")]
@@ -75,7 +74,7 @@ namespace DrameTia.Tests
 
         /// <summary>Quarera's initial run sends the families' aging and then the appointments, each under its PostType.</summary>
         [Theory]
-        [InlineData("EzDental", "DrameTia.Database.EzDental.Quarera")]
+        [InlineData(EzDental, "DrameTia.Database.EzDental.Quarera")]
         [InlineData(G4, "DrameTia.Database.Pelnero.G4.Quarera")]
         public void QuareraGetsTheFamiliesAgingAndTheAppointments(string kind, string type)
         {
@@ -100,7 +99,7 @@ namespace DrameTia.Tests
         {
             Scheduling.LastUpdate = "";
             PridaNor.Helpers.RegistryUtils.SetValue("Clinic-1", "LastUpdate", DateTime.Now.AddHours(-1).ToString("yyyy-MM-dd HH:mm:ss"));
-            using (var folder = Practice("EzDental"))
+            using (var folder = Practice(EzDental))
             {
                 WriteDaysFiles(Data);
                 Database.EzDental.DataQuickStore.UpdateOnly = false;
@@ -118,12 +117,12 @@ namespace DrameTia.Tests
 
         private static readonly string Data = Path.Combine(Path.GetTempPath(), "practicefiles") + Path.DirectorySeparatorChar;
 
-        /// <summary>An install folder whose office of the kind reads the (emptied) folder Data, its table layouts loaded.</summary>
-        private static ServiceFolder Practice(string kind)
+        /// <summary>An install folder whose office reads the (emptied) folder Data, its table layouts loaded.</summary>
+        private static ServiceFolder Practice(string office)
         {
             if (Directory.Exists(Data)) Directory.Delete(Data, true);
             Directory.CreateDirectory(Data);
-            var folder = new ServiceFolder("[Clinic-1]\nAPIToken=token-1\nClinicEnabled=true\nRawDataPath=" + Data.TrimEnd(Path.DirectorySeparatorChar) + "\nSoftwareName=" + kind + "\n");
+            var folder = new ServiceFolder("[Clinic-1]\nAPIToken=token-1\nClinicEnabled=true\nRawDataPath=" + Data.TrimEnd(Path.DirectorySeparatorChar) + "\n" + office + "\n");
             Database.ParseFile.Definitions.LoadTableDefinitions(Settings.Office.GetOffice(1));
             Config.ShortWait = 10;
             SyncSettings.GarleVan.MinimumRecordDate = DateTime.Now.AddMonths(-3).ToString("yyyy-MM-dd HH:mm:ss");

@@ -11,8 +11,7 @@ namespace DrameTia.Tests
     [Collection("service")]
     public class EaglesoftTests
     {
-        private const string Office = "[Clinic-1]\nSoftwareName=Eaglesoft\nAPIToken=token-1\nDbName=eaglesoft\nDbUserName=eaglesoft\n" +
-            "DbPassword=/+ZAsIyRmohDgaU+zLTNTjt/yNqMFsYGysrniK88Tg5TN6J2i+kxFseYyBbTIG16m54RHDqdKdkQRLNpd5HBmQ==\n";
+        private const string Office = "[Clinic-1]\nAPIToken=token-1\n" + Offices.Eaglesoft + "\n";
 
         [Theory]
         [InlineData("Providers.GetProviders", "/api/practicemanagement/providers", "last_name", "Ford,Gray")]

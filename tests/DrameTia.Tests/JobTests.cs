@@ -6,6 +6,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Xunit;
+using static DrameTia.Tests.Offices;
 
 namespace DrameTia.Tests
 {
@@ -13,13 +14,6 @@ namespace DrameTia.Tests
     [Collection("service")]
     public class JobTests
     {
-        private const string OpenDental = "SoftwareName=OpenDental\nDbHostname=127.0.0.1\nDbName=opendental\nDbUserName=opendental\nDbPort=3306\nPMSVersion=21.3.40";
-        private const string Eaglesoft = "SoftwareName=Eaglesoft\nDbName=eaglesoft\nDbUserName=eaglesoft\nDbPassword=/+ZAsIyRmohDgaU+zLTNTjt/yNqMFsYGysrniK88Tg5TN6J2i+kxFseYyBbTIG16m54RHDqdKdkQRLNpd5HBmQ==";
-        private const string Pelnero = "SoftwareName=Pelnero\nPMSVersion=50\nDbHostname=127.0.0.1\nDbName=PelneroSQL\nDbUserName=ddpuser\nDbPassword=YOUR_DB_PASSWORD\nDbPort=6597";
-        private const string PracticeWorks = "SoftwareName=PracticeWorks\nDbHostname=127.0.0.1";
-        private const string G4 = "SoftwareName=Pelnero\nPMSVersion=40";
-        private const string EzDental = "SoftwareName=EzDental";
-
         /// <summary>Each kind's definition sync posts its providers, and its incremental run what changed (PracticeWorks: its cleanup).</summary>
         [Theory]
         [InlineData(OpenDental, "OpenDental.DefinitionSync", "/api/opendental/providers")]
@@ -147,8 +141,7 @@ namespace DrameTia.Tests
 
         private static ServiceFolder Office(string office)
         {
-            string data = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/PracticeFiles"));
-            var folder = new ServiceFolder("[Clinic-1]\nAPIToken=token-1\nClinicEnabled=true\nRawDataPath=" + data + "\n" + office + "\n");
+            var folder = new ServiceFolder("[Clinic-1]\nAPIToken=token-1\nClinicEnabled=true\nRawDataPath=" + Offices.PracticeFiles + "\n" + office + "\n");
             Database.ParseFile.Definitions.LoadTableDefinitions(Settings.Office.GetOffice(1));
             Config.ShortWait = 10;
             Config.TaskInProgress = Config.stopProcess = false;

@@ -8,7 +8,7 @@ namespace DrameTia.Tests
     [Collection("service")]
     public class OpenDentalTests
     {
-        private const string Office = "[Clinic-1]\nSoftwareName=OpenDental\nAPIToken=token-1\nDbHostname=127.0.0.1\nDbName=opendental\nDbUserName=opendental\nDbPort=3306\nPMSVersion=21.3.40\n";
+        private const string Office = "[Clinic-1]\nAPIToken=token-1\n" + Offices.OpenDental + "\n";
 
         [Theory]
         [InlineData("Providers.GetProviders", "/api/opendental/providers", "last_name", "Smith,Jones")]

@@ -7,7 +7,7 @@ namespace DrameTia.Tests
     [Collection("service")]
     public class PelneroTests
     {
-        private const string Office = "[Clinic-1]\nSoftwareName=Pelnero\nPMSVersion=50\nAPIToken=token-1\nDbHostname=127.0.0.1\nDbName=PelneroSQL\nDbUserName=ddpuser\nDbPassword=YOUR_DB_PASSWORD\nDbPort=6597\n";
+        private const string Office = "[Clinic-1]\nAPIToken=token-1\n" + Offices.Pelnero + "\n";
 
         [Theory]
         [InlineData("Providers.GetProviders", "/api/practicemanagement/providers", "last_name", "Smith,Jones")]

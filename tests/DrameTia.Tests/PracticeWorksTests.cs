@@ -23,7 +23,7 @@ namespace DrameTia.Tests
         [InlineData("Definitions.GetDefinitions", "/api/practicemanagement/appointment_statuses", "code", "Unconfirmed,Confirmed,Texted,Emailed,LeftMessage")]
         public void EachJobTheStandInRunsReadsTheDatabaseAndPostsItsRows(string task, string url, string field, string expected)
         {
-            using (var folder = new ServiceFolder("[Clinic-1]\nSoftwareName=PracticeWorks\nAPIToken=token-1\nDbHostname=127.0.0.1\n"))
+            using (var folder = new ServiceFolder("[Clinic-1]\nAPIToken=token-1\n" + Offices.PracticeWorks + "\n"))
             {
                 Config.ShortWait = 10;
                 Config.SyncCounter = 5;

@@ -91,4 +91,18 @@ namespace DrameTia.Tests
 
     [CollectionDefinition("service", DisableParallelization = true)]
     public class ServiceCollection { }
+
+    /// <summary>The [Clinic-1] settings of an office of each kind on its stand-in (stubs/).</summary>
+    public static class Offices
+    {
+        public const string OpenDental = "SoftwareName=OpenDental\nDbHostname=127.0.0.1\nDbName=opendental\nDbUserName=opendental\nDbPort=3306\nPMSVersion=21.3.40";
+        public const string Eaglesoft = "SoftwareName=Eaglesoft\nDbName=eaglesoft\nDbUserName=eaglesoft\nDbPassword=/+ZAsIyRmohDgaU+zLTNTjt/yNqMFsYGysrniK88Tg5TN6J2i+kxFseYyBbTIG16m54RHDqdKdkQRLNpd5HBmQ==";
+        public const string Pelnero = "SoftwareName=Pelnero\nPMSVersion=50\nDbHostname=127.0.0.1\nDbName=PelneroSQL\nDbUserName=ddpuser\nDbPassword=YOUR_DB_PASSWORD\nDbPort=6597";
+        public const string PracticeWorks = "SoftwareName=PracticeWorks\nDbHostname=127.0.0.1";
+        public const string G4 = "SoftwareName=Pelnero\nPMSVersion=40";
+        public const string EzDental = "SoftwareName=EzDental";
+
+        /// <summary>The sample practice files of stubs/PracticeFiles, for the G4 and EzDental offices.</summary>
+        public static readonly string PracticeFiles = System.IO.Path.GetFullPath(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/PracticeFiles"));
+    }
 }
