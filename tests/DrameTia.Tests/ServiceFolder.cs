@@ -58,14 +58,19 @@ namespace DrameTia.Tests
             return Helpers.General.RunTaskFromJson("[{\"NameSpace\":\"" + nameSpace + "\",\"Tasks\":[" + list + "]}]", Settings.Office.GetOffice(1));
         }
 
-        /// <summary>Starts DrameTia.exe under mono in this folder, with the built service copied in.</summary>
-        public Process StartService(bool redirectOutput = false)
+        /// <summary>
+        /// Starts DrameTia.exe under mono in this folder, with the built service copied in; freshRegistry
+        /// gives it a registry of its own that holds nothing yet, as on a new machine.
+        /// </summary>
+        public Process StartService(bool redirectOutput = false, bool freshRegistry = false)
         {
             foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory))
             {
                 if (!File.Exists(Path + System.IO.Path.GetFileName(file))) File.Copy(file, Path + System.IO.Path.GetFileName(file));
             }
-            return Process.Start(new ProcessStartInfo("mono", "DrameTia.exe") { UseShellExecute = false, RedirectStandardOutput = redirectOutput, WorkingDirectory = Path });
+            var start = new ProcessStartInfo("mono", "DrameTia.exe") { UseShellExecute = false, RedirectStandardOutput = redirectOutput, WorkingDirectory = Path };
+            if (freshRegistry) start.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path + "registry";
+            return Process.Start(start);
         }
 
         /// <summary>The values of a field in the rows the stand-in received at that path.</summary>

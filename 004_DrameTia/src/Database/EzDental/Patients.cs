@@ -21,6 +21,9 @@ namespace DrameTia.Database.EzDental
         public static bool GetPatients(Boolean initialSync = false,int CurrentClinic=1)
         {
             String dateTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
+            // A missing DebugLevel counts as 1, as PridaNor.Log reads it.
+            String sDebugLevel = PridaNor.Helpers.RegistryUtils.GetValue("Settings", "DebugLevel", "PridaNor.log");
+            int debugLevel = String.IsNullOrEmpty(sDebugLevel) ? 1 : Convert.ToInt32(sDebugLevel);
             var office = Settings.Office.GetOffice(CurrentClinic);
             var appointments = DataQuickStore.appointments;
             var patientAccounts = DataQuickStore.patients;
@@ -136,7 +139,7 @@ namespace DrameTia.Database.EzDental
 
             // At DebugLevel above 6, each intermediate table is copied into SQLite for inspection.
             // This setting changes no data that is sent.
-            if (Convert.ToInt32(PridaNor.Helpers.RegistryUtils.GetValue("Settings", "DebugLevel", "PridaNor.log")) > 6)
+            if (debugLevel > 6)
             {
                 ParseFile.SQLiteStorage.ImportDataToSQLiteDatabase("PatientWithAddress", joinedpat);
             }
@@ -209,7 +212,7 @@ namespace DrameTia.Database.EzDental
                                                     OffsetValue = pat["OffsetValue"]
                                                 }).Distinct().ToDataTable();
 
-                if (Convert.ToInt32(PridaNor.Helpers.RegistryUtils.GetValue("Settings", "DebugLevel", "PridaNor.log")) > 6)
+                if (debugLevel > 6)
                 {
                     ParseFile.SQLiteStorage.ImportDataToSQLiteDatabase("Patients", finalResults);
                 }
@@ -255,7 +258,7 @@ namespace DrameTia.Database.EzDental
                                                 }).Distinct().Reverse().Take(100).Reverse().ToDataTable();
             }
 
-            if (Convert.ToInt32(PridaNor.Helpers.RegistryUtils.GetValue("Settings", "DebugLevel", "PridaNor.log")) > 6)
+            if (debugLevel > 6)
             {
                 ParseFile.SQLiteStorage.ImportDataToSQLiteDatabase("Patients_incremental", finalResults);
             }
@@ -299,7 +302,7 @@ namespace DrameTia.Database.EzDental
                 }
             }
 
-            if (Convert.ToInt32(PridaNor.Helpers.RegistryUtils.GetValue("Settings", "DebugLevel", "PridaNor.log")) > 6)
+            if (debugLevel > 6)
             {
                 ParseFile.SQLiteStorage.ImportDataToSQLiteDatabase("Patients_sending", finalResults);
             }

@@ -16,11 +16,11 @@ namespace DrameTia.Database.ParseFile
         /// <summary>
         /// Saves the rows as the table of that name. With replaceIfExists an existing table is
         /// replaced, else the rows are added to it. individualFiles keeps the table in a file of
-        /// its own, tableName.sqlite.
+        /// its own, tableName.sqlite. A table without columns (an empty result) stores nothing.
         /// </summary>
         public static void ImportDataToSQLiteDatabase(string tableName, DataTable data, bool replaceIfExists = true, bool individualFiles = false)
         {
-            if (data == null) return;
+            if (data == null || data.Columns.Count == 0) return;
             string file = individualFiles ? tableName + ".sqlite" : DatabaseFile;
             using (var conn = new SQLiteConnection("Data Source=" + file + ";Version=3;"))
             {
