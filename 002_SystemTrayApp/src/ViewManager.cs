@@ -13,6 +13,7 @@ namespace SystemTrayApp
     public class ViewManager
     {
         private readonly NotifyIcon _notifyIcon;
+        private readonly Timer _activityTimer;
 
         public ViewManager()
         {
@@ -26,6 +27,18 @@ namespace SystemTrayApp
             };
             _notifyIcon.ContextMenuStrip.Items.Add("About", null, (sender, e) => ShowAboutView());
             _notifyIcon.DoubleClick += (sender, e) => ShowAboutView();
+
+            // The service's keep-alive (PridaNor WelfareCheck.Tray) restarts a tray whose last
+            // activity is more than 10 minutes old: it is recorded now and every minute.
+            RecordActivity();
+            _activityTimer = new Timer { Interval = 60 * 1000 };
+            _activityTimer.Tick += (sender, e) => RecordActivity();
+            _activityTimer.Start();
+        }
+
+        private void RecordActivity()
+        {
+            PridaNor.Helpers.RegistryUtils.SetValue("API", "TrayLastCheck", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
         }
 
         private void ShowAboutView()
