@@ -69,7 +69,10 @@ namespace DrameTia.Tests
             }
         }
 
-        /// <summary>Hourly leaves the schedule alone below ten errors and rebuilds it at ten; ReInitialize always rebuilds it.</summary>
+        /// <summary>
+        /// Hourly leaves the schedule alone below ten errors and rebuilds it at ten; ReInitialize always
+        /// rebuilds it, and every other job comes due before its next rebuild.
+        /// </summary>
         [Fact]
         public void HourlyAndReInitializeRebuildTheSchedule()
         {
@@ -85,8 +88,11 @@ namespace DrameTia.Tests
                     Assert.Equal(0, Config.ErrorCount);
                     Assert.Equal(new[] { "Accounting", "CheckForRestart", "DefinitionSync", "Hourly", "ReInitialize", "UpdatesForServer", "UpdatesFromServer" }, Scheduled());
                     Scheduling.CurrentSchedule.Clear().Wait();
+                    Scheduling.CheckFrequency = 3; // the server's default sync_check
                     Run("ReInitialize");
                     Assert.Equal(7, Scheduled().Length);
+                    DateTimeOffset rebuild = NextFire("ReInitialize");
+                    Assert.All(Scheduled().Where(name => name != "ReInitialize"), name => Assert.True(NextFire(name) < rebuild, name + " comes due after the next rebuild"));
                 });
             }
         }
@@ -137,6 +143,11 @@ namespace DrameTia.Tests
         private static string[] Scheduled()
         {
             return Scheduling.CurrentSchedule.GetJobKeys(GroupMatcher<JobKey>.AnyGroup()).Result.Select(key => key.Name).OrderBy(name => name).ToArray();
+        }
+
+        private static DateTimeOffset NextFire(string job)
+        {
+            return Scheduling.CurrentSchedule.GetTrigger(new TriggerKey(job)).Result.GetNextFireTimeUtc().Value;
         }
 
         private static ServiceFolder Office(string office)

@@ -504,12 +504,14 @@ namespace DrameTia.Jobs
 					.WithIdentity(methodName)
 					.Build();
 
-				// Trigger the job to run now, and then repeat every 1 ( Repeat Freq)
+				// Trigger the job to run now, and then repeat every 1 ( Repeat Freq); a run that comes
+				// due while another job holds the single worker runs once that job ends.
 				ITrigger trigger = TriggerBuilder.Create()
 				  .WithIdentity(methodName)
 				  .WithSimpleSchedule(x => x
 					.WithIntervalInMinutes(RepeatFrequency)
-					.RepeatForever())
+					.RepeatForever()
+					.WithMisfireHandlingInstructionFireNow())
 					.StartAt(DateTimeOffset.UtcNow.AddSeconds(StartDelay))
 				  .Build();
 
@@ -530,19 +532,19 @@ namespace DrameTia.Jobs
 		public static async Task BasicSchedule()
 		{
 			// Here the randomizer is in minutes: with a value of 2 it is 10, so ReInitialize first
-			// runs after 80 seconds and then every 100 minutes.
+			// runs after 80 minutes and then every 100 minutes.
 			int randomizerFactor = 5 * Config.ScheduleRandomizer;
 			// Each row of this n-by-1 array holds one task array, the same shape that RunTaskList
 			// loops over.
 			Array[,] SyncTasks = new Array[3, 1];
 				SyncTasks[0, 0] = new string[] { "DrameTia.Jobs", "GetRuntimeInfo", "0", Scheduling.CheckFrequency.ToString() };
 				SyncTasks[1, 0] = new string[] { "DrameTia.Jobs", "CheckForRestart", "15", (Scheduling.CheckFrequency * 3).ToString() };
-				SyncTasks[2, 0] = new string[] { "DrameTia.Jobs", "ReInitialize", (randomizerFactor*8).ToString(), (randomizerFactor * 10).ToString() };
+				SyncTasks[2, 0] = new string[] { "DrameTia.Jobs", "ReInitialize", (randomizerFactor * 8 * 60).ToString(), (randomizerFactor * 10).ToString() };
 
 
 
 			RunTaskList(SyncTasks);
-			ScheduleBanner("Initializing BasicSchedule, ReInitialize in: " + randomizerFactor.ToString() + " minutes");
+			ScheduleBanner("Initializing BasicSchedule, ReInitialize in: " + (randomizerFactor * 8).ToString() + " minutes");
 		}
 
 		public static async void Initialize()
