@@ -14,7 +14,7 @@ namespace PridaNor
     {
         /// <summary>
         /// This counter is shared by every CloseTray call. CloseTray resets it on entry and on
-        /// exit.
+        /// exit, and counts its passes over the process list in between.
         /// </summary>
         public static int retryCounter = 0;
         public static void ForceRestart(string Reason = "KeepAliveScripts", string Logname = "PridaNor.log")
@@ -49,7 +49,7 @@ namespace PridaNor
                 if (Process.GetProcessesByName("GarleVan").Length != 0 && retryCounter < 5)
                 {
                     retryCounter++;
-                    CloseTray(Reason);
+                    continue;
                 }
                 else if (retryCounter >= 5)
                 {

@@ -64,7 +64,7 @@ namespace PridaNor
                     }
                     catch (Exception ex)
                     {
-                        Log.WriteLine("PridaNor.Log.WriteLine - Error: " + ex.Message, false, 1, "PridaNor.log");
+                        Console.WriteLine("PridaNor.Log.WriteLine - Error: " + ex.Message);
                     }
                 }
             }

@@ -37,7 +37,7 @@ namespace PridaNor.ProcessManagement
             request.Timeout = 100000;  //  in milliseconds
 
             ServicePointManager.Expect100Continue = true;
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
             using (var response = (HttpWebResponse)request.GetResponse())
             {
