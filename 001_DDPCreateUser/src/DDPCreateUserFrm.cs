@@ -84,7 +84,8 @@ namespace DDPCreateUser
         {
             InitializeComponent();
             this.InitializeBackGroundWorker();
-            bgWorker.RunWorkerAsync();
+            // Started once the window is shown, so the worker's BeginInvoke calls find its handle.
+            this.Shown += (sender, e) => bgWorker.RunWorkerAsync();
         }
 
         /// <summary>
@@ -128,9 +129,11 @@ namespace DDPCreateUser
                 BackgroundWorker w = sender as BackgroundWorker;
                 w.WorkerSupportsCancellation = true;
 
+                // Also restores the minimized window, so a message that ends the run is seen.
                 MethodInvoker DoEnable = delegate()
                 {
                     this.CancelBtn.Enabled = true;
+                    this.WindowState = FormWindowState.Normal;
                 };
 
                 MethodInvoker bringFormToTop = delegate()

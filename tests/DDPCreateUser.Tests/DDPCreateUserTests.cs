@@ -60,6 +60,15 @@ namespace DDPCreateUser.Tests
                 Assert.Contains("Must be Pelnero version G5.0 or greater", File.ReadAllText(log));
                 Assert.False(File.Exists(install + "exe/FddUtils.dll"));
             }
+            using (var window = new DDPCreateUserFrm())
+            {
+                Thread.Sleep(1000);
+                window.Show();
+                RichTextBox text = Field<RichTextBox>(window, "richTextBox1");
+                for (int i = 0; i < 50 && !text.Text.Contains("Must be"); i++) { Application.DoEvents(); Thread.Sleep(100); }
+                Assert.Contains("Must be Pelnero version G5.0 or greater", text.Text);
+                Assert.Equal(FormWindowState.Normal, window.WindowState);
+            }
         }
 
         [Fact]
@@ -135,7 +144,7 @@ namespace DDPCreateUser.Tests
 
         private static T Field<T>(Form form, string name)
         {
-            return (T)typeof(DataAccessForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+            return (T)form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
         }
 
         private static IEnumerable<Control> All(Control parent)
