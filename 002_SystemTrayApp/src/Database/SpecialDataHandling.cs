@@ -31,6 +31,7 @@ namespace SystemTrayApp.Database
                             // the slot pattern. For example, a 6-character pattern starting at
                             // 09:00 gives an end time of 09:30.
                             row["end_at"] = d.AddMinutes(row["end_at"].ToString().Length * 5).ToString("yyyy-MM-dd HH:mm:ss");
+                            if (newData.ContainsKey("start_at")) newData["start_at"] = row["start_at"].ToString();
                         }
                     }
                     else if (specialFlags == "pelneroProviders")
@@ -55,8 +56,8 @@ namespace SystemTrayApp.Database
                                 string pattern = @"(.*)\n(.*)";
                                 Match m = Regex.Match(row["phone"].ToString(), pattern);
                                 // Keeps the text before the first newline. With no newline the
-                                // match fails, and the empty group value replaces the phone.
-                                row["phone"] = m.Groups[1];
+                                // match fails and the phone stays as it is.
+                                if (m.Success) row["phone"] = m.Groups[1].Value;
                             }
                         }
                         catch (Exception e)
@@ -69,9 +70,9 @@ namespace SystemTrayApp.Database
                             {
                                 string pattern = @"(.*)\n(.*)";
                                 Match m = Regex.Match(row["email"].ToString(), pattern);
-                                // Keeps the text after the first newline. A single-line value is
-                                // replaced with an empty group value.
-                                row["email"] = m.Groups[2];
+                                // Keeps the text after the first newline. A single-line value
+                                // stays as it is.
+                                if (m.Success) row["email"] = m.Groups[2].Value;
                             }
                         }
                         catch (Exception e)

@@ -29,9 +29,8 @@ namespace DrameTia.Database
                 {
                     if (specialFlags == "opendentalAppointments")
                     {
-                        // Runs only when the loop reaches end_at, and rewrites start_at as well.
-                        // This only affects output if end_at comes after start_at in column order;
-                        // otherwise start_at is already copied unformatted.
+                        // Runs only when the loop reaches end_at, and rewrites start_at as well,
+                        // in the output too when start_at came first in column order.
                         if (row.GetColumn(Ordinal) == "end_at")
                         {
                             var start = DateTime.Parse(row["start_at"].ToString());
@@ -40,6 +39,7 @@ namespace DrameTia.Database
                             // from start. Example: a 12-character value at 09:00 gives 09:00 plus
                             // 60 minutes, 10:00:00.
                             row["end_at"] = start.AddMinutes((row["end_at"].ToString().Length * 5)).ToString("yyyy-MM-dd HH:mm:ss");
+                            if (rowOutgoing.ContainsKey("start_at")) rowOutgoing["start_at"] = row["start_at"].ToString();
                         }
                     }
                     else if (specialFlags == "pelneroProviders")
@@ -59,13 +59,11 @@ namespace DrameTia.Database
                             if (row.GetColumn(Ordinal) == "phone")
                             {
                                 // The field holds two lines: the first is taken as phone, the
-                                // second as email. Without a newline the match fails and the group
-                                // is empty.
+                                // second as email. Without a newline the match fails and the value
+                                // stays as it is.
                                 string regex = @"(.*)\n(.*)";
                                 Match Email = Regex.Match(row["phone"].ToString(), regex);
-                                // Stores the Group object; the map later calls ToString on it,
-                                // which yields the captured text.
-                                row["phone"] = Email.Groups[1];
+                                if (Email.Success) row["phone"] = Email.Groups[1].Value;
                             }
                         }
                         catch (Exception ex)
@@ -78,7 +76,7 @@ namespace DrameTia.Database
                             {
                                 string regex = @"(.*)\n(.*)";
                                 Match Email = Regex.Match(row["email"].ToString(), regex);
-                                row["email"] = Email.Groups[2];
+                                if (Email.Success) row["email"] = Email.Groups[2].Value;
                             }
                         }
                         catch (Exception ex)

@@ -323,6 +323,7 @@ namespace SystemTrayApp.Database.Export
                   JOIN sysfkey fkc
                     ON fk.foreign_table_id = fkc.foreign_table_id
                    AND fk.primary_table_id = fkc.primary_table_id
+                   AND fk.foreign_key_id = fkc.foreign_key_id
                   JOIN syscolumn fc
                     ON fkc.foreign_table_id = fc.table_id
                    AND fkc.foreign_column_id = fc.column_id

@@ -26,6 +26,7 @@ namespace SystemTrayApp.Database {
                             // The end time is the start plus five minutes per character of end_at.
                             // For example, a 4-character value and a 09:00 start give 09:20.
                             row["end_at"] = date.AddMinutes(row["end_at"].ToString().Length*5).ToString("yyyy-MM-dd HH:mm:ss");
+                            if (result.ContainsKey("start_at")) result["start_at"] = row["start_at"].ToString();
                         }
                     } else if (specialFlags == "pelneroProviders") {
                         if (DataRowExtensions.GetColumn(row, i) == "color" && row["color"].ToString().Length > 0) {
@@ -42,7 +43,7 @@ namespace SystemTrayApp.Database {
                                 Regex digitsOnly = new Regex(@"(.*)\n(.*)");
                                 Match matches = Regex.Match(row["phone"].ToString(), digitsOnly.ToString());
                                 // Group 1 is the line before the first line break.
-                                row["phone"] = matches.Groups[1];
+                                if (matches.Success) row["phone"] = matches.Groups[1].Value;
                             }
                         } catch (Exception e) {
                             Program.WriteLine("Error matching new patient phone: " + e.Message);
@@ -52,7 +53,7 @@ namespace SystemTrayApp.Database {
                                 Regex digitsOnly = new Regex(@"(.*)\n(.*)");
                                 Match matches = Regex.Match(row["email"].ToString(), digitsOnly.ToString());
                                 // Group 2 is the line after the first line break.
-                                row["email"] = matches.Groups[2];
+                                if (matches.Success) row["email"] = matches.Groups[2].Value;
                             }
                         } catch(Exception e) {
                                 Program.WriteLine("Error matching new patient email: " + e.Message);
