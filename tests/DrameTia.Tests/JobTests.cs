@@ -69,6 +69,18 @@ namespace DrameTia.Tests
             }
         }
 
+        /// <summary>A job that fails clears the busy flag, so the jobs waiting on it still run.</summary>
+        [Fact]
+        public void AFailedJobClearsTheBusyFlag()
+        {
+            using (Office(PracticeWorks))
+            {
+                Config.Offices.Clear();
+                Assert.ThrowsAny<Exception>(() => Run("PracticeWorks.UpdatesFromServer"));
+                Assert.False(Config.TaskInProgress);
+            }
+        }
+
         /// <summary>
         /// Hourly leaves the schedule alone below ten errors and rebuilds it at ten; ReInitialize always
         /// rebuilds it, and every other job comes due before its next rebuild.

@@ -460,7 +460,7 @@ namespace DrameTia.Database
     BearerToken: CurrentOffice.BearerToken, LogFileName: "DrameTia.log");
 
                 Config.QueryInProgress = false;
-                return mysqlEx.Message;
+                return "Error";
             }
             catch (OdbcException odbcEx)
             {
@@ -600,6 +600,7 @@ namespace DrameTia.Database
             catch (Exception ex)
             {
                 Errors.GeneralException(ex, "UniversalDatabaseTools", "Starting Reader: " + postUrl + " Query: " + DatabaseCommand.CommandText, "", Office.GetOffice(1).BearerToken, "DrameTia.log");
+                return "Error";
             }
             finally
             {
@@ -608,7 +609,8 @@ namespace DrameTia.Database
             Scheduling.LastDatabaseQuery = DateTime.Now;
             // "Boost" means the result fit in less than one page, which suggests the caller has
             // caught up. Note that rawData here is the filtered table, so this counts rows sent,
-            // not rows read. If the read itself failed earlier, the method has already returned.
+            // not rows read. If the read, filtering or posting failed, the method has already
+            // returned.
             if (rawData.Rows.Count < pageSize && !returnResults)
             {
                 return "Boost";

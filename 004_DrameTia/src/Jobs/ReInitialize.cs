@@ -12,7 +12,7 @@ namespace DrameTia.Jobs
         {
             // Waits without limit for the current task to finish, holding up the scheduler's
             // single worker thread meanwhile, then marks itself as the running task while the
-            // schedule restarts.
+            // schedule restarts, and clears the mark however the restart ends.
             while (Config.TaskInProgress)
             {
                 Thread.Sleep(Config.ShortWait);
@@ -20,9 +20,14 @@ namespace DrameTia.Jobs
             Config.TaskInProgress = true;
             Config.CurrentTask = "ReInitialize IJob";
 
-            Program.RestartSchedule();
-
-            Config.TaskInProgress = false;
+            try
+            {
+                Program.RestartSchedule();
+            }
+            finally
+            {
+                Config.TaskInProgress = false;
+            }
             return Task.CompletedTask;
         }
     }

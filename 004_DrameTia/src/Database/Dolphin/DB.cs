@@ -163,9 +163,9 @@ namespace DrameTia.Database.Dolphin
 			catch (Exception e)
 			{				
 				Program.WriteLine("Error running query for Dolphin:" + e.Message, false, 8, false);
+				return "Error";
 			}
 
-            // Failures caught above still end here, so callers receive "Success".
             return "Success";
 		}
 	}

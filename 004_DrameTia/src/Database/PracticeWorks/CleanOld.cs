@@ -71,7 +71,11 @@ namespace DrameTia.Database.PracticeWorks
                        LEFT JOIN ""patient file"" AS ps
                               ON ha.hasappt = ps.""lives w/ patient id"" ",
                     500000, "CleanPatient", "/api/practicemanagement/sync/patients", true, false, 0, "");
-
+                // A failed query returns its status, not patients, so nothing is cleared.
+                if (queryResponse == "Error" || queryResponse == "TryAgain")
+                {
+                    return false;
+                }
 
                 var table1 = DatabaseTools.ToDataTable(queryResponse);
                 Office Office = Office.GetOffice(1);

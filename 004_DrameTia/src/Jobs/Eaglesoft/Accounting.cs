@@ -34,7 +34,15 @@ namespace DrameTia.Jobs.Eaglesoft
             // The window is 19:00 to 20:00. For example, 19:30 syncs and 20:15 is skipped.
             if (Config.IsBetween(OutTime, Start, Start.AddHours(1)))
             {
-                DrameTia.Database.Eaglesoft.PatientAccounting.GetPatientAccounting();
+                try
+                {
+                    DrameTia.Database.Eaglesoft.PatientAccounting.GetPatientAccounting();
+                }
+                catch
+                {
+                    Config.TaskInProgress = false;
+                    throw;
+                }
 
                 Program.WriteLine($"Finished at: {DateTime.Now}", false);
                 Program.WriteLine("******************************** End UpdatePatientAccounting ************************************", false);

@@ -33,12 +33,10 @@ namespace DrameTia.Jobs.Eaglesoft
             string lastSyncUTC = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
             if (!DrameTia.Database.Eaglesoft.HistoricalData.GetAppointments()) ErrorLogging.ScheduledTaskError("HistoricalData.GetAppointments", 30, true);
-            // These early returns leave TaskInProgress true, so every job that spin-waits on it
-            // blocks.
-            if (Config.stopProcess) { return System.Threading.Tasks.Task.CompletedTask; }
+            if (Config.stopProcess) { Config.TaskInProgress = false; return System.Threading.Tasks.Task.CompletedTask; }
 
             if (!DrameTia.Database.Eaglesoft.HistoricalData.GetProcedures()) ErrorLogging.ScheduledTaskError("HistoricalData.GetProcedures", 30, true);
-            if (Config.stopProcess) { return System.Threading.Tasks.Task.CompletedTask; }
+            if (Config.stopProcess) { Config.TaskInProgress = false; return System.Threading.Tasks.Task.CompletedTask; }
 
             // Lets set the key and end here.
             Scheduling.LastHistoricalUpdate = lastSyncUTC;

@@ -55,8 +55,8 @@ namespace DrameTia.Jobs.Eaglesoft
             Office office = Config.Offices[0];
 
             bool tasksSucceeded = DrameTia.Helpers.General.RunTaskFromJson(tasksAndMethods, office);
-            // On failure the flag is cleared, but the success record and Reinitialize are skipped.
-            if (!tasksSucceeded || Config.stopProcess) { Config.TaskInProgress = false; return System.Threading.Tasks.Task.CompletedTask; }
+            // On failure the flag is cleared and the schedule rebuilt, but the success record is skipped.
+            if (!tasksSucceeded || Config.stopProcess) { Config.TaskInProgress = false; ScheduleManager.Reinitialize("InitialSync End"); return System.Threading.Tasks.Task.CompletedTask; }
 
             SyncSuccess.Sync("InitialSync, RecordsFound: " + Config.RecordsFound + ", RecordsSent: " + Config.RecordsSent + ", RecordsSentErrors: " + Config.RecordsSentErrors, syncLocalTime, Config.RecordsSent, Config.RecordsSentErrors);
 

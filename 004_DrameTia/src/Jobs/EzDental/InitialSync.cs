@@ -49,22 +49,24 @@ namespace DrameTia.Jobs.EzDental
                     {""Class"":""ProcedureCodes"",            ""Method"":""GetProcedureCodes"",        ""ForceRestart"":0,    ""InitialSync"":1},
                     {""Class"":""HistoricalData"",		    ""Method"":""GetAppointments"",	        ""ForceRestart"":0,	""InitialSync"":1}
                 ]}]";
-            // Throws if no office is configured, before the try below can catch it.
-            Office office = Config.Offices[0];
-            // Refreshed before the tasks run so they work against current cached data.
-            DataQuickStore.GetFreshData();
             try
             {
+                // Throws if no office is configured; the catch below logs it.
+                Office office = Config.Offices[0];
+                // Refreshed before the tasks run so they work against current cached data.
+                DataQuickStore.GetFreshData();
                 if (!General.RunTaskFromJson(tasks, office))
                 {
                     Config.TaskInProgress = false;
+                    ScheduleManager.Reinitialize("InitialSync End");
                     return Task.CompletedTask;
                 }
 
-                // A stop request skips the success record and leaves the schedule cleared.
+                // A stop request skips the success record.
                 if (Config.stopProcess)
                 {
                     Config.TaskInProgress = false;
+                    ScheduleManager.Reinitialize("InitialSync End");
                     return Task.CompletedTask;
                 }
                 SyncSuccess.Sync("InitialSync, RecordsFound: " + Config.RecordsFound + ", RecordsSent: " + Config.RecordsSent + ", RecordsSentErrors: " + Config.RecordsSentErrors, updateTime, Config.RecordsSent, Config.RecordsSentErrors, 1, null);

@@ -15,15 +15,20 @@ namespace DrameTia.Jobs.Pelnero
     {
         public virtual Task Execute(IJobExecutionContext context)
         {
-            // An exception before reinitialize leaves no jobs scheduled.
             ScheduleManager.RemoveAllJobs("AccountingJob");
             ScheduleManager.ScheduleBanner("AccountingSync", "*", false);
             Program.WriteLine("Min Date: " + SyncSettings.GarleVan.MinimumRecordDate, false, 1);            
-            PatientAccounting.GetPatientAccounting(false, 1);
-            Program.WriteLine($"Finished at: {DateTime.Now}");
-            // The banner text says AppointmentsSync although this job syncs accounting.
-            Program.WriteLine("****************************** End AppointmentsSync **********************************");
-            ScheduleManager.Reinitialize("AccountingSync End");
+            try
+            {
+                PatientAccounting.GetPatientAccounting(false, 1);
+            }
+            finally
+            {
+                Program.WriteLine($"Finished at: {DateTime.Now}");
+                // The banner text says AppointmentsSync although this job syncs accounting.
+                Program.WriteLine("****************************** End AppointmentsSync **********************************");
+                ScheduleManager.Reinitialize("AccountingSync End");
+            }
             return Task.CompletedTask;
         }
     }

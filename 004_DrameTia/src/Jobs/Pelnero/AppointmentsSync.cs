@@ -17,14 +17,21 @@ namespace DrameTia.Jobs.Pelnero
             string LastSuccessfulCheckin = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             Program.WriteLine("Min Date: " + SyncSettings.GarleVan.MinimumRecordDate, false);
             // Patients go first, then appointments, then procedures, always for office 1 only; the
-            // returned success flags are not checked.
-            DrameTia.Database.Pelnero.Patients.GetPatients(false, 1);
-            DrameTia.Database.Pelnero.Appointments.GetAppointments(false, 1);
-            DrameTia.Database.Pelnero.Procedures.GetProcedures(false, 1);
-            Program.WriteLine(string.Format("Finished at: {0}", DateTime.Now), false);
-            Program.WriteLine("****************************** End AppointmentsSync **********************************", false);
-            SyncSuccess.Sync("appointmentSync", LastSuccessfulCheckin);
-            ScheduleManager.Reinitialize("AppointmentSync End");
+            // check-in is recorded only when all three succeeded, and the schedule is rebuilt
+            // however they end.
+            try
+            {
+                bool synced = DrameTia.Database.Pelnero.Patients.GetPatients(false, 1);
+                synced &= DrameTia.Database.Pelnero.Appointments.GetAppointments(false, 1);
+                synced &= DrameTia.Database.Pelnero.Procedures.GetProcedures(false, 1);
+                Program.WriteLine(string.Format("Finished at: {0}", DateTime.Now), false);
+                Program.WriteLine("****************************** End AppointmentsSync **********************************", false);
+                if (synced) SyncSuccess.Sync("appointmentSync", LastSuccessfulCheckin);
+            }
+            finally
+            {
+                ScheduleManager.Reinitialize("AppointmentSync End");
+            }
             return Task.CompletedTask;
         }
     }

@@ -102,8 +102,7 @@ namespace DrameTia.Jobs.Pelnero
                     if (doDefs == false || Config.stopProcess)
                     {
                         Program.WriteLine("ProcessingError || Config.stopProcess, doing clinic: " + o.ClinicName, false, 5, true);
-                        // The return happens inside the try, so TaskInProgress stays true when
-                        // this path is taken.
+                        Config.TaskInProgress = false;
                         return false;
                     }
                     // The time is written only after every task has succeeded; a failed office

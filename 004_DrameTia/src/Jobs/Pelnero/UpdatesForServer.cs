@@ -47,6 +47,10 @@ namespace DrameTia.Jobs.Pelnero
                         {""Class"":""HistoricalData"",		""Method"":""GetAppointments"",		 ""ForceRestart"":0,	""InitialSync"":0}
                     ]}]";
 
+                // Decided once per run, so every office gets the cleanup and refresh that the
+                // first office's counter reset would otherwise take from the rest.
+                bool cleanThisRun = Config.SyncCounter >= 5 || Config.appUptime.Minutes < 5;
+                bool refreshThisRun = Config.LongSyncCounter >= 20 || Config.appUptime.Minutes < 5;
                 for (int i=0; i <= Config.Offices.Count -1; i++)
                 {
                     Config.RecordsFound = 0;
@@ -74,7 +78,7 @@ namespace DrameTia.Jobs.Pelnero
                         // Cleanup runs on every 5th run, and on every run while the app has been
                         // up less than 5 minutes. Minutes is the minutes part of a TimeSpan, so it
                         // is below 5 again in the first minutes of each later hour.
-                        if (Config.SyncCounter >= 5 || Config.appUptime.Minutes < 5)
+                        if (cleanThisRun)
                         {
                             Program.WriteLine("Config.SyncCounter=" + Config.SyncCounter + ", Config.appUptime.Minutes=" + Config.appUptime.Minutes, false);
                             bool cleanisGood = CleanOld.CleanIt(false, o.id);
@@ -86,9 +90,8 @@ namespace DrameTia.Jobs.Pelnero
                             Config.SyncCounter = 0;
                         }
                         // Reference data is refreshed on every 20th run, or under the same uptime
-                        // rule. The counters are reset inside the office loop, so once one office
-                        // resets them, later offices in the same run skip this block.
-                        if (Config.LongSyncCounter >= 20 || Config.appUptime.Minutes < 5)
+                        // rule, for every office of the run.
+                        if (refreshThisRun)
                         {
                             Program.WriteLine("Config.LongSyncCounter=" + Config.LongSyncCounter + ", Config.appUptime.Minutes=" + Config.appUptime.Minutes, false);
                             bool provIsGood = Providers.GetProviders(false, o.id);

@@ -119,17 +119,19 @@ namespace DrameTia.Jobs.PelneroG4
                     }
                 }
             };
-            // On failure or a stop request the flag is cleared, but the schedule removed above is
-            // not reinitialized.
+            // On failure or a stop request the flag is cleared and the schedule removed above is
+            // rebuilt.
             if (!General.RunTaskList("DrameTia.Database.Pelnero.G4", tasks))
             {
                 Config.TaskInProgress = false;
+                ScheduleManager.Reinitialize("InitialSync End");
                 return Task.CompletedTask;
             }
 
             if (Config.stopProcess)
             {
                 Config.TaskInProgress = false;
+                ScheduleManager.Reinitialize("InitialSync End");
                 return Task.CompletedTask;
             }
             // The counts in the message are the same values passed as the sent and error

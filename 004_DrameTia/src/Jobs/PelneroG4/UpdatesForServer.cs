@@ -29,11 +29,11 @@ namespace DrameTia.Jobs.PelneroG4
             Config.RecordsSentErrors = 0;
             Program.WriteLine($"G4 UpdatesForServer Started at: {DateTime.Now}");
             Program.WriteLine("UpdatesForServer Min Date: " + SyncSettings.GarleVan.MinimumRecordDate, false, 1);
-            // From ten errors on, the job rebuilds the schedule and returns, and TaskInProgress
-            // stays true for whatever runs next.
+            // From ten errors on, the job rebuilds the schedule and returns.
             if (Config.ErrorCount >= 10)
             {
                 Program.WriteLine("UpdatesForServer Config.ErrorCount >= 10. Reinitializing");
+                Config.TaskInProgress = false;
                 ScheduleManager.Reinitialize("UpdatesForServer Config.ErrorCount >= 10");
                 return Task.CompletedTask;
             }

@@ -13,6 +13,9 @@ namespace DrameTia.Jobs.PracticeWorks
     {
         public virtual Task Execute(IJobExecutionContext context)
         {
+            while (Config.TaskInProgress) System.Threading.Thread.Sleep(Config.ShortWait);
+            Config.TaskInProgress = true;
+
             // Captured before the pulls so the recorded sync time marks when this run began, not
             // when it ended.
             var syncLocalTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");

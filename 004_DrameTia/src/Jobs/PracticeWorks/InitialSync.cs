@@ -119,8 +119,8 @@ namespace DrameTia.Jobs.PracticeWorks
                         if (!tasksSucceeded || Config.stopProcess)
                         {
                             Program.WriteLine("ProcessingError || Config.stopProcess, doing clinic: " + office.ClinicName, false, 5, true);
-                            // Returns before the flag below is cleared, leaving TaskInProgress
-                            // true, and later clinics are not processed.
+                            // Later clinics are left for the next run.
+                            Config.TaskInProgress = false;
                             return false;
                         }
 

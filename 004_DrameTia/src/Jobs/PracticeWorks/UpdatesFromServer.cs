@@ -18,8 +18,16 @@ namespace DrameTia.Jobs.PracticeWorks
             Config.CurrentTask = "PracticeWorks UpdatesFromServer";
 
             ScheduleManager.ScheduleBanner("Getting Appointment Updates and Messages from Server", "*");
-            // Only Config.Offices[0] is queried, so this throws if no offices are configured.
-            DrameTia.JSONDataSources.HttpRequestService.GetUpdates(Config.Offices[0]);
+            try
+            {
+                // Only Config.Offices[0] is queried, so this throws if no offices are configured;
+                // the flag is cleared either way.
+                DrameTia.JSONDataSources.HttpRequestService.GetUpdates(Config.Offices[0]);
+            }
+            finally
+            {
+                Config.TaskInProgress = false;
+            }
 
             Program.WriteLine("******************************** End UpdatesFromServer ************************************", false);
 
@@ -30,7 +38,6 @@ namespace DrameTia.Jobs.PracticeWorks
 
             Program.WriteLine("******************************** End MessagesFromServer ************************************", false);
 
-            Config.TaskInProgress = false;
             return System.Threading.Tasks.Task.CompletedTask;
         }
 
