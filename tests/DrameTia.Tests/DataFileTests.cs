@@ -19,12 +19,14 @@ namespace DrameTia.Tests
         [InlineData(EzDental, "Locations.GetLocations", "/api/practicemanagement/locations", "Label", "Op One,Op Two")]
         [InlineData(EzDental, "Definitions.GetDefinitions", "/api/practicemanagement/appointment_statuses", "Code", "Confirmed,Left_msg")]
         [InlineData(EzDental, "Providers.GetProviders", "/api/practicemanagement/providers", "last_name", "Smith")]
+        [InlineData(EzDental, "Providers.GetProviders", "/api/practicemanagement/providers", "color", "FF0000")]
         [InlineData(EzDental, "ProcedureCodes.GetProcedureCodes", "/api/practicemanagement/procedure_codes", "hygiene", "1,0")]
         [InlineData(EzDental, "Languages.GetLanguages", "/api/practicemanagement/languages", "codes", "eng")]
         [InlineData(G4, "Languages.GetLanguages", "/api/pelnero/languages", "codes", "eng")]
         [InlineData(G4, "Locations.GetLocations", "/api/practicemanagement/locations", "Label", "Op One,Op Two")]
         [InlineData(G4, "Definitions.GetDefinitions", "/api/practicemanagement/appointment_statuses", "code", "CF,LM")]
         [InlineData(G4, "Providers.GetProviders", "/api/practicemanagement/providers", "lastname", "Smith")]
+        [InlineData(G4, "Providers.GetProviders", "/api/practicemanagement/providers", "color", "FF0000")]
         [InlineData(G4, "ProcedureCodes.GetProcedures", "/api/practicemanagement/procedure_codes", "CodeId", "D1110,D2740")]
         public void EachJobReadsThePracticeFilesAndPostsItsRows(string kind, string task, string url, string field, string expected)
         {
@@ -69,6 +71,36 @@ namespace DrameTia.Tests
 
                 Assert.True(folder.Run(kind == G4 ? "DrameTia.Database.Pelnero.G4" : "DrameTia.Database.EzDental", task));
                 Assert.Equal(expected, string.Join(",", folder.Values(url, field).OrderBy(r => r)));
+            }
+        }
+
+        /// <summary>G4's accounting fails when the server refuses it, so the sync is not stamped.</summary>
+        [Fact]
+        public void G4AccountingThatTheServerRefusesFails()
+        {
+            using (var folder = Practice(G4))
+            {
+                WriteDaysFiles(Data);
+                Database.Pelnero.G4.DataQuickStore.GetFreshData();
+                File.WriteAllText(folder.Path + "server/refused/patient_accounting", "");
+                Config.MediumWait = 1;
+
+                Assert.False(folder.Run("DrameTia.Database.Pelnero.G4", "PatientAccounting.GetPatientAccounting"));
+            }
+        }
+
+        /// <summary>G4 recalls take their own type when the practice defines none, one type per recall.</summary>
+        [Fact]
+        public void G4RecallsTakeThePatientsOwnTypeOfThatRecall()
+        {
+            using (var folder = Practice(G4))
+            {
+                WriteDaysFiles(Data);
+                Write(Data, "RECTYPE", Row("RecallId", 1, "PatId", 31, "Name", "Prophy", "Qty", 6, "Status", 1), Row("RecallId", 2, "PatId", 31, "Name", "Perio", "Qty", 3, "Status", 1));
+                Database.Pelnero.G4.DataQuickStore.GetFreshData();
+
+                Assert.True(folder.Run("DrameTia.Database.Pelnero.G4", "Recall.GetRecall"));
+                Assert.Equal(new[] { "Prophy" }, folder.Values("/api/practicemanagement/recalls", "Type"));
             }
         }
 

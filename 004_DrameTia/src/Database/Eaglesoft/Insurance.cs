@@ -17,11 +17,11 @@ namespace DrameTia.Database.Eaglesoft
             // A stop request counts as success, so the caller does not treat it as a failed sync.
             if (Config.stopProcess) { return true; }
 
-            // SET group_concat_max_len must run in the same batch, before the SELECT. GROUP_CONCAT
-            // output longer than 20000 bytes is cut off, which leaves the benefits text as broken
-            // JSON for a plan with many benefit rows.
+            // SET group_concat_max_len must run in the same batch, before the SELECT; it lifts
+            // GROUP_CONCAT's cut-off, so a plan with many benefit rows keeps whole JSON. A NULL
+            // field gives an empty value, and quotes in a description are escaped.
             if (DataConnection.ExecuteQuery(strQuery:
-                    @"SET group_concat_max_len = 20000;
+                    @"SET group_concat_max_len = 4294967295;
                     SELECT DISTINCT
                     iplan.plannum                                   AS reference_id,
                     iplan.groupname                                 AS group_name,
@@ -59,12 +59,12 @@ namespace DrameTia.Database.Eaglesoft
 	                    FROM(
 		                    SELECT plannum, family_plan,
 
-			                    CONCAT(
+			                    CONCAT_WS('',
 				                    '{""FromCode"":""',FromCode,
 				                    '"",""ToCode"":""',ToCode,
 				                    '"",""Percent"":""',Percent,
 				                    '"",""PlanBenefitLimit"":""',Amount,
-				                    '"",""CatDescription"":""',Description,
+				                    '"",""CatDescription"":""',REPLACE(REPLACE(Description, '\\', '\\\\'), '""', '\\""'),
 				                    '"",""BenefitType"":""', BenefitType,
 				                    '"",""benefit_time_period"":""', benefit_time_period,
 				                    '"",""benefit_coverage_level"":""', benefit_coverage_level,
@@ -128,7 +128,7 @@ namespace DrameTia.Database.Eaglesoft
 			                    LEFT JOIN (SELECT CovCatNum, Description, IsHidden FROM covcat) AS benefit_cat ON benefit_cat.covcatnum = b.covcatnum
 			                    LEFT JOIN (SELECT CovCatNum, FromCode, ToCode FROM covspan) AS benefit_codes ON benefit_codes.covcatnum = b.covcatnum
 			                    LEFT JOIN procedurecode AS pcodes ON pcodes.CodeNum = b.codenum
-		                    WHERE IsHidden != 1
+		                    WHERE (IsHidden != 1 OR IsHidden IS NULL)
 		                    )AS results
 	                    ) AS details
 
@@ -158,7 +158,7 @@ namespace DrameTia.Database.Eaglesoft
             // CONCAT text built in GetInsurance. The two methods can send different value types
             // for the same benefit.
             if (DataConnection.ExecuteQuery(strQuery:
-                    @"SET group_concat_max_len = 20000;
+                    @"SET group_concat_max_len = 4294967295;
                     SELECT DISTINCT
                     iplan.plannum AS reference_id,
                     iplan.groupname AS group_name,
@@ -266,7 +266,7 @@ namespace DrameTia.Database.Eaglesoft
 			                    LEFT JOIN (SELECT CovCatNum, Description, IsHidden FROM covcat) AS benefit_cat ON benefit_cat.covcatnum = b.covcatnum
 			                    LEFT JOIN (SELECT CovCatNum, FromCode, ToCode FROM covspan) AS benefit_codes ON benefit_codes.covcatnum = b.covcatnum
 			                    LEFT JOIN procedurecode AS pcodes ON pcodes.CodeNum = b.codenum
-		                    WHERE IsHidden != 1
+		                    WHERE (IsHidden != 1 OR IsHidden IS NULL)
 		                    )AS results
 	                    ) AS details
 	                    GROUP BY plannum

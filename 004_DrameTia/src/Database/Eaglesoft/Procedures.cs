@@ -14,19 +14,19 @@ namespace DrameTia.Database.Eaglesoft
 	{
 
 	    /// <summary>
-	    /// These statics are set once when the type is first touched, so both date strings stay
-	    /// fixed for the life of the process and do not roll forward with the calendar.
+	    /// These statics are read anew on each use, so both date strings roll forward with the
+	    /// calendar.
 	    /// </summary>
-	    public static DateTime today = DateTime.Now;
+	    public static DateTime today => DateTime.Now;
         /// <summary>
         /// The offset is ten days despite the name. With today at 2024-03-01 this yields
         /// "2024-03-11".
         /// </summary>
-        public static string twoWeeksForward = today.AddDays(10).ToString("yyyy-MM-dd");
+        public static string twoWeeksForward => today.AddDays(10).ToString("yyyy-MM-dd");
         /// <summary>
-        /// Two days back from the same fixed start, e.g. "2024-02-28" when today was 2024-03-01.
+        /// Two days back from today, e.g. "2024-02-28" when today was 2024-03-01.
         /// </summary>
-        public static string twoDaysBack = today.AddDays(-2).ToString("yyyy-MM-dd");
+        public static string twoDaysBack => today.AddDays(-2).ToString("yyyy-MM-dd");
         public static int EaglesoftCounter = 0;
 
 		/// <summary>
@@ -87,10 +87,9 @@ namespace DrameTia.Database.Eaglesoft
 			// message that only mentions the word.
 			if (result.ToLower().Contains("error"))
 			{
-                // The failure text is spliced raw into the JSON body, so quotes in the result
-                // change the payload's shape.
+                // The failure text is escaped into the JSON body.
                 PridaNor.Http.Post.PostMessage(SyncSettings.GarleVan.AssignedSyncServer + "/api/connector/officeinfo",
-                    "{\"data\": [{\"Message\":\"GetProcedures Error: " + result + "\",\"Office RD ID\": " + Config.Offices[0].RdOfficeId + "\"}]}", 
+                    "{\"data\": [{\"Message\":" + Newtonsoft.Json.JsonConvert.ToString("GetProcedures Error: " + result) + ",\"Office RD ID\": \"" + Config.Offices[0].RdOfficeId + "\"}]}", 
                     Config.Offices[0].BearerToken, "PridaNor.log");
                 
                     return false;
@@ -164,7 +163,7 @@ namespace DrameTia.Database.Eaglesoft
             if (result.ToLower().Contains("error"))
             {
                 PridaNor.Http.Post.PostMessage(SyncSettings.GarleVan.AssignedSyncServer + "/api/connector/officeinfo",
-                    "{\"data\": [{\"Message\":\"UpdateProcedures Error: " + result + "\",\"Office RD ID\": " + Config.Offices[0].RdOfficeId + "\"}]}", 
+                    "{\"data\": [{\"Message\":" + Newtonsoft.Json.JsonConvert.ToString("UpdateProcedures Error: " + result) + ",\"Office RD ID\": \"" + Config.Offices[0].RdOfficeId + "\"}]}", 
                     Config.Offices[0].BearerToken, "PridaNor.log");
                 return false;
             }

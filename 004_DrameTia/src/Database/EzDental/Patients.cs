@@ -362,7 +362,7 @@ namespace DrameTia.Database.EzDental
                                  // PatientIds.
                                  reference_id = "NP." + t1["AppointmentId"].ToString().Trim(),
                                  last_name = t1["PatientName"].ToString().Split(',')[0],
-                                 first_name = t1["PatientName"].ToString().Split(',')[1],
+                                 first_name = t1["PatientName"].ToString().Split(',').ElementAtOrDefault(1) ?? "",
                                  phone = t1["Phone"],
                                  appointment_date = t1["Date"],
                                  last_status_update_time = "0",

@@ -72,8 +72,8 @@ namespace DrameTia.Database.EzDental
 				.Distinct()
 				.ToDataTable();
 
-				// The rows are grouped by the largest value in column 3, and only the first group
-				// is kept. color is the summed channel value, not the hex colorvalue.
+				// The rows are grouped by the largest character of column 3's name, which every row
+				// shares, so the one group holds them all. color goes out as the hex colorvalue.
 				var _dtProviders3 = _dtProviders.AsEnumerable().GroupBy(d => d.GetColumn(3).Max()).AsEnumerable()
 			   .First()
 			   .ToArray().AsEnumerable()
@@ -83,7 +83,7 @@ namespace DrameTia.Database.EzDental
 				   last_name = t1["Last"],
 				   first_name = t1["First"],
 				   credentials = t1["Title"],
-				   color = (t1["color"].ToString().Length > 0 ? t1["color"] : "")
+				   color = (t1["colorvalue"].ToString().Length > 0 ? t1["colorvalue"] : "")
 			   }).Distinct().ToDataTable();
 
 				// The join needs RscId to match reference_id, and only Type "1" rows are kept.

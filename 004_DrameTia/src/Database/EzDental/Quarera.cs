@@ -41,7 +41,7 @@ namespace DrameTia.Database.EzDental
                     DataTable missedApptTable =
                         (from table1 in patTable.AsEnumerable()
                             join table3 in appttable.AsEnumerable()
-                                on Convert.ToInt32(table1["PatientId"]) equals Convert.ToInt32(table3["PatientId"])
+                                on (string)table1["PatientId"] equals (string)table3["PatientId"]
                                 into tableGroup
                             select new
                             {
@@ -81,7 +81,7 @@ namespace DrameTia.Database.EzDental
                     // A left join on FamilyId to the aging guarantor. Patients with no aging row
                     // get "0" buckets and a zero balance.
                     DataTable newAging = (from pat in patientAndAddress.AsEnumerable()
-                        join age in AgingDataTable.AsEnumerable().DefaultIfEmpty() on pat.Field<string>("FamilyId") equals age.Field<string>("guarantor") into cs
+                        join age in AgingDataTable.AsEnumerable() on pat.Field<string>("FamilyId") equals age.Field<string>("guarantor") into cs
                         select new
                         {
                             pat,

@@ -67,6 +67,13 @@ namespace DrameTia.Database.OpenDental
                                     {(String.IsNullOrEmpty(office.IgnoreLocations) ? "" : " AND op NOT IN ( " + office.IgnoreLocations + ")")}
                     {(Config.MultiClinic ? $@" AND ClinicNum = " + office.ReferenceId : "")}";
 
+            // Versions above 5.0.0 and below 17.4.0 select the literal "10" in place of priority.
+            // The asap_flag mapping later reads that value; the missing-ids query uses it too.
+            if (Config.PMSVersionLong < Version.Parse("17.4.0") && Config.PMSVersionLong > Version.Parse("5.0.0"))
+            {
+                baseQuery = baseQuery.Replace("priority", "\"10\"");
+            }
+
             // Missing ids are re-sent using the base query narrowed to those ids.
             if (office.MissingAppointmentIds.Count > 0)
             {
@@ -95,13 +102,6 @@ namespace DrameTia.Database.OpenDental
             }
 
 
-            // Versions above 5.0.0 and below 17.4.0 select the literal "10" in place of priority.
-            // The asap_flag mapping later reads that value.
-            if (Config.PMSVersionLong < Version.Parse("17.4.0") && Config.PMSVersionLong > Version.Parse("5.0.0"))
-            {
-                baseQuery = baseQuery.Replace("priority", "\"10\"");
-            }
-
             var aps = Statistics.Start(null, "database", "patients");
             results = DataConnection.ExecuteQuery(baseQuery, 500000,
                 "AppointmentsPrep" + CurrentClinic, "/api/opendental/appointments Prep Appointments", true, false,
@@ -127,8 +127,8 @@ namespace DrameTia.Database.OpenDental
                 SQLiteStorage.ImportDataToSQLiteDatabase("MissingAppointments", t1);
             }
 
-            // Versions above 5.0.0 and below 12.0.0 skip the securitylog lookup and filter by
-            // clinic in memory.
+            // Versions above 5.0.0 and below 12.0.0 skip the securitylog lookup and, with several
+            // clinics, filter by clinic in memory.
             if (Config.PMSVersionLong < Version.Parse("12.0.0") && Config.PMSVersionLong > Version.Parse("5.0.0"))
             {
                 try
@@ -137,7 +137,7 @@ namespace DrameTia.Database.OpenDental
                     DataTable t1Final = CustomLINQtoDataSetMethods.ToDataTable(
                         (from t1debug in t1.AsEnumerable()
                                 .Where(t1debug => Convert.ToInt32((string)t1debug["reference_state"]) <= 5)
-                                .Where(t1debug => Convert.ToInt32((string)t1debug["clinicnum"]) == CurrentClinic)
+                                .Where(t1debug => !Config.MultiClinic || Convert.ToInt32((string)t1debug["clinicnum"]) == CurrentClinic)
                             select new
                             {
                                 reference_id = t1debug["reference_id"],

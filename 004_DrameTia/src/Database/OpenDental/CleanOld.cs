@@ -67,7 +67,7 @@ namespace DrameTia.Database.OpenDental
                             left join patient AS p
                                 ON a.PatNum = p.PatNum
                         WHERE  isdisabled = 0
-                        AND DATE_FORMAT( a.datedue, '%Y-%m-%d %T') !=""0001-01-01""
+                        AND DATE_FORMAT( a.datedue, '%Y-%m-%d') !=""0001-01-01""
                         AND a.DateTStamp >= DATE_ADD(NOW(), INTERVAL -36 MONTH)" +
                                                        (Config.MultiClinic ? " AND p.ClinicNum = " + office.ReferenceId : "")
                     , 5000000, "Prep CleanRecall" + CurrentClinic, "/api/practicemanagement/sync/recalls", true,
@@ -178,9 +178,8 @@ namespace DrameTia.Database.OpenDental
 
 
 
-                // cResults here still holds the result of the operatory query, not the result of
-                // the patient sends.
-                if (cResults == "Success" || cResults == "No Results")
+                // The full patient list's send decides; a short last page answers "Boost".
+                if (patientResults == "Success" || patientResults == "Boost" || patientResults == "No Results")
                 {
                     Jobs.SyncSuccess.Sync("clear_patients",
                         lastUpdateDateTime, enums.IntervalType.Daily, 0, CurrentClinic);

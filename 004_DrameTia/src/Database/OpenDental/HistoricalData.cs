@@ -63,26 +63,19 @@ namespace DrameTia.Database.OpenDental
             // empty procfee is read as "0" so the decimal sums below do not fail.
             DataTable appprocsList3 = (from apt in dtProcedureLog.AsEnumerable() join procCodes in dtProcCodes.AsEnumerable().DefaultIfEmpty() on (string)apt["codenum"] equals (string)procCodes["codenum"] into joinedTable from oj in joinedTable.DefaultIfEmpty() select new { procnum = apt["procnum"], appointment_reference_id = apt["aptnum"], code = oj == null ? string.Empty : oj["proccode"], description = oj == null ? string.Empty : oj["descript"], is_hygiene = oj == null ? string.Empty : oj["ishygiene"], procfee = (string.IsNullOrEmpty((string)apt["procfee"]) ? "0" : apt["procfee"]) }).Distinct().ToDataTable();
 
-            // With no procedures in the window there is nothing to attach, so the sync is recorded
-            // as successful and no upload is made.
-            if (appprocsList3.Rows.Count== 0)
-            {
-                SyncSuccess.Sync("historical_appointments", SyncDate, 0, 0, CurrentClinic);
-                return true;
-            }
-
+            // With no procedures in the window the appointments go out without procedures.
             // Rows are grouped by procnum first, so a procedure repeated by the joins is counted
             // once per group; its fee is the sum over that group, and code and description come
             // from the group's first row.
-            DataTable newTableAppProcs = (from r in appprocsList3.AsEnumerable().DefaultIfEmpty()
+            DataTable newTableAppProcs = (from r in appprocsList3.AsEnumerable()
                                          group r by r["procnum"] into g
                                          select new { g, row = g.First() }).Select(b=> new
-                                         {appointment_reference_id = b.row.Field<string>("appointment_reference_id"), total_fee = b.g.Sum(r => Convert.ToDecimal(r.Field<string>("procfee"))), procedures = "{\"procedure_fee\":\"" + b.g.Sum(r => Convert.ToDecimal(r.Field<string>("procfee"))).ToString() + "\",\"code\":\"" + b.row.Field<string>("code") + "\",\"description\":\"" + b.row.Field<string>("description") + "\",\"is_hygiene\":\"" + b.row.Field<string>("is_hygiene")+ "\"}" }).Distinct().ToDataTable();
+                                         {appointment_reference_id = b.row.Field<string>("appointment_reference_id"), total_fee = b.g.Sum(r => Convert.ToDecimal(r.Field<string>("procfee"))), procedures = "{\"procedure_fee\":\"" + b.g.Sum(r => Convert.ToDecimal(r.Field<string>("procfee"))).ToString() + "\",\"code\":\"" + b.row.Field<string>("code") + "\",\"description\":" + JsonConvert.ToString(b.row.Field<string>("description")) + ",\"is_hygiene\":\"" + b.row.Field<string>("is_hygiene")+ "\"}" }).Distinct().ToDataTable();
 
             // Second grouping folds the per-procedure rows into one row per appointment: total_fee
             // adds the procedure totals, and the procedure JSON objects are joined with commas so
             // they can be wrapped in brackets below.
-            DataTable newTable2 = (from r in newTableAppProcs.AsEnumerable().DefaultIfEmpty()
+            DataTable newTable2 = (from r in newTableAppProcs.AsEnumerable()
                                    group r by r["appointment_reference_id"] into g
                                    select new
                                    {
@@ -97,7 +90,7 @@ namespace DrameTia.Database.OpenDental
             var results1 = from myRow1 in dtAppointmentsList.AsEnumerable()
                           join myRow2 in dtGuarantors.AsEnumerable().DefaultIfEmpty() on (string)myRow1["patient_reference_id"] equals (string)myRow2["PatNum"]
 
-                          join myRow3 in newTable2.AsEnumerable().DefaultIfEmpty()
+                          join myRow3 in newTable2.AsEnumerable()
                           on (string)myRow1["reference_id"] equals (string)myRow3["appointment_reference_id"] into alltables
 
                           from j in alltables.DefaultIfEmpty()

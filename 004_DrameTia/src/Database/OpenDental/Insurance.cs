@@ -49,12 +49,12 @@ namespace DrameTia.Database.OpenDental
 
                 // The same window bounds appear in the benefit subqueries and on insplan, so
                 // benefits are aggregated only for the plans in this window. group_concat_max_len
-                // caps the joined benefit text at 20000 characters per plan, and MySQL cuts longer
-                // lists. Benefit objects here are assembled with CONCAT, so field values are
-                // inserted into the JSON text as they are. Zero dates (0001-01-01) are sent as
+                // is raised so MySQL does not cut a plan's joined benefit text. Benefit objects
+                // here are assembled with CONCAT_WS, so a NULL field gives an empty value and a
+                // description's quotes and backslashes are escaped. Zero dates (0001-01-01) are sent as
                 // NULL. A plan counts as family when any of its benefits has CoverageLevel 2.
                 var value = DataConnection.ExecuteQuery(
-                    $@"SET group_concat_max_len = 20000;
+                    $@"SET group_concat_max_len = 4294967295;
                     SELECT DISTINCT
                     iplan.plannum                                   AS reference_id,
                     iplan.groupname                                 AS group_name,
@@ -92,12 +92,12 @@ namespace DrameTia.Database.OpenDental
 	                    FROM(
 		                    SELECT plannum, family_plan,
 
-			                    CONCAT(
+			                    CONCAT_WS('',
 				                    '{{""FromCode"":""',FromCode,
 				                    '"",""ToCode"":""',ToCode,
 				                    '"",""Percent"":""',Percent,
 				                    '"",""PlanBenefitLimit"":""',Amount,
-				                    '"",""CatDescription"":""',Description,
+				                    '"",""CatDescription"":""',REPLACE(REPLACE(Description, '\\', '\\\\'), '""', '\\""'),
 				                    '"",""BenefitType"":""', BenefitType,
 				                    '"",""benefit_time_period"":""', benefit_time_period,
 				                    '"",""benefit_coverage_level"":""', benefit_coverage_level,
@@ -161,7 +161,7 @@ namespace DrameTia.Database.OpenDental
 			                    LEFT JOIN (SELECT CovCatNum, Description, IsHidden FROM covcat) AS benefit_cat ON benefit_cat.covcatnum = b.covcatnum
 			                    LEFT JOIN (SELECT CovCatNum, FromCode, ToCode FROM covspan) AS benefit_codes ON benefit_codes.covcatnum = b.covcatnum
 			                    LEFT JOIN procedurecode AS pcodes ON pcodes.CodeNum = b.codenum
-		                    WHERE IsHidden != 1
+		                    WHERE (IsHidden != 1 OR IsHidden IS NULL)
                             AND b.plannum BETWEEN {startNum} AND {startNum + multiples}
 
 		                    )AS results
@@ -174,6 +174,10 @@ namespace DrameTia.Database.OpenDental
                     WHERE iplan.plannum BETWEEN {startNum} AND {startNum + multiples}",
 
                     SyncSettings.GarleVan.PageSize, "Insurance" + CurrentClinic.ToString(), "/api/opendental/insurance", false, true, 0,null, office.id);
+
+                // The advance uses the step the window was read with. For example, if the 0–100
+                // window is empty, the next window starts at 100 and spans 200.
+                startNum = startNum + multiples;
 
                 // An empty window doubles the step, so sparse plan-number ranges are crossed in
                 // fewer queries.
@@ -188,10 +192,6 @@ namespace DrameTia.Database.OpenDental
                 {
                     return false;
                 }
-
-                // The advance uses the step after any doubling. For example, if the 0–100 window
-                // is empty, the step becomes 200 and the next window starts at 200.
-                startNum = startNum + multiples;
             }
 
            
@@ -218,7 +218,7 @@ namespace DrameTia.Database.OpenDental
             // LastInsuranceUpdate becomes an empty string, which makes the filter compare against
             // ''.
             var value = DataConnection.ExecuteQuery(
-                $@"SET group_concat_max_len = 20000;
+                $@"SET group_concat_max_len = 4294967295;
                     SELECT DISTINCT
                     iplan.plannum AS reference_id,
                     iplan.groupname AS group_name,
@@ -326,7 +326,7 @@ namespace DrameTia.Database.OpenDental
 			                    LEFT JOIN (SELECT CovCatNum, Description, IsHidden FROM covcat) AS benefit_cat ON benefit_cat.covcatnum = b.covcatnum
 			                    LEFT JOIN (SELECT CovCatNum, FromCode, ToCode FROM covspan) AS benefit_codes ON benefit_codes.covcatnum = b.covcatnum
 			                    LEFT JOIN procedurecode AS pcodes ON pcodes.CodeNum = b.codenum
-		                    WHERE IsHidden != 1
+		                    WHERE (IsHidden != 1 OR IsHidden IS NULL)
 		                    )AS results
 	                    ) AS details
 	                    GROUP BY plannum

@@ -136,7 +136,7 @@ namespace DrameTia.Database.OpenDental
 											                    LEFT JOIN (SELECT CovCatNum, Description, IsHidden FROM covcat) AS benefit_cat ON benefit_cat.covcatnum = b.covcatnum
 											                    LEFT JOIN (SELECT CovCatNum, FromCode, ToCode FROM covspan) AS benefit_codes ON benefit_codes.covcatnum = b.covcatnum
 											                    LEFT JOIN procedurecode AS pcodes ON pcodes.CodeNum = b.codenum
-										                    WHERE IsHidden != 1
+										                    WHERE (IsHidden != 1 OR IsHidden IS NULL)
 
 		                    ) AS plan_benefits ON plan_benefits.plannum = iplan.PlanNum
 		                    LEFT JOIN carrier AS carrier ON carrier.CarrierNum = iplan.carriernum
@@ -169,7 +169,7 @@ namespace DrameTia.Database.OpenDental
 											                    LEFT JOIN (SELECT CovCatNum, Description, IsHidden FROM covcat) AS benefit_cat ON benefit_cat.covcatnum = b.covcatnum
 											                    LEFT JOIN (SELECT CovCatNum, FromCode, ToCode FROM covspan) AS benefit_codes ON benefit_codes.covcatnum = b.covcatnum
 											                    LEFT JOIN procedurecode AS pcodes ON pcodes.CodeNum = b.codenum
-										                    WHERE IsHidden != 1
+										                    WHERE (IsHidden != 1 OR IsHidden IS NULL)
 
 		                    ) AS plan_benefits ON plan_benefits.plannum = iplan.PlanNum
 		                    LEFT JOIN carrier AS carrier ON carrier.CarrierNum = iplan.carriernum
@@ -446,7 +446,7 @@ namespace DrameTia.Database.OpenDental
 											                        LEFT JOIN (SELECT CovCatNum, Description, IsHidden FROM covcat) AS benefit_cat ON benefit_cat.covcatnum = b.covcatnum
 											                        LEFT JOIN (SELECT CovCatNum, FromCode, ToCode FROM covspan) AS benefit_codes ON benefit_codes.covcatnum = b.covcatnum
 											                        LEFT JOIN procedurecode AS pcodes ON pcodes.CodeNum = b.codenum
-										                        WHERE IsHidden != 1
+										                        WHERE (IsHidden != 1 OR IsHidden IS NULL)
 
 		                        ) AS plan_benefits ON plan_benefits.plannum = iplan.PlanNum
 		                        LEFT JOIN carrier AS carrier ON carrier.CarrierNum = iplan.carriernum
@@ -479,7 +479,7 @@ namespace DrameTia.Database.OpenDental
 											                        LEFT JOIN (SELECT CovCatNum, Description, IsHidden FROM covcat) AS benefit_cat ON benefit_cat.covcatnum = b.covcatnum
 											                        LEFT JOIN (SELECT CovCatNum, FromCode, ToCode FROM covspan) AS benefit_codes ON benefit_codes.covcatnum = b.covcatnum
 											                        LEFT JOIN procedurecode AS pcodes ON pcodes.CodeNum = b.codenum
-										                        WHERE IsHidden != 1
+										                        WHERE (IsHidden != 1 OR IsHidden IS NULL)
 
 		                        ) AS plan_benefits ON plan_benefits.plannum = iplan.PlanNum
 		                        LEFT JOIN carrier AS carrier ON carrier.CarrierNum = iplan.carriernum

@@ -204,11 +204,10 @@ namespace DrameTia.Database.OpenDental
                         if (includeMissingPatients) SQLiteStorage.ImportDataToSQLiteDatabase("MissingLogResults", tempmissedtable);
 
                         // A log line counts as a missed appointment when it holds "D9986" or ",
-                        // Broke". Grouping by patient, text and last visit merges identical log
-                        // lines, so missed_appts counts repeats of the same text within one group
-                        // rather than distinct texts per patient.
+                        // Broke". Grouping by patient and last visit gives one row per patient,
+                        // whose missed_appts counts all of its log lines.
                         apptsmissedRaw = tempmissedtable.AsEnumerable().Where(dr => dr["logtext"].ToString().Contains("D9986") || dr["logtext"].ToString().Contains(", Broke")).Select(dr => new { patnum = dr["patnum"], logtext = dr["logtext"], last_visit = dr["last_visit"] })
-                        .GroupBy(g => new { g.patnum, g.logtext, g.last_visit })
+                        .GroupBy(g => new { g.patnum, g.last_visit })
                         .Select(g => new { patnum = g.Key.patnum, missed_appts = g.Count(), last_visit = g.Key.last_visit }).ToDataTable();
 
 

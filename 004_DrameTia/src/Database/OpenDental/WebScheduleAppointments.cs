@@ -59,7 +59,7 @@ namespace DrameTia.Database.OpenDental
             if (office.SoftwareName.ToLower() == "opendental")
             {
                 Program.WriteLine("Updating Appointments for OpenDental");
-                if(list.Count >= 1)
+                if(list != null && list.Count >= 1)
                 {
                     for (int x = 0; x < list.Count; x++)
                     {

@@ -37,9 +37,8 @@ namespace DrameTia.Database.ParseFile
         {
             dynamic settings = null;
 
-            // Only an array with two or more definitions is searched. Zero or one definition
-            // returns null.
-            if (TableDefinitions.Count > 1)
+            // An array with no definitions returns null.
+            if (TableDefinitions.Count > 0)
             {
                 // The search works on a parsed copy, so changes to the returned settings never
                 // reach TableDefinitions.
@@ -81,8 +80,8 @@ namespace DrameTia.Database.ParseFile
                 return null;
             }
 
-            // When VersionDifferences is present, only the returned settings get the per-version
-            // LineLength and Offset. The static wrapValue and offset keep their earlier values.
+            // When VersionDifferences holds this version, its LineLength and Offset replace the
+            // table's, for the returned settings and the static read geometry alike.
             if (IsPropertyExist(settings, "VersionDifferences"))
             {
                 // The version's dots become underscores to form the key, so 6.2.1 is looked up as
@@ -96,11 +95,9 @@ namespace DrameTia.Database.ParseFile
                     Program.WriteLine("Adapted Table startingPosition", true);
                 }
             }
-            else
-            {
-                wrapValue = settings.LineLength;
-                offset = settings.Offset;
-            }
+            wrapValue = settings.LineLength;
+            offset = settings.Offset;
+            limit = settings.LineLength * totalRecords;
 
             Program.WriteLine("Table Configuration Data Loaded", true);
             return settings;

@@ -126,10 +126,8 @@ namespace DrameTia.Database.ParseFile
                         else
                         { RecordOffset = (LoopLength * (recordNo / recordsInBuffer)); }
 
-                        // BufferStartingPosition is increased by each slice's RecordOffset and is
-                        // never reset inside this loop, so it adds up across slices instead of
-                        // pointing at each slice's own file position.
-                        BufferStartingPosition += RecordOffset;
+                        // Each slice's own file position: the buffer's start plus the slice's offset.
+                        BufferStartingPosition = Convert.ToInt32(TableData.Offset + BufferdataOffset) + RecordOffset;
                         var ProcessData = rawdata.ToArray().Skip(RecordOffset).Take(LoopLength).ToArray();
 
                         tblTemp.Clear();

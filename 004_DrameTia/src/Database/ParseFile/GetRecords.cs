@@ -55,6 +55,7 @@ namespace DrameTia.Database.ParseFile
                 DataRow tmpCommandRow = TempTable.NewRow();
                 bool Limitrow = false;
                 bool RowHasData = false;
+                bool RowBeforeLimit = false;
                 foreach (var mappedColumn in TableData.data)
                 {
                     // Limitrow stays true for every column after the first match, not just the
@@ -134,14 +135,10 @@ namespace DrameTia.Database.ParseFile
                                         if (Limitrow && finalDT < DateTime.ParseExact(LimitArg, "M/d/yyyy", CultureInfo.InvariantCulture))
                                         {
                                             Program.WriteLine("Limit Match Found", false, 1, false);
-                                            j = 0;
-                                            // Resets j and skips to the next mapped column. Later
-                                            // columns then overwrite the row from index 0 and
-                                            // RowHasData may still be set, so the row is not
-                                            // simply discarded. LimitArg must parse as M/d/yyyy,
-                                            // or the catch below logs the error and the column is
-                                            // left unset.
-                                            continue;
+                                            // The row is dropped below. LimitArg must parse as
+                                            // M/d/yyyy, or the catch below logs the error and the
+                                            // column is left unset.
+                                            RowBeforeLimit = true;
                                         }
                                         string newDate = finalDT.ToString("yyyy-MM-dd");
                                         tmpCommandRow[j] = newDate;
@@ -229,7 +226,7 @@ namespace DrameTia.Database.ParseFile
                     }   
                     j++;
                 }
-                if(RowHasData) {
+                if(RowHasData && !RowBeforeLimit) {
                     TempTable.Rows.Add(tmpCommandRow);
                 }
                 

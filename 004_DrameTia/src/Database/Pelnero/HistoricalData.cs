@@ -440,7 +440,7 @@ namespace DrameTia.Database.Pelnero
                 }
 
                 // The sync time is recorded only after the upload response holds no "error".
-                SyncSuccess.Sync("historical_appointments", syncDate,0,0,1);
+                SyncSuccess.Sync("historical_appointments", syncDate,0,0,CurrentClinic);
                 return true;
             }
             // Fee-bearing procedure JSON from the procedure log, keyed by procid. It is joined
@@ -544,7 +544,7 @@ namespace DrameTia.Database.Pelnero
                 DTResultsAll.Merge(DTResultsAll2);
             Program.WriteLine("Historical Stage 8. Rows: " + DTResultsAll.Rows.Count, false, 5, false);
             // Collects every JSON fragment per appointment into one comma-separated string. Empty
-            // fragments produce doubled or edge commas, which are trimmed below.
+            // fragments produce runs of commas or edge commas, which are trimmed below.
             var dtProcedureCodes = CustomLINQtoDataSetMethods.ToDataTable(DTResultsAll.AsEnumerable()
                 .GroupBy(g=> g["reference_id"])
                 .Select(s =>
@@ -574,7 +574,7 @@ namespace DrameTia.Database.Pelnero
                         total_fee = b.t1["total_fee"],
                         procedures = oj == null
                             ? null
-                            : "[" + Regex.Replace(oj["procedures"].ToString().Replace(",,", ","), "(^,)|(,$)", string.Empty) +
+                            : "[" + Regex.Replace(Regex.Replace(oj["procedures"].ToString(), ",{2,}", ","), "(^,)|(,$)", string.Empty) +
                               "]"
                     }).Distinct());
 
@@ -590,7 +590,7 @@ namespace DrameTia.Database.Pelnero
             }
 
 
-            SyncSuccess.Sync("historical_appointments", syncDate, 0, 0, 1);
+            SyncSuccess.Sync("historical_appointments", syncDate, 0, 0, CurrentClinic);
             return true;
         }
     }

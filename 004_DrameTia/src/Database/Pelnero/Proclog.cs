@@ -228,12 +228,8 @@ namespace DrameTia.Database.Pelnero
                         // failure.
                         return false;
                     }
-                    // Returns right after the first window, so only guarantor ids 0 through 10000
-                    // are processed on any call.
-                    return true;
                 }
             }
-            // Reached only when proclogstatus is false.
             return true;
         }
 

@@ -149,6 +149,8 @@ namespace DrameTia.Database.PracticeWorks
         /// </summary>
         public static bool UpdateAppointments(bool initialSync = false, int CurrentClinic = 1)
         {
+            // The upper bound rolls forward with each run.
+            thirtyDays = DateTime.Now.AddDays(30).ToString("yyyy-MM-dd");
             String lastUpdate = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
             if (Config.stopProcess)
@@ -207,8 +209,8 @@ namespace DrameTia.Database.PracticeWorks
 
         public static DataTable ShortList = new DataTable();
         /// <summary>
-        /// Set once when the class is first used, so in a long-running service the upper bound
-        /// stays fixed at thirty days after that moment.
+        /// Thirty days ahead: set when the class is first used and again by each
+        /// UpdateAppointments run.
         /// </summary>
         public static string thirtyDays;
         static Appointments()

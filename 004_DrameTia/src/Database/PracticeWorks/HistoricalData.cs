@@ -12,7 +12,8 @@ namespace DrameTia.Database.PracticeWorks
     public class HistoricalData
     {
         /// <summary>
-        /// Fixed when the class is first used, like the Appointments bound, and not refreshed.
+        /// Set when the class is first used, like the Appointments bound, and again by each
+        /// UpdateAppointments run.
         /// </summary>
         public static string thirtyDays;
         static HistoricalData()
@@ -92,6 +93,8 @@ namespace DrameTia.Database.PracticeWorks
         /// </summary>
         public static bool UpdateAppointments(bool initialSync = false, int CurrentClinic = 1)
         {
+            // The upper bound rolls forward with each run.
+            thirtyDays = DateTime.Now.AddDays(30).ToString("yyyy-MM-dd");
             // Query Database ########################################
             string queryResponse1 = DataConnection.ExecuteQuery(@"SELECT ""visit id""                                AS reference_id,
                     ""patient id""                              AS patient_reference_id,

@@ -21,14 +21,13 @@ namespace DrameTia.Database.PracticeWorks
 				return true;
 			}
 
-            // group_concat_max_len is raised to 20000 in the same batch because GROUP_CONCAT
-            // silently truncates a plan's benefit list at that length. A plan with many benefit
-            // rows beyond it would get a cut-off, unparseable benefits string. Each benefit object
-            // is built by CONCAT with no escaping, so a Description holding a double quote also
-            // yields invalid JSON. Here the benefits are comma-joined objects without enclosing
-            // brackets.
+            // group_concat_max_len is raised in the same batch because GROUP_CONCAT silently
+            // truncates a plan's benefit list at its limit. Each benefit object is built by
+            // CONCAT_WS, so a NULL field gives an empty value, and a Description's quotes and
+            // backslashes are escaped. Here the benefits are comma-joined objects without
+            // enclosing brackets.
             if (DataConnection.ExecuteQuery
-			(@"SET group_concat_max_len = 20000;
+			(@"SET group_concat_max_len = 4294967295;
                     SELECT DISTINCT
                     iplan.plannum                                   AS reference_id,
                     iplan.groupname                                 AS group_name,
@@ -66,12 +65,12 @@ namespace DrameTia.Database.PracticeWorks
 	                    FROM(
 		                    SELECT plannum, family_plan,
 
-			                    CONCAT(
+			                    CONCAT_WS('',
 				                    '{""FromCode"":""',FromCode,
 				                    '"",""ToCode"":""',ToCode,
 				                    '"",""Percent"":""',Percent,
 				                    '"",""PlanBenefitLimit"":""',Amount,
-				                    '"",""CatDescription"":""',Description,
+				                    '"",""CatDescription"":""',REPLACE(REPLACE(Description, '\\', '\\\\'), '""', '\\""'),
 				                    '"",""BenefitType"":""', BenefitType,
 				                    '"",""benefit_time_period"":""', benefit_time_period,
 				                    '"",""benefit_coverage_level"":""', benefit_coverage_level,
@@ -135,7 +134,7 @@ namespace DrameTia.Database.PracticeWorks
 		                    LEFT JOIN (SELECT CovCatNum, Description, IsHidden FROM covcat) AS benefit_cat ON benefit_cat.covcatnum = b.covcatnum
 		                    LEFT JOIN (SELECT CovCatNum, FromCode, ToCode FROM covspan) AS benefit_codes ON benefit_codes.covcatnum = b.covcatnum
 		                    LEFT JOIN procedurecode AS pcodes ON pcodes.CodeNum = b.codenum
-	                    WHERE IsHidden != 1
+	                    WHERE (IsHidden != 1 OR IsHidden IS NULL)
 	                    )AS results
                     ) AS details
 
@@ -171,7 +170,7 @@ namespace DrameTia.Database.PracticeWorks
 			// are doubled and single quotes doubled before the value is placed inside the quoted
 			// literal, so a quote in the text cannot end the literal early.
 			if (DataConnection.ExecuteQuery
-			(@"SET group_concat_max_len = 20000;
+			(@"SET group_concat_max_len = 4294967295;
                     SELECT DISTINCT
                     iplan.plannum AS reference_id,
                     iplan.groupname AS group_name,
@@ -279,7 +278,7 @@ namespace DrameTia.Database.PracticeWorks
 		                    LEFT JOIN (SELECT CovCatNum, Description, IsHidden FROM covcat) AS benefit_cat ON benefit_cat.covcatnum = b.covcatnum
 		                    LEFT JOIN (SELECT CovCatNum, FromCode, ToCode FROM covspan) AS benefit_codes ON benefit_codes.covcatnum = b.covcatnum
 		                    LEFT JOIN procedurecode AS pcodes ON pcodes.CodeNum = b.codenum
-	                    WHERE IsHidden != 1
+	                    WHERE (IsHidden != 1 OR IsHidden IS NULL)
 	                    )AS results
                     ) AS details
 	                    GROUP BY plannum

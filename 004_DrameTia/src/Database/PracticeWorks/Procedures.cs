@@ -32,6 +32,8 @@ namespace DrameTia.Database.PracticeWorks
                     WHERE  transid >0 AND a.Date >= '" + SyncSettings.GarleVan.MinimumRecordDate + @"'
                     AND procnames.""Medical code"" IS NOT NULL",
                             100000, "ProceduresPrep", "/api/practicemanagement/appointments/procedures prep", true, false);
+            // A failed query returns its status, not rows.
+            if (response == "Error" || response == "TryAgain") { return false; }
 
             Office ThisOffice = Office.GetOffice(1);
             DataTable dtSchema = DatabaseTools.ToDataTable(response);

@@ -130,9 +130,8 @@ namespace DrameTia.Database.ParseFile.DataAlterations
 
                 try
                 {
-                    // The int is range-checked into Int16, so 8000 to FFFF throw instead of
-                    // turning negative, and return "Not Valid".
-                    retVal = Convert.ToInt16(Convert.ToInt16(int.Parse(incomingData, NumberStyles.AllowHexSpecifier))).ToString();
+                    // Four hex digits parse as a signed 16-bit value, so 8000 to FFFF are negative.
+                    retVal = short.Parse(incomingData, NumberStyles.AllowHexSpecifier).ToString();
                 }
                 catch (Exception exc)
                 {
@@ -158,7 +157,7 @@ namespace DrameTia.Database.ParseFile.DataAlterations
 
                 try
                 {
-                    retVal = Convert.ToInt16(Convert.ToInt16(int.Parse(incomingData, NumberStyles.AllowHexSpecifier))).ToString();
+                    retVal = short.Parse(incomingData, NumberStyles.AllowHexSpecifier).ToString();
                 }
                 catch (Exception exc)
                 {

@@ -9,11 +9,11 @@ namespace DrameTia.Database.ParseFile.DataAlterations
     class DateTimeConversions
     {
         /// <summary>
-        /// Shared and mutable. getDateTime's three-byte branch, getDTXDate and setDTXDate reassign
-        /// it, and later calls to every method that reads it then count from that origin. The
-        /// literals are parsed with the current culture.
+        /// Shared origin of the two-, four- and seven-byte dates. getDateTime's three-byte branch,
+        /// getDTXDate and setDTXDate count from DTXOriginDate instead.
         /// </summary>
         public static DateTime OriginDate = Convert.ToDateTime("01-01-1850");
+        public static readonly DateTime DTXOriginDate = new DateTime(1700, 2, 28);
         public static string getDate(byte[] incomingDataBytes)
         {
             string retVal = "";
@@ -162,7 +162,6 @@ namespace DrameTia.Database.ParseFile.DataAlterations
                 {
 					// Three bytes hold a 24-bit little-endian day count with no time and no minus
 					// one, e.g. {0x01, 0x00, 0x00} is one day after this origin.
-					OriginDate = Convert.ToDateTime("02-28-1700");
 					string hex = BitConverter.ToString(new byte[] { incomingDataBytes[2], incomingDataBytes[1], incomingDataBytes[0]}).PadLeft(4, '-');
 					string incomingData = "";
 
@@ -173,7 +172,7 @@ namespace DrameTia.Database.ParseFile.DataAlterations
 					if (days < 1)
 						return null;
 
-					stringDate = OriginDate.AddDays(days).ToShortDateString();
+					stringDate = DTXOriginDate.AddDays(days).ToShortDateString();
 					return stringDate;
 				}
 				// Any other length returns a single space, not null.
@@ -191,7 +190,6 @@ namespace DrameTia.Database.ParseFile.DataAlterations
         {
 			try
 			{
-                OriginDate = Convert.ToDateTime("02-28-1700");
 				// Bytes past the third are ignored. Fewer than three bytes throw and return null.
 				string hex = BitConverter.ToString(new byte[] { incomingDataBytes[2], incomingDataBytes[1], incomingDataBytes[0] }).PadLeft(4, '-');
 				string incomingData = "";
@@ -204,7 +202,7 @@ namespace DrameTia.Database.ParseFile.DataAlterations
 				if (days < 1)
 					return null;
 
-				DateTime test = OriginDate.AddDays(days);
+				DateTime test = DTXOriginDate.AddDays(days);
 
 				return test.ToShortDateString();
 			}
@@ -218,12 +216,10 @@ namespace DrameTia.Database.ParseFile.DataAlterations
         public static byte[] setDTXDate()
         {
             try {
-                OriginDate = Convert.ToDateTime("02-28-1700");
-                TimeSpan ts = OriginDate.Subtract(DateTime.Now);
+                TimeSpan ts = DateTime.Now.Subtract(DTXOriginDate);
 
-                // Eight bytes of a double in machine byte order. The origin precedes now, so the
-                // day count is negative.
-                return BitConverter.GetBytes(ts.TotalDays);
+                // The whole day count since the origin, little-endian, as getDTXDate reads it.
+                return BitConverter.GetBytes((int)ts.TotalDays);
             }
             catch (Exception ex)
             {

@@ -30,9 +30,9 @@ namespace DrameTia.Database.Pelnero.G4
 
             DataTable ApptList = CustomLINQtoDataSetMethods.ToDataTable(
                     (from t1 in DataQuickStore.appointments.AsEnumerable()
-                     where (string)t1["AppointmentId"] != null
+                     where t1.Field<string>("AppointmentId") != null
                      where (string)t1["AppointmentId"] != ""
-                     where (string)t1["PatientId"] != null
+                     where t1.Field<string>("PatientId") != null
                      where (string)t1["PatientId"] != ""
                      select new
                      {
@@ -71,9 +71,8 @@ namespace DrameTia.Database.Pelnero.G4
                 catch (Exception e)
                 {
                     Program.WriteLine("Error converting: " + Scheduling.LastUpdate + " to a date for: UpdateAppointments. Error: " + e.Message);
-                    // The fallback keeps the same unparsable value, so the ParseExact of dateLimit
-                    // below throws on it.
-                    dateLimit = Scheduling.LastUpdate;
+                    // Falls back to the minimum record date.
+                    dateLimit = SyncSettings.GarleVan.MinimumRecordDate;
                 }
             }
 

@@ -40,6 +40,7 @@ namespace DrameTia.Database.Pelnero.G4
             // Keeps only appointments starting after the configured minimum record date; both
             // sides must be in yyyy-MM-dd HH:mm:ss.
             dtApptIdList = (from t1 in dtQuickLoad.AsEnumerable()
+                            where (string)t1["start_at"] != ""
                             where DateTime.ParseExact((string)t1["start_at"], "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) > DateTime.ParseExact(dateLimit, "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture)
                             select new
                             {

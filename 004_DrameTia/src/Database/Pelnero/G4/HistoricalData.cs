@@ -40,14 +40,13 @@ namespace DrameTia.Database.Pelnero.G4
             // are copied into each. start_at is built only when Date, a space and Time together
             // exceed 15 characters. A blank Time gives 11 characters and an empty start_at.
             // "2000-01-02 9:05:00 AM" becomes "2000-01-02 09:05:00". The Date filter compares a
-            // midnight date with MinDate, which has a time of day. So if MinDate is 14:00 on some
-            // day, appointments on that same day fail the strict '>' and are skipped. Status 100
-            // rows are never sent. Slots whose CodeId is blank or "0" are dropped after the
-            // fan-out. CodeIndex is then removed and Distinct runs again, so the same code in two
+            // midnight date with MinDate's day, so appointments on MinDate's own day are kept.
+            // Status 100 rows are never sent. Slots whose CodeId is blank or "0" are dropped after
+            // the fan-out. CodeIndex is then removed and Distinct runs again, so the same code in two
             // slots of one appointment leaves one row.
             DataTable appointments = DataQuickStore.appointments.AsEnumerable()
                 .Where(t1 => !string.IsNullOrEmpty((string)t1["Date"]))
-                .Where(t1 => DateTime.ParseExact((string)t1["Date"], "yyyy-MM-dd", CultureInfo.InvariantCulture) > DateTime.ParseExact(MinDate, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture))
+                .Where(t1 => DateTime.ParseExact((string)t1["Date"], "yyyy-MM-dd", CultureInfo.InvariantCulture) >= DateTime.ParseExact(MinDate, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture).Date)
                 .Where(t1 => Convert.ToInt32(t1["Status"]) != 100) // if 100, dont sync.
                 .SelectMany(row => new[]
                 {
@@ -85,7 +84,7 @@ namespace DrameTia.Database.Pelnero.G4
             // is_hygiene "1", anything else as "0".
             DataTable ProcedureCodes = (from t1 in DataQuickStore.proclog.AsEnumerable()
                                         .Where(t1 => !string.IsNullOrEmpty((string)t1["Date"]))
-                                        .Where(t1 => DateTime.ParseExact((string)t1["Date"], "yyyy-MM-dd", CultureInfo.InvariantCulture) > DateTime.ParseExact(MinDate, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture))
+                                        .Where(t1 => DateTime.ParseExact((string)t1["Date"], "yyyy-MM-dd", CultureInfo.InvariantCulture) >= DateTime.ParseExact(MinDate, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture).Date)
                                         .Where(t1 => (string)t1["ProcCodeId"] != "0")
                                         join CodeNames in procedures.AsEnumerable()
                                         on (string)t1["ProcCodeId"] equals (string)CodeNames["CodeId"] into lc
@@ -94,7 +93,7 @@ namespace DrameTia.Database.Pelnero.G4
                                         {
                                             ProcedureId = t1["ProcedureId"].ToString(),
                                             CodeId = "",
-                                            procedures = "{\"code\":\"" + oj["ADACode"].ToString() + "\",\"description\":\"" + oj["Description"].ToString() + "\",\"procedure_fee\":\"" + t1["Amount"].ToString() + "\",\"is_hygiene\":\"" + (oj["Category"].ToString() == "2" ? 1 : 0).ToString() + "\"}",
+                                            procedures = "{\"code\":\"" + oj["ADACode"].ToString() + "\",\"description\":" + Newtonsoft.Json.JsonConvert.ToString(oj["Description"].ToString()) + ",\"procedure_fee\":\"" + t1["Amount"].ToString() + "\",\"is_hygiene\":\"" + (oj["Category"].ToString() == "2" ? 1 : 0).ToString() + "\"}",
                                             procedures0 = ""
                                         }).ToDataTable();
 
@@ -102,7 +101,7 @@ namespace DrameTia.Database.Pelnero.G4
             // log rows so both lookups can run against one table. Which key column is filled tells
             // the two kinds apart.
             DataTable ProcedureCodes2 = procedures.AsEnumerable()
-                                        .Select(t1 => new { ProcedureId = "", CodeId = t1["CodeId"].ToString(), procedures = "", procedures0 = "{\"code\":\"" + t1["ADACode"].ToString() + "\",\"description\":\"" + t1["Description"].ToString() + "\",\"procedure_fee\":\"\",\"is_hygiene\":\"" + (t1["Category"].ToString() == "2" ? 1 : 0).ToString() + "\"}" })
+                                        .Select(t1 => new { ProcedureId = "", CodeId = t1["CodeId"].ToString(), procedures = "", procedures0 = "{\"code\":\"" + t1["ADACode"].ToString() + "\",\"description\":" + Newtonsoft.Json.JsonConvert.ToString(t1["Description"].ToString()) + ",\"procedure_fee\":\"\",\"is_hygiene\":\"" + (t1["Category"].ToString() == "2" ? 1 : 0).ToString() + "\"}" })
                                         .ToDataTable();
             // The merged table has the schema of the catalog rows, and the log rows are appended
             // to it. Both anonymous types share the same four column names, so the columns line
@@ -181,7 +180,7 @@ namespace DrameTia.Database.Pelnero.G4
                                                 start_at = p["start_at"],
                                                 appointment_length = p["appointment_length"],
                                                 total_fee = p["total_fee"],
-                                                procedures = (b == null ? null : "[" + Regex.Replace(b["procedures"].ToString().Replace(",,", ","), "(^,)|(,$)", string.Empty) + "]"),
+                                                procedures = (b == null ? null : "[" + Regex.Replace(Regex.Replace(b["procedures"].ToString(), ",{2,}", ","), "(^,)|(,$)", string.Empty) + "]"),
                                             }).Distinct().ToDataTable();
                   
                    // The inner join drops appointments whose patient is not in PatientIdList. If a

@@ -80,10 +80,13 @@ namespace DrameTia.Database.Pelnero.G4
 				}).Distinct().ToDataTable(); ;
 
 			// Uploads in batches of 500 rows.
-			DatabaseTools.GenericReader(null, 500, "/api/opendental/patient_accounting", 0, false, true, "", patient_accounting, "patient_accounting");
+			if (DatabaseTools.GenericReader(null, 500, "/api/opendental/patient_accounting", 0, false, true, "", patient_accounting, "patient_accounting") == "Error")
+			{
+				return false;
+			}
 
 			// The sync is stamped with the time taken before reading, so changes made during the
-			// run fall after it and are sent next time.
+			// run fall after it and are sent next time; a failed upload is not stamped.
 			SyncSuccess.Sync("patient_accounting", startTime);
 			return true;
 		}

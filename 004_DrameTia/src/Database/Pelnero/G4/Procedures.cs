@@ -178,13 +178,13 @@ namespace DrameTia.Database.Pelnero.G4
                 }).ToDataTable();
 
 
-                // This is an inner join, so a CodeType "1" slot with no matching log entry is
-                // dropped. Because of that, the null checks on log never take effect. A
-                // ProcedureId that appears in several log rows yields one row per match.
+                // A left join: a CodeType "1" slot with no matching log entry keeps its row with
+                // code and amount "0". A ProcedureId that appears in several log rows yields one
+                // row per match.
                 var codedataset2 = from b in ProcIdsWithCodes.AsEnumerable()
                                    join logCode in procLogInfoBuild
                                    on (string)b["CodeId"] equals (string)logCode["ProcedureId"] into lc
-                                   from log in lc
+                                   from log in lc.DefaultIfEmpty()
                                    select new
                                    {
                                        reference_id = b["reference_id"],

@@ -95,7 +95,7 @@ namespace DrameTia.Database.Pelnero.G4
                     last_name = row["last_name"],
                     first_name = row["first_name"],
                     credentials = row["credentials"],
-                    color = row["color"].ToString().Length > 0 ? row["color"] : ""
+                    color = row["colorvalue"].ToString().Length > 0 ? row["colorvalue"] : ""
                 }).Distinct().ToDataTable();
 
                 // Rejoining with RSC_DAT makes the Type field available, and only resources of

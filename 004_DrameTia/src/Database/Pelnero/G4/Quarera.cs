@@ -36,8 +36,8 @@ namespace DrameTia.Database.Pelnero.G4
                     // minus missed over total, e.g. 2 missed of 8 gives 0.75, and a patient with
                     // no appointments gets 0 instead of dividing by zero.
                     DataTable dtParsedAppt = dtParsePatDat.AsEnumerable().GroupJoin(dtParseAppt.AsEnumerable(),
-                        t1 => Convert.ToInt32(t1["PatientId"]),
-                        t2 => Convert.ToInt32(t2["PatientId"]),
+                        t1 => (string)t1["PatientId"],
+                        t2 => (string)t2["PatientId"],
                         (t1, tableGroup) =>
                         new
                         {

@@ -37,21 +37,20 @@ namespace DrameTia.Database.Pelnero.G4
             // rows are matched separately below.
             EnumerableRowCollection<DataRow> rectype2 = rectype.AsEnumerable().Where(t2 => ((string)t2["PatId"] == "0"));
 
-            DataTable table2 = rectype2.CopyToDataTable();
+            DataTable table2 = rectype2.Any() ? rectype2.CopyToDataTable() : rectype.Clone();
 
             DataTable recalls = null;
 
             if (initialSync == true)
             {
                 // Both joins are left joins: the shared type keyed by RecallId wins, then a row
-                // from the RECTYPE table with the same PatId, else empty strings. One recall can
-                // yield several rows when that PatId matches several RECTYPE rows. Distinct only
-                // drops rows whose fields are all identical.
+                // from the RECTYPE table with the same PatId and RecallId, else empty strings.
+                // Distinct only drops rows whose fields are all identical.
                 recalls = CustomLINQtoDataSetMethods.ToDataTable(
                     (from t1 in recpend.AsEnumerable()
                      join t2 in table2.AsEnumerable() on (string)t1["RecallId"] equals (string)t2["RecallId"] into t2r
                      from recallType in t2r.DefaultIfEmpty()
-                     join t2r2 in rectype.AsEnumerable() on (string)t1["PatId"] equals (string)t2r2["PatId"] into t2r21
+                     join t2r2 in rectype.AsEnumerable() on new { PatId = (string)t1["PatId"], RecallId = (string)t1["RecallId"] } equals new { PatId = (string)t2r2["PatId"], RecallId = (string)t2r2["RecallId"] } into t2r21
                      from recallType2 in t2r21.DefaultIfEmpty()
                      select new
                      {
@@ -74,7 +73,7 @@ namespace DrameTia.Database.Pelnero.G4
                         (from t1 in recpend.AsEnumerable()
                          join t2 in table2.AsEnumerable() on (string)t1["RecallId"] equals (string)t2["RecallId"] into t2r
                          from recallType in t2r.DefaultIfEmpty()
-                         join t2r2 in rectype.AsEnumerable() on (string)t1["PatId"] equals (string)t2r2["PatId"] into t2r21
+                         join t2r2 in rectype.AsEnumerable() on new { PatId = (string)t1["PatId"], RecallId = (string)t1["RecallId"] } equals new { PatId = (string)t2r2["PatId"], RecallId = (string)t2r2["RecallId"] } into t2r21
                          from recallType2 in t2r21.DefaultIfEmpty()
                          where DateTime.ParseExact((string)t1["SetDate"], "yyyy-MM-dd", CultureInfo.InvariantCulture) > (TimeDate.LastUpdate.Date("1").AddDays(-5))
                          select new
