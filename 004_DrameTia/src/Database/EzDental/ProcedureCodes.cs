@@ -28,12 +28,11 @@ namespace DrameTia.Database.EzDental
 
             // Left join so every code row is kept; a code with no fee schedule row gets an empty
             // "procedures" string. Each match becomes a small JSON object string, and the hygiene
-            // flag is "1" only when ApptType parses to exactly 1, so a non-numeric ApptType
-            // throws.
+            // flag is "1" only when ApptType reads 1; a blank or non-numeric one gives "0".
             var FinalProcedureCodes = (from t1 in dataTable.AsEnumerable().DefaultIfEmpty()
                                        join t2 in feeSchedule.AsEnumerable() on (string)t1["CodeId"] equals (string)t2["ProcCodeId"] into joinedT
                                        from oj in joinedT.DefaultIfEmpty()
-                                       select new { ProcCodeId = t1["CodeId"], procedures = (oj == null) ? "" : "{\"procedure_fee\":\"" + oj["Amt"] + "\",\"FeeSchedId\":\"" + oj["FeeSchedId"] + "\",\"is_hygiene\":\"" + ((Convert.ToDouble((string)t1["ApptType"]) == 1) ? "1" : "0") + "\"}" }).Distinct().ToDataTable();
+                                       select new { ProcCodeId = t1["CodeId"], procedures = (oj == null) ? "" : "{\"procedure_fee\":\"" + oj["Amt"] + "\",\"FeeSchedId\":\"" + oj["FeeSchedId"] + "\",\"is_hygiene\":\"" + (((string)t1["ApptType"] == "1") ? "1" : "0") + "\"}" }).Distinct().ToDataTable();
 
             // Groups per code and joins its JSON fragments with commas, e.g. two schedules give
             // "{...},{...}". A code with no fee schedule row gives an empty string here, not "0".
@@ -48,7 +47,7 @@ namespace DrameTia.Database.EzDental
             var procedureCodes = (from t1 in dataTable.AsEnumerable()
                                   join t2 in feeSchedleList.AsEnumerable() on (string)t1["CodeId"] equals (string)t2["ProcCodeId"] into joinedT
                                   from oj in joinedT.DefaultIfEmpty()
-                                  select new { ADACode = t1["ADACode"], AbbrevDesc = t1["AbbrevDesc"], Description = t1["Description"], hygiene = (Convert.ToDouble((string)t1["ApptType"]) == 1) ? "1" : "0", fee_schedule_data = (oj == null) ? "0" : oj["fee_schedule_data"] }).Distinct().ToDataTable();
+                                  select new { ADACode = t1["ADACode"], AbbrevDesc = t1["AbbrevDesc"], Description = t1["Description"], hygiene = ((string)t1["ApptType"] == "1") ? "1" : "0", fee_schedule_data = (oj == null) ? "0" : oj["fee_schedule_data"] }).Distinct().ToDataTable();
 
             // This date is computed but not used by the upload below.
             var minimumRecordDate = SyncSettings.GarleVan.MinimumRecordDate;
