@@ -149,8 +149,6 @@ namespace DrameTia.Database.PracticeWorks
         /// </summary>
         public static bool UpdateAppointments(bool initialSync = false, int CurrentClinic = 1)
         {
-            // The upper bound rolls forward with each run.
-            thirtyDays = DateTime.Now.AddDays(30).ToString("yyyy-MM-dd");
             String lastUpdate = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
 
             if (Config.stopProcess)
@@ -209,15 +207,8 @@ namespace DrameTia.Database.PracticeWorks
 
         public static DataTable ShortList = new DataTable();
         /// <summary>
-        /// Thirty days ahead: set when the class is first used and again by each
-        /// UpdateAppointments run.
+        /// Thirty days ahead of now, read anew on each use so the bound rolls forward.
         /// </summary>
-        public static string thirtyDays;
-        static Appointments()
-        {
-            var time = DateTime.Now;
-            time = time.AddDays(30);
-            thirtyDays = time.ToString("yyyy-MM-dd");
-        }
+        public static string thirtyDays => DateTime.Now.AddDays(30).ToString("yyyy-MM-dd");
     }
 }

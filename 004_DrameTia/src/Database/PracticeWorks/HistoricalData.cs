@@ -12,16 +12,9 @@ namespace DrameTia.Database.PracticeWorks
     public class HistoricalData
     {
         /// <summary>
-        /// Set when the class is first used, like the Appointments bound, and again by each
-        /// UpdateAppointments run.
+        /// Thirty days ahead of now, read anew on each use so the bound rolls forward.
         /// </summary>
-        public static string thirtyDays;
-        static HistoricalData()
-        {
-            var time = DateTime.Now;
-            time = time.AddDays(30);
-            thirtyDays = time.ToString("yyyy-MM-dd");
-        }
+        public static string thirtyDays => DateTime.Now.AddDays(30).ToString("yyyy-MM-dd");
 
         /// <summary>
         /// Full historical pull from the configured historical minimum date.
@@ -93,8 +86,6 @@ namespace DrameTia.Database.PracticeWorks
         /// </summary>
         public static bool UpdateAppointments(bool initialSync = false, int CurrentClinic = 1)
         {
-            // The upper bound rolls forward with each run.
-            thirtyDays = DateTime.Now.AddDays(30).ToString("yyyy-MM-dd");
             // Query Database ########################################
             string queryResponse1 = DataConnection.ExecuteQuery(@"SELECT ""visit id""                                AS reference_id,
                     ""patient id""                              AS patient_reference_id,
