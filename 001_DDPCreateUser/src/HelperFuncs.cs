@@ -5,6 +5,7 @@ using System.Xml;
 using System.IO;
 using Microsoft.Win32;
 using System.Data.Odbc;
+using System.Configuration;
 
 
 namespace DDPCreateUser
@@ -336,8 +337,8 @@ namespace DDPCreateUser
             string servername = GetServerMachine();
             string dbname = GetCurrentDB(); // new way of getting the type of DB you need to connect to
             // The database name comes from the last folder of the install path; the server name
-            // comes from the registry and may be empty.
-            conn.ConnectionString = "UID=ddpuser;PWD=YOUR_DB_PASSWORD;Database=" + dbname + ";host=" + servername + ";DSN=c-treeACE ODBC Driver;port=6597";
+            // comes from the registry and may be empty; the login from the settings (App.config).
+            conn.ConnectionString = "UID=" + ConfigurationManager.AppSettings["DbUserName"] + ";PWD=" + ConfigurationManager.AppSettings["DbPassword"] + ";Database=" + dbname + ";host=" + servername + ";DSN=c-treeACE ODBC Driver;port=6597";
             try
             {
                 cmd.CommandType = System.Data.CommandType.Text;
