@@ -74,6 +74,27 @@ namespace DrameTia.Tests
             }
         }
 
+        /// <summary>A data file that can't be read gives no table, and the job that reads it fails instead of sending nothing as done.</summary>
+        [Theory]
+        [InlineData(EzDental, "Locations", "GetLocations", "RSC_DAT")]
+        [InlineData(EzDental, "PatientAccounting", "GetPatientAccounting", "CLAIM")]
+        [InlineData(EzDental, "ProcedureCodes", "GetProcedureCodes", "FEESCHED")]
+        [InlineData(EzDental, "Appointments", "GetAppointments", "APPT")]
+        [InlineData(G4, "Appointments", "GetAppointments", "APPT")]
+        public void AMissingDataFileFailsTheJobThatReadsIt(string kind, string className, string method, string table)
+        {
+            using (Practice(kind))
+            {
+                WriteDaysFiles(Data);
+                Write(Data, "FEESCHED", Row("FeeId", 1, "ProcCodeId", 10, "FeeSchedId", 1, "Amt", 95.5m));
+                File.Delete(Data + table + ".DAT");
+                if (kind == G4) Database.Pelnero.G4.DataQuickStore.GetFreshData(); else Database.EzDental.DataQuickStore.GetFreshData();
+
+                var task = typeof(Program).Assembly.GetType((kind == G4 ? "DrameTia.Database.Pelnero.G4." : "DrameTia.Database.EzDental.") + className).GetMethod(method);
+                Assert.False((bool)task.Invoke(null, task.GetParameters().Select((p, i) => i == 0 ? (object)true : i == 1 ? 1 : p.DefaultValue).ToArray()));
+            }
+        }
+
         /// <summary>G4's accounting fails when the server refuses it, so the sync is not stamped.</summary>
         [Fact]
         public void G4AccountingThatTheServerRefusesFails()
@@ -163,7 +184,7 @@ namespace DrameTia.Tests
 
         private const string Prophylaxis = "[{\"code\":\"D1110\",\"description\":\"Prophylaxis\",\"procedure_fee\":\"\",\"is_hygiene\":\"0\"}]";
 
-        /// <summary>A family of two with an old appointment, one ahead, one past and one broken, their address, aging, procedure log, claim and recall.</summary>
+        /// <summary>A family of two with an old appointment, one ahead, one past and one broken, their address, aging, procedure log, claim and recall, and an operatory.</summary>
         private static void WriteDaysFiles(string data, int firstHour = 9)
         {
             DateTime today = DateTime.Today;
@@ -180,6 +201,7 @@ namespace DrameTia.Tests
             Write(Data, "PROC_CO2", Row("CodeId", 10, "ADACode", "D1110", "Description", "Prophylaxis", "ApptType", 1));
             Write(Data, "RECPEND", Row("PatId", 31, "RecallId", 1, "SetDate", today.AddDays(-2), "DueDate", today.AddMonths(5), "PriorDate", today.AddMonths(-1)), Row("PatId", 77, "RecallId", 1, "SetDate", today.AddDays(-2)));
             Write(Data, "RECTYPE", Row("RecallId", 1, "PatId", 0, "Name", "Prophy", "Qty", 6, "Status", 1));
+            Write(Data, "RSC_DAT", Row("RscId", 1, "Type", 3, "Title", "Op One"));
         }
     }
 }

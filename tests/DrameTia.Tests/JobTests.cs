@@ -81,6 +81,28 @@ namespace DrameTia.Tests
             }
         }
 
+        /// <summary>An initial sync that a stop request ends in an office's task list clears the busy flag.</summary>
+        [Theory]
+        [InlineData(OpenDental, "OpenDental.InitialSync")]
+        [InlineData(Pelnero, "Pelnero.InitialSync")]
+        [InlineData(PracticeWorks, "PracticeWorks.InitialSync")]
+        public void AStoppedInitialSyncClearsTheBusyFlag(string office, string job)
+        {
+            using (Office(office))
+            {
+                Config.stopProcess = true;
+                try
+                {
+                    Run(job);
+                    Assert.False(Config.TaskInProgress);
+                }
+                finally
+                {
+                    Config.stopProcess = false;
+                }
+            }
+        }
+
         /// <summary>
         /// Hourly leaves the schedule alone below ten errors and rebuilds it at ten; ReInitialize always
         /// rebuilds it, and every other job comes due before its next rebuild.

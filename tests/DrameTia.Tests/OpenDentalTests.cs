@@ -29,6 +29,7 @@ namespace DrameTia.Tests
         [InlineData("Patients.GetPatients CleanOld.CleanIt", "/api/practicemanagement/sync/providers", "reference_id", "1,2")]
         [InlineData("Patients.GetPatients CleanOld.CleanIt", "/api/practicemanagement/sandbox/patients", "reference_id", "1,1,2,2,3,3")]
         [InlineData("InsuranceUtilization.GetInsuranceUtilization", "/api/opendental/insurance_utilization", "patient_reference_id", "1,2,3")]
+        [InlineData("InsuranceUtilization.GetInsuranceUtilization", "/api/opendental/insurance_utilization", "primary_payments", "80,,")] // patient 2 shares patient 1's plan, not its claim
         [InlineData("UserQueries.GetUserQueries", "/api/opendental/favorite_reports_s", "LogText", "SELECT * FROM patient")]
         public void EachJobReadsTheDatabaseAndPostsItsRows(string tasks, string url, string field, string expected)
         {

@@ -33,5 +33,41 @@ namespace DrameTia.Tests
                 Assert.Equal(expected.Split(','), folder.Values(url, field).OrderBy(r => System.Array.IndexOf(expected.Split(','), r)));
             }
         }
+
+        /// <summary>Rows the practice adds beyond the sample ones are sent too.</summary>
+        [Theory]
+        [InlineData("HistoricalData.GetAppointments", "/api/opendental/historical_appointments", "reference_id", "204", // an appointment without codes
+            "INSERT INTO admin.appt (apptid, patid, provid, opid, apptdate, timehr, timemin, apptlen) VALUES (204, 3, 'ABCD', 1, CURRENT_DATE - 3, 10, 0, 30); UPDATE admin.appt SET codeid2 = 2, codetype2 = 1 WHERE apptid = 201",
+            "DELETE FROM admin.appt WHERE apptid = 204; UPDATE admin.appt SET codeid2 = 0, codetype2 = 0 WHERE apptid = 201")]
+        [InlineData("Proclog.GetProclog", "/api/pelnero/proclog", "procid", "312", // a guarantor past the first 30000
+            "INSERT INTO admin.fullproclog (procid, patid, guarid, apptid, proccodeid, codeid, chartstatus, procdate, provid, amt) VALUES (311, 30001, 30001, 0, 3, 3, 90, CURRENT_DATE - 300, 'ABCD', 70), (312, 30001, 30001, 0, 3, 3, 102, CURRENT_DATE - 5, 'ABCD', 70)",
+            "DELETE FROM admin.fullproclog WHERE procid IN (311, 312)")]
+        public void TheAddedRowsAreSent(string task, string url, string field, string expected, string add, string remove)
+        {
+            using (var folder = new ServiceFolder(Office))
+            {
+                Sql(add);
+                try
+                {
+                    Config.ShortWait = 10;
+                    Assert.True(folder.Run("DrameTia.Database.Pelnero", task));
+                    Assert.Contains(expected, folder.Values(url, field));
+                }
+                finally
+                {
+                    Sql(remove);
+                }
+            }
+        }
+
+        /// <summary>Runs SQL in the stand-in as its owner (stubs/PelneroDB/start.sh).</summary>
+        private static void Sql(string sql)
+        {
+            using (var psql = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("psql", "-h /tmp -p 6597 -U postgres -d PelneroSQL -v ON_ERROR_STOP=1 -qc \"" + sql + "\"") { UseShellExecute = false }))
+            {
+                psql.WaitForExit();
+                Assert.Equal(0, psql.ExitCode);
+            }
+        }
     }
 }

@@ -35,6 +35,9 @@ namespace DrameTia.Database.EzDental
             address = ParseFile.ETL.ParseTable("ADDRESS");
             aging = ParseFile.ETL.ParseTable("AGING_DA");
             UpdateOnly = true;
+            // Without these two tables there is nothing to populate; the jobs' tasks check for them.
+            if (appointments == null || patients == null)
+                return;
 
             PopulatePatients();
             PopulateAppointments();

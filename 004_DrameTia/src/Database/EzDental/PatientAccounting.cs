@@ -17,7 +17,7 @@ namespace DrameTia.Database.EzDental {
 
         /// <summary>
         /// Sends one row per guarantor with aging buckets, patient portion and open insurance;
-        /// returns false only when the aging table is not loaded.
+        /// returns false only when the aging or the claim table is not loaded.
         /// </summary>
         public static bool GetPatientAccounting(bool initialSync = false, int CurrentClinic = 1)
         {
@@ -47,6 +47,8 @@ namespace DrameTia.Database.EzDental {
 
             DataTable pat = DataQuickStore.patients;
             DataTable claim = ETL.ParseTable("CLAIM", false);
+            if (claim == null)
+                return false;
 
             DataTable procCo2= ETL.ParseTable("PROC_CO2", false);
 

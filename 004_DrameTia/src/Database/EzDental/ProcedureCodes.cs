@@ -25,6 +25,10 @@ namespace DrameTia.Database.EzDental
             }
 
             var feeSchedule = ETL.ParseTable("FEESCHED");
+            if (feeSchedule == null)
+            {
+                return false;
+            }
 
             // Left join so every code row is kept; a code with no fee schedule row gets an empty
             // "procedures" string. Each match becomes a small JSON object string, and the hygiene

@@ -49,7 +49,7 @@ namespace DrameTia.Database.EzDental
                                 TotalAppts = tableGroup.Count(),
                                 MissedAppts = Convert.ToInt32(table1["MissedAppt"]),
                                 MissedPercent = tableGroup.Count() > 0
-                                    ? Math.Round(1 - Convert.ToInt32(table1["MissedAppt"]) / (double) tableGroup.Count(),
+                                    ? Math.Round(Convert.ToInt32(table1["MissedAppt"]) / (double) tableGroup.Count(),
                                         2)
                                     : 0
                             }).ToDataTable();

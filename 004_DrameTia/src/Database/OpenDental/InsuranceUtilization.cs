@@ -46,8 +46,8 @@ namespace DrameTia.Database.OpenDental
                         benefit.preventative_max_percent as primary_prev_max_percent,
                         benefit.plan_max_benefit as primary_max_benefit,
                         benefit.plan_max_percent as primary_max_percent,
-                        benefit.sum_payamt as primary_payments,
-                        benefit.past_amt as primary_last_year_payments,
+                        (SELECT round(sum(inspayamt), 2) FROM claim WHERE claim.patnum = patients.patnum AND claim.plannum = p_plannum AND year (dateservice) = year (now()) AND claimtype = 'p') as primary_payments,
+                        (SELECT round(sum(inspayamt), 2) FROM claim WHERE claim.patnum = patients.patnum AND claim.plannum = p_plannum AND year (dateservice) = year ( date_sub(now(), INTERVAL 1 year) ) AND claimtype = 'p') as primary_last_year_payments,
                         CASE
                             WHEN p_plan.family_plan = 'Family'
                             THEN covered_family_members * benefit.plan_max_benefit
@@ -67,8 +67,8 @@ namespace DrameTia.Database.OpenDental
                         secondary_benefit.preventative_max_percent as secondary_prev_max_percent,
                         secondary_benefit.plan_max_benefit as secondary_max_benefit,
                         secondary_benefit.plan_max_percent as secondary_max_percent,
-                        secondary_benefit.sum_payamt as secondary_payments,
-                        secondary_benefit.past_amt as secondary_last_year_payments,
+                        (SELECT round(sum(inspayamt), 2) FROM claim WHERE claim.patnum = patients.patnum AND claim.plannum = s_plannum AND year (dateservice) = year (now()) AND claimtype = 'p') as secondary_payments,
+                        (SELECT round(sum(inspayamt), 2) FROM claim WHERE claim.patnum = patients.patnum AND claim.plannum = s_plannum AND year (dateservice) = year ( date_sub(now(), INTERVAL 1 year) ) AND claimtype = 'p') as secondary_last_year_payments,
                         CASE
                         WHEN s_plan.family_plan = 'Family'
                         THEN covered_family_members * secondary_benefit.plan_max_benefit
@@ -355,8 +355,8 @@ namespace DrameTia.Database.OpenDental
                         benefit.preventative_max_percent as primary_prev_max_percent,
                         benefit.plan_max_benefit as primary_max_benefit,
                         benefit.plan_max_percent as primary_max_percent,
-                        benefit.sum_payamt as primary_payments,
-                        benefit.past_amt as primary_last_year_payments,
+                        (SELECT round(sum(inspayamt), 2) FROM claim WHERE claim.patnum = patients.patnum AND claim.plannum = p_plannum AND year (dateservice) = year (now()) AND claimtype = 'p') as primary_payments,
+                        (SELECT round(sum(inspayamt), 2) FROM claim WHERE claim.patnum = patients.patnum AND claim.plannum = p_plannum AND year (dateservice) = year ( date_sub(now(), INTERVAL 1 year) ) AND claimtype = 'p') as primary_last_year_payments,
                         CASE
                             WHEN p_plan.family_plan = 'Family'
                             THEN covered_family_members * benefit.plan_max_benefit
@@ -376,8 +376,8 @@ namespace DrameTia.Database.OpenDental
                         secondary_benefit.preventative_max_percent as secondary_prev_max_percent,
                         secondary_benefit.plan_max_benefit as secondary_max_benefit,
                         secondary_benefit.plan_max_percent as secondary_max_percent,
-                        secondary_benefit.sum_payamt as secondary_payments,
-                        secondary_benefit.past_amt as secondary_last_year_payments,
+                        (SELECT round(sum(inspayamt), 2) FROM claim WHERE claim.patnum = patients.patnum AND claim.plannum = s_plannum AND year (dateservice) = year (now()) AND claimtype = 'p') as secondary_payments,
+                        (SELECT round(sum(inspayamt), 2) FROM claim WHERE claim.patnum = patients.patnum AND claim.plannum = s_plannum AND year (dateservice) = year ( date_sub(now(), INTERVAL 1 year) ) AND claimtype = 'p') as secondary_last_year_payments,
                         CASE
                             WHEN s_plan.family_plan = 'Family'
                             THEN covered_family_members * secondary_benefit.plan_max_benefit

@@ -184,8 +184,8 @@ namespace DrameTia.Database.ParseFile
                     throw;
                 }
 
-
-
+                // A file that could not be read gives no table, as callers check for.
+                return null;
             }
             return table;
         }

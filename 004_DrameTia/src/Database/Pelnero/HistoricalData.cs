@@ -411,10 +411,10 @@ namespace DrameTia.Database.Pelnero
                         t1["provider_reference_id"]
                 }).Distinct());
             Program.WriteLine("Historical Stage 3. Rows: " + dtHistoricalData2.Rows.Count, false, 5, false);
-            // If fewer procedure rows remain than appointments, some appointment has no codes at
-            // all, and the whole batch is sent without procedures rather than dropping those
-            // appointments.
-            if (dtHistoricalData2.Rows.Count < dt.Rows.Count)
+            // If fewer appointments have procedure rows left than there are appointments, some
+            // appointment has no codes at all, and the whole batch is sent without procedures
+            // rather than dropping those appointments.
+            if (dtHistoricalData2.AsEnumerable().Select(t1 => t1["reference_id"].ToString()).Distinct().Count() < dt.Rows.Count)
             {
                 Program.WriteLine("InsufficientProcedures, not joining them. ",false,4,false);
                 // Fixed placeholders are sent here: a length of 60, a fee of 1 and an empty
@@ -490,13 +490,12 @@ namespace DrameTia.Database.Pelnero
              Program.WriteLine("Historical Stage 5. Rows: " + dtProcedureCodesCId2.Rows.Count, false, 5, false);
              Program.WriteLine("CodeNamesCId. Rows: " + dtProcedureCodesCodeIdWReportedFee2.Rows.Count + " Starting Joining", false, 5, false);
 
-            // Matches slot CodeIds to procedure code ids. SelectMany over joinedT without
-            // DefaultIfEmpty is an inner join, so oj is never null here and slots with no match
-            // are dropped.
+            // Matches slot CodeIds to procedure code ids. A left join, so a slot with no match is
+            // kept with empty procedures and its appointment is still sent.
             var DTResultsAll1 = CustomLINQtoDataSetMethods.ToDataTable(
                 (dtHistoricalData2.AsEnumerable().GroupJoin(dtProcedureCodesCId2.AsEnumerable(), t1 => (string)t1["CodeId"],
                         t3 => (string)t3["proccodeid"], (t1, joinedT) => new { t1, joinedT })
-                    .SelectMany(@b => @b.joinedT, (b, oj) =>
+                    .SelectMany(@b => @b.joinedT.DefaultIfEmpty(), (b, oj) =>
                         new
                         {
                             reference_id = b.t1["reference_id"],

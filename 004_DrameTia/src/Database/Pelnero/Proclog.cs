@@ -11,8 +11,8 @@ namespace DrameTia.Database.Pelnero
         public static Boolean GetProclog(Boolean initialSync = false, int CurrentClinic = 1)
         {
 
-            // Walks guarantor ids in windows of 1000 up to 30000, so guarantors with ids at or
-            // above 30000 are never queried. Both bounds are inclusive, so an id that is a
+            // Walks guarantor ids in windows of 1000; the last one, from 29000, has no upper bound,
+            // so higher ids are queried too. Both bounds are inclusive, so an id that is a
             // multiple of 1000 (for example 1000) falls in two windows and is posted twice.
             for (int i = 0; i < 30000; i = i + 1000)
             {
@@ -120,7 +120,7 @@ namespace DrameTia.Database.Pelnero
                                                             AND procdate > min_date
                                                             AND min_date > '01/01/2010'
                                                             AND amt >0
-                                                            AND f.guarid >= " + i + " AND f.guarid <= " + (i + 1000), SyncSettings.GarleVan.PageSize, "procedures", "/api/pelnero/proclog");
+                                                            AND f.guarid >= " + i + " AND f.guarid <= " + (i + 1000 < 30000 ? i + 1000 : int.MaxValue), SyncSettings.GarleVan.PageSize, "procedures", "/api/pelnero/proclog");
                 }
                 
             }
@@ -135,7 +135,7 @@ namespace DrameTia.Database.Pelnero
         public static bool UpdateProclog()
         {
             // Windows are inclusive at both ends, so ids 10000 and 20000 would each fall in two
-            // windows.
+            // windows; the last one, from 20000, has no upper bound.
             for (int i = 0; i < 30000; i = i + 10000)
             {
                 if (Config.stopProcess)
@@ -221,7 +221,7 @@ namespace DrameTia.Database.Pelnero
                                                             WHERE  (chartstatus = 102 OR chartstatus = 90)
                                                             AND procdate > min_date
                                                             AND amt >0
-                                                            AND f.guarid >= " + i + " AND f.guarid <= " + (i + 10000) + @"
+                                                            AND f.guarid >= " + i + " AND f.guarid <= " + (i + 10000 < 30000 ? i + 10000 : int.MaxValue) + @"
                                                             AND automodifiedtimestamp > '" + (Scheduling.LastUpdate ?? "").Replace("'", "''") + "'", SyncSettings.GarleVan.PageSize, "procedures", "/api/pelnero/proclog") == "Error")
                     {
                         // Only the literal string "Error" from ExecuteAndPostQuery counts as a

@@ -110,7 +110,7 @@ namespace DrameTia.Jobs.OpenDental
                         // Returns before LastFullUpdate is written, so a failed office is picked
                         // up again on the next run; the schedule also stays removed until
                         // something reinitializes it.
-                        if (Process == false || Config.stopProcess == true) { Program.WriteLine("ProcessingError || Config.stopProcess, doing clinic: " + office.ClinicName, false, 5, true); return false; }
+                        if (Process == false || Config.stopProcess == true) { Program.WriteLine("ProcessingError || Config.stopProcess, doing clinic: " + office.ClinicName, false, 5, true); Config.TaskInProgress = false; return false; }
                         // Saving the run's start time here is what lets NeedsFullUpdate skip this
                         // office on the next run.
                         RegistryUtils.SetValue("Clinic-" + office.id.ToString(), "LastFullUpdate", nowString, false, "PridaNor.log");

@@ -33,6 +33,9 @@ namespace DrameTia.Database.Pelnero.G4
             patients = ParseFile.ETL.ParseTable("PAT_DAT", false);
             address = ParseFile.ETL.ParseTable("ADDRESS", false);
             aging = ParseFile.ETL.ParseTable("AGING_DA", false);
+            // Without these two tables there is nothing to populate; the jobs' tasks check for them.
+            if (appointments == null || patients == null)
+                return;
 
             PopulatePatients();
             PopulateAppointments();
