@@ -184,8 +184,6 @@ namespace DrameTia.Database.OpenDental
 																    prev_max_percent AS preventative_max_percent,
 																    max(monetaryamt) AS plan_max_benefit,
 																    max(percent)     AS plan_max_percent,
-																    insurance.sum_payamt,
-																    past_insurance.sum_payamt AS past_amt,
 																    coveragelevel
                             FROM      benefit
                             LEFT JOIN
@@ -198,42 +196,6 @@ namespace DrameTia.Database.OpenDental
 																										        WHERE    covcatnum = 11
 																										        GROUP BY plannum ) AS prev
                             ON        prev.plannum = benefit.plannum
-                            LEFT JOIN
-																    (
-																										        SELECT   patnum,
-																																            dateservice,
-																																            claimstatus,
-																																            plannum,
-																																            plannum2,
-																																            round(sum(claimfee), 2)                                        AS sum_claimfee,
-																																            round(sum(inspayamt), 2)                                       AS sum_payamt,
-																																            round(sum(inspayest), 2)                                       AS sum_insurance_estimate,
-																																            round(sum(writeoff), 2)                                        AS sum_writeoff,
-																																            round( ( sum(claimfee) - sum(inspayamt) - sum(writeoff) ), 2 ) AS total_balance_due,
-																																            round( ( sum(claimfee) - sum(inspayest) - sum(writeoff) ), 2 ) AS total_balance_estimate
-																										        FROM     claim
-																										        WHERE    year (dateservice) = year (now())
-																										        AND      claimtype = 'p'
-																										        GROUP BY patnum ) AS insurance
-                            ON        insurance.plannum = benefit.plannum
-                            LEFT JOIN
-																    (
-																										        SELECT   patnum,
-																																            dateservice,
-																																            claimstatus,
-																																            plannum,
-																																            plannum2,
-																																            round(sum(claimfee), 2)                                        AS sum_claimfee,
-																																            round(sum(inspayamt), 2)                                       AS sum_payamt,
-																																            round(sum(inspayest), 2)                                       AS sum_insurance_estimate,
-																																            round(sum(writeoff), 2)                                        AS sum_writeoff,
-																																            round( ( sum(claimfee) - sum(inspayamt) - sum(writeoff) ), 2 ) AS total_balance_due,
-																																            round( ( sum(claimfee) - sum(inspayest) - sum(writeoff) ), 2 ) AS total_balance_estimate
-																										        FROM     claim
-																										        WHERE    year (dateservice) = year ( date_sub(now(), INTERVAL 1 year) )
-																										        AND      claimtype = 'p'
-																										        GROUP BY patnum ) AS past_insurance
-                            ON        past_insurance.plannum = benefit.plannum
                             WHERE     benefit.covcatnum != 11
                             GROUP BY  plannum ) AS benefit
                     ON        benefit.plannum = p_plan.plannum
@@ -246,8 +208,6 @@ namespace DrameTia.Database.OpenDental
 																    prev_max_percent AS preventative_max_percent,
 																    max(monetaryamt) AS plan_max_benefit,
 																    max(percent)     AS plan_max_percent,
-																    insurance.sum_payamt,
-																    past_insurance.sum_payamt AS past_amt,
 																    coveragelevel
                             FROM      benefit
                             LEFT JOIN
@@ -260,42 +220,6 @@ namespace DrameTia.Database.OpenDental
 																										        WHERE    covcatnum = 11
 																										        GROUP BY plannum ) AS prev
                             ON        prev.plannum = benefit.plannum
-                            LEFT JOIN
-																    (
-																										        SELECT   patnum,
-																																            dateservice,
-																																            claimstatus,
-																																            plannum,
-																																            plannum2,
-																																            round(sum(claimfee), 2)                                        AS sum_claimfee,
-																																            round(sum(inspayamt), 2)                                       AS sum_payamt,
-																																            round(sum(inspayest), 2)                                       AS sum_insurance_estimate,
-																																            round(sum(writeoff), 2)                                        AS sum_writeoff,
-																																            round( ( sum(claimfee) - sum(inspayamt) - sum(writeoff) ), 2 ) AS total_balance_due,
-																																            round( ( sum(claimfee) - sum(inspayest) - sum(writeoff) ), 2 ) AS total_balance_estimate
-																										        FROM     claim
-																										        WHERE    year (dateservice) = year (now())
-																										        AND      claimtype = 'p'
-																										        GROUP BY patnum ) AS insurance
-                            ON        insurance.plannum = benefit.plannum
-                            LEFT JOIN
-																    (
-																										        SELECT   patnum,
-																																            dateservice,
-																																            claimstatus,
-																																            plannum,
-																																            plannum2,
-																																            round(sum(claimfee), 2)                                        AS sum_claimfee,
-																																            round(sum(inspayamt), 2)                                       AS sum_payamt,
-																																            round(sum(inspayest), 2)                                       AS sum_insurance_estimate,
-																																            round(sum(writeoff), 2)                                        AS sum_writeoff,
-																																            round( ( sum(claimfee) - sum(inspayamt) - sum(writeoff) ), 2 ) AS total_balance_due,
-																																            round( ( sum(claimfee) - sum(inspayest) - sum(writeoff) ), 2 ) AS total_balance_estimate
-																										        FROM     claim
-																										        WHERE    year (dateservice) = year ( date_sub(now(), INTERVAL 1 year) )
-																										        AND      claimtype = 'p'
-																										        GROUP BY patnum ) AS past_insurance
-                            ON        past_insurance.plannum = benefit.plannum
                             WHERE     benefit.covcatnum != 11
                             GROUP BY  plannum ) AS secondary_benefit
                     ON        secondary_benefit.plannum = s_plan.plannum", SyncSettings.GarleVan.PageSize, "InsuranceUtilization", "/api/opendental/insurance_utilization", false, true).ToLower().Contains("error"))
@@ -494,8 +418,6 @@ namespace DrameTia.Database.OpenDental
                                     prev_max_percent AS preventative_max_percent,
                                     max(monetaryamt) AS plan_max_benefit,
                                     max(percent)     AS plan_max_percent,
-                                    insurance.sum_payamt,
-                                    past_insurance.sum_payamt AS past_amt,
                                     coveragelevel
                                 FROM      benefit
                                 LEFT JOIN
@@ -508,42 +430,6 @@ namespace DrameTia.Database.OpenDental
                                         WHERE    covcatnum = 11
                                         GROUP BY plannum ) AS prev
                                 ON        prev.plannum = benefit.plannum
-                                LEFT JOIN
-                                        (
-                                        SELECT   patnum,
-                                                dateservice,
-                                                claimstatus,
-                                                plannum,
-                                                plannum2,
-                                                round(sum(claimfee), 2)                                        AS sum_claimfee,
-                                                round(sum(inspayamt), 2)                                       AS sum_payamt,
-                                                round(sum(inspayest), 2)                                       AS sum_insurance_estimate,
-                                                round(sum(writeoff), 2)                                        AS sum_writeoff,
-                                                round( ( sum(claimfee) - sum(inspayamt) - sum(writeoff) ), 2 ) AS total_balance_due,
-                                                round( ( sum(claimfee) - sum(inspayest) - sum(writeoff) ), 2 ) AS total_balance_estimate
-                                        FROM     claim
-                                        WHERE    year (dateservice) = year (now())
-                                        AND      claimtype = 'p'
-                                        GROUP BY patnum ) AS insurance
-                                ON        insurance.plannum = benefit.plannum
-                                LEFT JOIN
-                                    (
-                                    SELECT   patnum,
-                                            dateservice,
-                                            claimstatus,
-                                            plannum,
-                                            plannum2,
-                                            round(sum(claimfee), 2)                                        AS sum_claimfee,
-                                            round(sum(inspayamt), 2)                                       AS sum_payamt,
-                                            round(sum(inspayest), 2)                                       AS sum_insurance_estimate,
-                                            round(sum(writeoff), 2)                                        AS sum_writeoff,
-                                            round( ( sum(claimfee) - sum(inspayamt) - sum(writeoff) ), 2 ) AS total_balance_due,
-                                            round( ( sum(claimfee) - sum(inspayest) - sum(writeoff) ), 2 ) AS total_balance_estimate
-                                    FROM     claim
-                                    WHERE    year (dateservice) = year ( date_sub(now(), INTERVAL 1 year) )
-                                    AND      claimtype = 'p'
-                                    GROUP BY patnum ) AS past_insurance
-                                ON        past_insurance.plannum = benefit.plannum
                                 WHERE     benefit.covcatnum != 11
                                 GROUP BY  plannum ) AS benefit
                         ON        benefit.plannum = p_plan.plannum
@@ -556,8 +442,6 @@ namespace DrameTia.Database.OpenDental
                                     prev_max_percent AS preventative_max_percent,
                                     max(monetaryamt) AS plan_max_benefit,
                                     max(percent)     AS plan_max_percent,
-                                    insurance.sum_payamt,
-                                    past_insurance.sum_payamt AS past_amt,
                                     coveragelevel
                                 FROM      benefit
                                 LEFT JOIN
@@ -570,42 +454,6 @@ namespace DrameTia.Database.OpenDental
                                     WHERE    covcatnum = 11
                                     GROUP BY plannum ) AS prev
                                 ON        prev.plannum = benefit.plannum
-                                LEFT JOIN
-                                    (
-                                    SELECT   patnum,
-                                            dateservice,
-                                            claimstatus,
-                                            plannum,
-                                            plannum2,
-                                            round(sum(claimfee), 2)                                        AS sum_claimfee,
-                                            round(sum(inspayamt), 2)                                       AS sum_payamt,
-                                            round(sum(inspayest), 2)                                       AS sum_insurance_estimate,
-                                            round(sum(writeoff), 2)                                        AS sum_writeoff,
-                                            round( ( sum(claimfee) - sum(inspayamt) - sum(writeoff) ), 2 ) AS total_balance_due,
-                                            round( ( sum(claimfee) - sum(inspayest) - sum(writeoff) ), 2 ) AS total_balance_estimate
-                                    FROM     claim
-                                    WHERE    year (dateservice) = year (now())
-                                    AND      claimtype = 'p'
-                                    GROUP BY patnum ) AS insurance
-                                ON        insurance.plannum = benefit.plannum
-                                LEFT JOIN
-                                    (
-                                    SELECT   patnum,
-                                            dateservice,
-                                            claimstatus,
-                                            plannum,
-                                            plannum2,
-                                            round(sum(claimfee), 2)                                        AS sum_claimfee,
-                                            round(sum(inspayamt), 2)                                       AS sum_payamt,
-                                            round(sum(inspayest), 2)                                       AS sum_insurance_estimate,
-                                            round(sum(writeoff), 2)                                        AS sum_writeoff,
-                                            round( ( sum(claimfee) - sum(inspayamt) - sum(writeoff) ), 2 ) AS total_balance_due,
-                                            round( ( sum(claimfee) - sum(inspayest) - sum(writeoff) ), 2 ) AS total_balance_estimate
-                                    FROM     claim
-                                    WHERE    year (dateservice) = year ( date_sub(now(), INTERVAL 1 year) )
-                                    AND      claimtype = 'p'
-                                    GROUP BY patnum ) AS past_insurance
-                                ON        past_insurance.plannum = benefit.plannum
                                 WHERE     benefit.covcatnum != 11
                                 GROUP BY  plannum ) AS secondary_benefit
                         ON        secondary_benefit.plannum = s_plan.plannum
