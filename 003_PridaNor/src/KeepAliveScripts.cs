@@ -70,7 +70,7 @@ namespace PridaNor
             // Any running tray is closed first, so the start attempts below launch a fresh
             // instance.
             CloseTray(Reason);
-            while ((Process.GetProcessesByName("GarleVan").Length == 0))
+            while (Process.GetProcessesByName("GarleVan").Length == 0)
             {
                 retryCounter += 1;
                 if (retryCounter > 5)
@@ -90,7 +90,7 @@ namespace PridaNor
         {
             int retryCounter = 0;
             ServiceController iSC = new ServiceController("GarleVan");
-            while ((iSC.Status != ServiceControllerStatus.Stopped))
+            while (iSC.Status != ServiceControllerStatus.Stopped)
             {
                 retryCounter += 1;
                 if (retryCounter > 5)
@@ -113,7 +113,7 @@ namespace PridaNor
         {
             int retryCounter = 0;
             ServiceController iSC = new ServiceController("GarleVan");
-            while ((iSC.Status != ServiceControllerStatus.Running))
+            while (iSC.Status != ServiceControllerStatus.Running)
             {
                 retryCounter += 1;
                 if (retryCounter > 5)

@@ -30,9 +30,9 @@ namespace PridaNor
             {
                 iDebugLevel = Convert.ToInt32(RegistryUtils.GetValue("Settings", "DebugLevel", "PridaNor.log"));
             }
-            String iDebugMode = RegistryUtils.GetValue("Settings", "DebugMode", "PridaNor.log");
+            String debugMode = RegistryUtils.GetValue("Settings", "DebugMode", "PridaNor.log");
 
-            if (((iDebugLevel >= MessageLevel & iDebugMode == "true") | PrintAlways == true))
+            if ((iDebugLevel >= MessageLevel & debugMode == "true") | PrintAlways)
             {
                 try
                 {

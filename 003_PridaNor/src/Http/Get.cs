@@ -29,13 +29,13 @@ namespace PridaNor.Http
             //Renaming a file with extension .bak
             if (System.IO.File.Exists(BasicInfo.RDPath + url))
             {
-                System.IO.File.Move((BasicInfo.RDPath + url), (BasicInfo.RDPath + url + ".bak"));
+                System.IO.File.Move(BasicInfo.RDPath + url, BasicInfo.RDPath + url + ".bak");
             }
             //Download a file with only its name
             WebClient w = new WebClient();
             Log.WriteLine("Time:  " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), false, 5, Logname);
             Log.WriteLine("Downloading " + BasicInfo.ServerUrl + "/files/" + url, false, 5, Logname);
-            w.DownloadFile(BasicInfo.ServerUrl + "/files/" + url, (BasicInfo.RDPath + url));
+            w.DownloadFile(BasicInfo.ServerUrl + "/files/" + url, BasicInfo.RDPath + url);
             
         }
 

@@ -14,12 +14,12 @@ namespace PridaNor.ProcessManagement
         {
             if(RegistryUtils.GetValue("Settings", "OperatingMode") == "stop") { return false; }
 
-            string releaseID = "";
-            string fullname = "";
+            string productName = "";
+            string releaseId = "";
             try
             {
-                releaseID = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ProductName", "").ToString();
-                fullname = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ReleaseId", "").ToString();
+                productName = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ProductName", "").ToString();
+                releaseId = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion", "ReleaseId", "").ToString();
             }
             catch(Exception ex)
             {
@@ -66,14 +66,14 @@ namespace PridaNor.ProcessManagement
                 Process[] processes = Process.GetProcessesByName("DrameTia");
                 if (processes.Length < 1) return false;
 
-                int difference = Convert.ToInt32(currtime.Subtract(processes.First().StartTime).TotalMinutes);
+                int minutesRunning = Convert.ToInt32(currtime.Subtract(processes.First().StartTime).TotalMinutes);
 
-                if (difference > 10)
+                if (minutesRunning > 10)
                 {
                     DateTime dbtime = DateTime.ParseExact(RegistryUtils.GetValue("Clinic-" + OfficeId, "DatabaseLastQuery"), "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
-                    int xxx = Convert.ToInt32(currtime.Subtract(dbtime).TotalMinutes);
+                    int minutesSinceQuery = Convert.ToInt32(currtime.Subtract(dbtime).TotalMinutes);
 
-                    if (xxx > 15)
+                    if (minutesSinceQuery > 15)
                     {
                         Log.WriteLine("Welfare check found it was over 15 minutes since last DB Query.", true, 3, Logname);
                         return false;
@@ -98,14 +98,14 @@ namespace PridaNor.ProcessManagement
                 Process[] processes = Process.GetProcessesByName("GarleVan");
                 if (processes.Length < 1) return false;
 
-                int difference = Convert.ToInt32(currtime.Subtract(processes.First().StartTime).TotalMinutes);
+                int minutesRunning = Convert.ToInt32(currtime.Subtract(processes.First().StartTime).TotalMinutes);
 
-                if (difference > 5)
+                if (minutesRunning > 5)
                 {
-                    DateTime dbtime = DateTime.ParseExact(RegistryUtils.GetValue("API", "TrayLastCheck"), "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
-                    int xxx = Convert.ToInt32(currtime.Subtract(dbtime).TotalMinutes);
+                    DateTime lastActivity = DateTime.ParseExact(RegistryUtils.GetValue("API", "TrayLastCheck"), "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+                    int minutesSinceActivity = Convert.ToInt32(currtime.Subtract(lastActivity).TotalMinutes);
 
-                    if (xxx > 10)
+                    if (minutesSinceActivity > 10)
                     {
                         Log.WriteLine("Welfare check found it was over 10 minutes since last Tray activity.", true, 3, Logname);
                         return false;
@@ -127,14 +127,14 @@ namespace PridaNor.ProcessManagement
             {
                 DateTime currtime = DateTime.Now;
                 Process[] processes = Process.GetProcessesByName("EvviVex");
-                int difference = Convert.ToInt32(currtime.Subtract(processes.First().StartTime).TotalMinutes);
+                int minutesRunning = Convert.ToInt32(currtime.Subtract(processes.First().StartTime).TotalMinutes);
 
-                if (difference > 5)
+                if (minutesRunning > 5)
                 {
-                    DateTime dbtime = DateTime.ParseExact(RegistryUtils.GetValue("API", "LastUpdaterEvent"), "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
-                    int xxx = Convert.ToInt32(currtime.Subtract(dbtime).TotalMinutes);
+                    DateTime lastActivity = DateTime.ParseExact(RegistryUtils.GetValue("API", "LastUpdaterEvent"), "yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+                    int minutesSinceActivity = Convert.ToInt32(currtime.Subtract(lastActivity).TotalMinutes);
 
-                    if (xxx > 10)
+                    if (minutesSinceActivity > 10)
                     {
                         Log.WriteLine("Welfare check found it was over 10 minutes since last Updater activity.", true, 3, Logname);
                         return false;
