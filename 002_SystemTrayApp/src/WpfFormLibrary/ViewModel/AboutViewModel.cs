@@ -21,7 +21,7 @@ namespace SystemTrayApp.WpfFormLibrary.ViewModel
         {
             // Every value comes from the "About" section of the settings file. These properties
             // raise no change notification, so they must be set before the view binds to them.
-            this.account_id = Config.INIConfig["About"]["account_id"]?.ToString();
+            this.account_id = Config.INIConfig["About"]["account_id"];
             this.account_number = Config.INIConfig["About"]["account_number"];
             this.subscription_status = Config.INIConfig["About"]["SubscriptionStatus"];
             this.support_email = Config.INIConfig["About"]["support_email"];
