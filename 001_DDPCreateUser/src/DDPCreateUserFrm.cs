@@ -162,7 +162,7 @@ namespace DDPCreateUser
                 // Only the leading number is checked. For example, "15.0.3" gives 15 and passes,
                 // "14.2" gives 14 and aborts, and "G5" fails TryParse and also aborts.
                 char[] c = { '.', ' ' };             
-                string[] version = (strVersion.Split(c));
+                string[] version = strVersion.Split(c);
                 int iVersion = 0;
 
                 if (strVersion.Length > 0) {
@@ -246,11 +246,11 @@ namespace DDPCreateUser
                 File.Delete(currentDir + "\\ctsqlapi.dll");
 
                 //find readMe
-                String fileDir = System.IO.Directory.GetCurrentDirectory();
+                String fileDir = Directory.GetCurrentDirectory();
 
                 Partner loginInfo = new Partner();
 
-                System.IO.DirectoryInfo myDirInfo = new System.IO.DirectoryInfo(fileDir);
+                DirectoryInfo myDirInfo = new DirectoryInfo(fileDir);
 
                 string readMePath = String.Empty;
                 try {
@@ -345,10 +345,10 @@ namespace DDPCreateUser
                     LogFile.WriteToLogFile("Create user - m");
                     LogFile.WriteToLogFile("keyFile: " + keyFile + " - m");
 
-                    NativeMethods.CreateUser ipDDPUpdate = (NativeMethods.CreateUser)Marshal.GetDelegateForFunctionPointer(ppFunc, typeof(NativeMethods.CreateUser));
+                    NativeMethods.CreateUser createUser = (NativeMethods.CreateUser)Marshal.GetDelegateForFunctionPointer(ppFunc, typeof(NativeMethods.CreateUser));
                     // A nonzero return means failure. The native routine reports its own detail
                     // through wrt, and the window stays open for the user.
-                    if (ipDDPUpdate(keyFile, wrt) != 0)
+                    if (createUser(keyFile, wrt) != 0)
                     {
                         LogFile.WriteToLogFile("CreateUser (" + loginInfo.partner_user_name + ") update failed - m");
 
@@ -385,12 +385,12 @@ namespace DDPCreateUser
         {
             if (exceptionClose)
             {
-                MethodInvoker closeMensaje = delegate()
+                MethodInvoker closeForm = delegate()
                 {
                     this.Close();
                 };
 
-                this.BeginInvoke(closeMensaje);
+                this.BeginInvoke(closeForm);
             }
         }
 

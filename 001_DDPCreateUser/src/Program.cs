@@ -24,24 +24,22 @@ namespace DDPCreateUser
             
         }
 
-        private static System.Reflection.Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
+        private static Assembly CurrentDomain_AssemblyResolve(object sender, ResolveEventArgs args)
         {
             try
             {
                 // Assumes a full assembly name containing a comma; a name without one makes
                 // Substring throw, which is rethrown below.
-                string str = args.Name.Substring(0, args.Name.IndexOf(","));
+                string assemblyName = args.Name.Substring(0, args.Name.IndexOf(","));
                 // Satellite resource lookups return null so the runtime falls back to the neutral
                 // resources.
-                if (str.EndsWith(".resources"))
+                if (assemblyName.EndsWith(".resources"))
                 {
                     return null;
                 }
-                string[] nInfo = args.Name.Split(',');
                 // Relies on the ExePath registry value ending with a backslash, because the file
                 // name is appended directly.
-                Assembly MyDLL = Assembly.LoadFrom(HelperFuncs.GetDTXPath("ExePath") + nInfo[0] + ".dll");                
-                return MyDLL;
+                return Assembly.LoadFrom(HelperFuncs.GetDTXPath("ExePath") + assemblyName + ".dll");
             }
             catch (Exception ex)
             {
