@@ -71,7 +71,7 @@ namespace DrameTia.Database.OpenDental
             return rawdatas;
         }
 
-        public static class NewPatienttList
+        public static class NewPatientList
         {
             /// <summary>
             /// Static, so every caller shares one array.
