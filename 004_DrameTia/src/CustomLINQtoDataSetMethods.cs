@@ -9,9 +9,8 @@ namespace DrameTia
   {
     public static DataTable ToDataTable<T>(this IEnumerable<T> source)
     {
-      // Passes a null table and empty LoadOption, so Shred receives no target table and no load
-      // option.
-      return new ObjectShredder<T>().Shred(source, (DataTable) null, new LoadOption?());
+      // Shred receives no target table and no load option.
+      return new ObjectShredder<T>().Shred(source, null, null);
     }
 
     /// <summary>

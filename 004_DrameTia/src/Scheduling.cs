@@ -12,8 +12,8 @@ namespace DrameTia
     /// </summary>
     public static IScheduler CurrentSchedule;
     public static bool isRunning = false;
-    public static ISchedulerFactory ScheduleFactory = (ISchedulerFactory) new StdSchedulerFactory();
-    public static IScheduler BasicSchedule = (IScheduler) null;
+    public static ISchedulerFactory ScheduleFactory = new StdSchedulerFactory();
+    public static IScheduler BasicSchedule = null;
     /// <summary>
     /// Frequencies start at 5, 5 and 3; their unit is not fixed here.
     /// </summary>

@@ -646,8 +646,8 @@ namespace DrameTia.Database
                     {
                         // DataRowComparer.Default compares ItemArray values in column order. Both
                         // tables must have the same column layout for a match.
-                        var dfd = rawData.AsEnumerable().Except(DataSetComparisons.Tables[tableName].AsEnumerable(), DataRowComparer.Default);
-                        FilteredOutRows = dfd.Any() ? dfd.CopyToDataTable() : new DataTable();
+                        var newRows = rawData.AsEnumerable().Except(DataSetComparisons.Tables[tableName].AsEnumerable(), DataRowComparer.Default);
+                        FilteredOutRows = newRows.Any() ? newRows.CopyToDataTable() : new DataTable();
 
                         // AcceptChanges only commits the stored table's row states. The new rows
                         // are not merged into the baseline.

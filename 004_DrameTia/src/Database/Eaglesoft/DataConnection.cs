@@ -136,7 +136,7 @@ namespace DrameTia.Database.Eaglesoft
                         var returnString = "ConnectionClosed";
                         while (returnString == "ConnectionClosed")
                         {
-                            Thread.Sleep(100);
+                            Thread.Sleep(Config.MiniWait);
                             returnString = DatabaseTools.SybaseExecuteQueryNew(conn, strQuery, pageSize, tableName, postUrl, returnResults, postResults,0,"", values);
 
                             conn.Close();

@@ -19,7 +19,7 @@ namespace DrameTia.Database.Eaglesoft
             // Fixed list of eight confirmation statuses, all category 2, with reference_status 0
             // to 7. meta.LastRecord is 8 to match the count, so adding or removing an entry means
             // updating it as well.
-            var test = @"{
+            var statusesJson = @"{
 	                                    ""data"": [
 	                                    {
 		                                    ""reference_status"": ""0"",
@@ -82,11 +82,11 @@ namespace DrameTia.Database.Eaglesoft
 
             // Parsing the literal means a malformed edit to the status list throws here, outside
             // the try block, rather than being logged through Errors.GeneralException.
-            JObject tmp = JObject.Parse(test);
+            JObject statuses = JObject.Parse(statusesJson);
 
             // Re-serializing yields compact JSON without the indentation and blank lines of the
             // literal; the data sent is the same.
-            var jsonString = JsonConvert.SerializeObject(tmp);
+            var jsonString = JsonConvert.SerializeObject(statuses);
 
             try
             {

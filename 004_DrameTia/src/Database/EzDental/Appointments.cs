@@ -196,18 +196,18 @@ namespace DrameTia.Database.EzDental
             
             
 
-            string generic1 = null;
+            string response = null;
             if (finalAppointments != null)
             {
                 Program.WriteLine("Finished appointments. Total Found: " + finalAppointments.Rows.Count, false, 5);
-                generic1 = DatabaseTools.GenericReader(null, 500, "/api/pelnero/appointments", 0, false, true, "",
+                response = DatabaseTools.GenericReader(null, 500, "/api/pelnero/appointments", 0, false, true, "",
                     finalAppointments,"EZAppointments", clinicopen);
             }
 
 
             // A null result also counts as success, so the stamp is written even when nothing was
             // sent.
-            if (generic1 == "Success" || generic1 == "No Results" || generic1 == null)
+            if (response == "Success" || response == "No Results" || response == null)
                 SyncSuccess.Sync("appointments", timedate, RecordsSent: 0, SendingErrors: 0);
 
 
@@ -257,7 +257,7 @@ namespace DrameTia.Database.EzDental
                 });
             DataTable computedBrokenAppointments= bqueryComputedAppointments.Distinct().ToDataTable();
             
-            var generic2 =DatabaseTools.GenericReader(null, 500, "/api/pelnero/ez_broken_appointments", 0, false, true, "",
+            DatabaseTools.GenericReader(null, 500, "/api/pelnero/ez_broken_appointments", 0, false, true, "",
                computedBrokenAppointments,"brokenAppointments", clinicopen);
             
  

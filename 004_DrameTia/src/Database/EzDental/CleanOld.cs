@@ -36,7 +36,7 @@ namespace DrameTia.Database.EzDental
                 .Where(t1 => (string)t1["Date"] != null)
                 .Where(t1 => (string)t1["Date"] != "")
                 .Where(t1 => (string)t1["ApptDeleted"] != "255")
-                .Select(t1 => new { reference_id = t1["AppointmentId"].ToString().Trim(), start_at = (((string)t1["Date"]) + " " + (string)t1["Time"]).ToString().Length > 15 ?
+                .Select(t1 => new { reference_id = t1["AppointmentId"].ToString().Trim(), start_at = (((string)t1["Date"]) + " " + (string)t1["Time"]).Length > 15 ?
                 DateTime.ParseExact((string)t1["Date"] + " " + (string)t1["Time"], "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss")
                 : DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")
                 })
@@ -57,17 +57,17 @@ namespace DrameTia.Database.EzDental
                 .ToDataTable();
 
             var dataOd = dataTore;
-            var capi = "";
+            var response = "";
             if (dataOd != null)
             {
                 Program.WriteLine("Finished CleanAppointments: " + dataOd.Rows.Count, true);
 
-                capi = DatabaseTools.GenericReader(null, 500000, "/api/practicemanagement/sync/appointments", 0, false, true, "", dataOd, "CleanEzAppointments" + CurrentClinic.ToString(), null, null, "NA");
+                response = DatabaseTools.GenericReader(null, 500000, "/api/practicemanagement/sync/appointments", 0, false, true, "", dataOd, "CleanEzAppointments" + CurrentClinic.ToString(), null, null, "NA");
             }
 
-            // capi stays empty when no table was built, so the sync time is still recorded. It is
+            // response stays empty when no table was built, so the sync time is still recorded. It is
             // always recorded under clinic 1.
-            if (capi != "Error")
+            if (response != "Error")
             {
                 Jobs.SyncSuccess.Sync("clean_appointments", tz, 0, 0, 1);
             }

@@ -71,7 +71,7 @@ namespace DrameTia.Database.EzDental
                 // plus the trimmed appointment ID, so " 42" becomes "NP.42". The merge adds these
                 // rows without changing the table schema. If this step fails, the family list is
                 // kept.
-                var mock = appointments.AsEnumerable()
+                var newPatientIds = appointments.AsEnumerable()
                     .Where(t1 => (string) t1["PatientId"] == "0")
                     .Where(t1 => !string.IsNullOrEmpty((string) t1["CreatedDate"]))
                     .Where(t1 => DateTime.ParseExact((string) t1["CreatedDate"], "yyyy-MM-dd", CultureInfo.InvariantCulture) >
@@ -79,7 +79,7 @@ namespace DrameTia.Database.EzDental
                     .Select(t1 => new {PatientId = "NP." + t1["AppointmentId"].ToString().Trim()})
                     .Distinct()
                     .ToDataTable();
-                PatientIdList.Merge(mock, true, MissingSchemaAction.Ignore);
+                PatientIdList.Merge(newPatientIds, true, MissingSchemaAction.Ignore);
             }
             catch (Exception e)
             {

@@ -52,7 +52,7 @@ namespace DrameTia.Database.EzDental
             // included only if MinDate is not later than midnight that day. Each appointment row
             // is expanded into 20 rows, one per CodeId/CodeType slot, and all other fields are
             // copied unchanged into each.
-            var FinalResults = DataTableExtensions.AsEnumerable(DataQuickStore.appointments)
+            var FinalResults = DataQuickStore.appointments.AsEnumerable()
                 .Where(t1 => !string.IsNullOrEmpty((string)t1["Date"]))
                 .Where(t1 => DateTime.ParseExact((string)t1["Date"], "yyyy-MM-dd", CultureInfo.InvariantCulture) >
                              DateTime.ParseExact(MinDate, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture))
@@ -66,7 +66,7 @@ namespace DrameTia.Database.EzDental
                         // code with the same CodeType, the appointment ends up with one row for
                         // that code, not two. Rows whose CodeId is "0" or empty are unused slots
                         // and are removed between the two Distinct calls.
-                        Tag = ((string)"1"),
+                        Tag = "1",
                         CodeId = row["CodeId1"],
                         CodeType = row["CodeType1"],
                         reference_id = row["AppointmentId"],
@@ -74,12 +74,12 @@ namespace DrameTia.Database.EzDental
                         total_fee = row["Amount"],
                         patid = row["PatientId"],
                         reference_status = row["Status"],
-                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).ToString().Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
+                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
                         provider_reference_id = row["ProviderId"]
                     },
                     new
                     {
-                        Tag = ((string)"2"),
+                        Tag = "2",
                         CodeId = row["CodeId2"],
                         CodeType = row["CodeType2"],
                         reference_id = row["AppointmentId"],
@@ -87,12 +87,12 @@ namespace DrameTia.Database.EzDental
                         total_fee = row["Amount"],
                         patid = row["PatientId"],
                         reference_status = row["Status"],
-                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).ToString().Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
+                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
                         provider_reference_id = row["ProviderId"]
                     },
                     new
                     {
-                        Tag = ((string)"3"),
+                        Tag = "3",
                         CodeId = row["CodeId3"],
                         CodeType = row["CodeType3"],
                         reference_id = row["AppointmentId"],
@@ -100,12 +100,12 @@ namespace DrameTia.Database.EzDental
                         total_fee = row["Amount"],
                         patid = row["PatientId"],
                         reference_status = row["Status"],
-                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).ToString().Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
+                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
                         provider_reference_id = row["ProviderId"]
                     },
                     new
                     {
-                        Tag = ((string)"4"),
+                        Tag = "4",
                         CodeId = row["CodeId4"],
                         CodeType = row["CodeType4"],
                         reference_id = row["AppointmentId"],
@@ -113,12 +113,12 @@ namespace DrameTia.Database.EzDental
                         total_fee = row["Amount"],
                         patid = row["PatientId"],
                         reference_status = row["Status"],
-                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).ToString().Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
+                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
                         provider_reference_id = row["ProviderId"]
                     },
                     new
                     {
-                        Tag = ((string)"5"),
+                        Tag = "5",
                         CodeId = row["CodeId5"],
                         CodeType = row["CodeType5"],
                         reference_id = row["AppointmentId"],
@@ -126,12 +126,12 @@ namespace DrameTia.Database.EzDental
                         total_fee = row["Amount"],
                         patid = row["PatientId"],
                         reference_status = row["Status"],
-                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).ToString().Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
+                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
                         provider_reference_id = row["ProviderId"]
                     },
                     new
                     {
-                        Tag = ((string)"6"),
+                        Tag = "6",
                         CodeId = row["CodeId6"],
                         CodeType = row["CodeType6"],
                         reference_id = row["AppointmentId"],
@@ -139,12 +139,12 @@ namespace DrameTia.Database.EzDental
                         total_fee = row["Amount"],
                         patid = row["PatientId"],
                         reference_status = row["Status"],
-                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).ToString().Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
+                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
                         provider_reference_id = row["ProviderId"]
                     },
                     new
                     {
-                        Tag = ((string)"7"),
+                        Tag = "7",
                         CodeId = row["CodeId7"],
                         CodeType = row["CodeType7"],
                         reference_id = row["AppointmentId"],
@@ -152,12 +152,12 @@ namespace DrameTia.Database.EzDental
                         total_fee = row["Amount"],
                         patid = row["PatientId"],
                         reference_status = row["Status"],
-                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).ToString().Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
+                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
                         provider_reference_id = row["ProviderId"]
                     },
                     new
                     {
-                        Tag = ((string)"8"),
+                        Tag = "8",
                         CodeId = row["CodeId8"],
                         CodeType = row["CodeType8"],
                         reference_id = row["AppointmentId"],
@@ -165,12 +165,12 @@ namespace DrameTia.Database.EzDental
                         total_fee = row["Amount"],
                         patid = row["PatientId"],
                         reference_status = row["Status"],
-                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).ToString().Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
+                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
                         provider_reference_id = row["ProviderId"]
                     },
                     new
                     {
-                        Tag = ((string)"9"),
+                        Tag = "9",
                         CodeId = row["CodeId9"],
                         CodeType = row["CodeType9"],
                         reference_id = row["AppointmentId"],
@@ -178,12 +178,12 @@ namespace DrameTia.Database.EzDental
                         total_fee = row["Amount"],
                         patid = row["PatientId"],
                         reference_status = row["Status"],
-                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).ToString().Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
+                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
                         provider_reference_id = row["ProviderId"]
                     },
                     new
                     {
-                        Tag = ((string)"10"),
+                        Tag = "10",
                         CodeId = row["CodeId10"],
                         CodeType = row["CodeType10"],
                         reference_id = row["AppointmentId"],
@@ -191,12 +191,12 @@ namespace DrameTia.Database.EzDental
                         total_fee = row["Amount"],
                         patid = row["PatientId"],
                         reference_status = row["Status"],
-                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).ToString().Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
+                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
                         provider_reference_id = row["ProviderId"]
                     },
                     new
                     {
-                        Tag = ((string)"11"),
+                        Tag = "11",
                         CodeId = row["CodeId11"],
                         CodeType = row["CodeType11"],
                         reference_id = row["AppointmentId"],
@@ -204,12 +204,12 @@ namespace DrameTia.Database.EzDental
                         total_fee = row["Amount"],
                         patid = row["PatientId"],
                         reference_status = row["Status"],
-                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).ToString().Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
+                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
                         provider_reference_id = row["ProviderId"]
                     },
                     new
                     {
-                        Tag = ((string)"12"),
+                        Tag = "12",
                         CodeId = row["CodeId12"],
                         CodeType = row["CodeType12"],
                         reference_id = row["AppointmentId"],
@@ -217,12 +217,12 @@ namespace DrameTia.Database.EzDental
                         total_fee = row["Amount"],
                         patid = row["PatientId"],
                         reference_status = row["Status"],
-                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).ToString().Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
+                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
                         provider_reference_id = row["ProviderId"]
                     },
                     new
                     {
-                        Tag = ((string)"13"),
+                        Tag = "13",
                         CodeId = row["CodeId13"],
                         CodeType = row["CodeType13"],
                         reference_id = row["AppointmentId"],
@@ -230,12 +230,12 @@ namespace DrameTia.Database.EzDental
                         total_fee = row["Amount"],
                         patid = row["PatientId"],
                         reference_status = row["Status"],
-                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).ToString().Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
+                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
                         provider_reference_id = row["ProviderId"]
                     },
                     new
                     {
-                        Tag = ((string)"14"),
+                        Tag = "14",
                         CodeId = row["CodeId14"],
                         CodeType = row["CodeType14"],
                         reference_id = row["AppointmentId"],
@@ -243,12 +243,12 @@ namespace DrameTia.Database.EzDental
                         total_fee = row["Amount"],
                         patid = row["PatientId"],
                         reference_status = row["Status"],
-                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).ToString().Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
+                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
                         provider_reference_id = row["ProviderId"]
                     },
                     new
                     {
-                        Tag = ((string)"15"),
+                        Tag = "15",
                         CodeId = row["CodeId15"],
                         CodeType = row["CodeType15"],
                         reference_id = row["AppointmentId"],
@@ -256,12 +256,12 @@ namespace DrameTia.Database.EzDental
                         total_fee = row["Amount"],
                         patid = row["PatientId"],
                         reference_status = row["Status"],
-                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).ToString().Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
+                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
                         provider_reference_id = row["ProviderId"]
                     },
                     new
                     {
-                        Tag = ((string)"16"),
+                        Tag = "16",
                         CodeId = row["CodeId16"],
                         CodeType = row["CodeType16"],
                         reference_id = row["AppointmentId"],
@@ -269,12 +269,12 @@ namespace DrameTia.Database.EzDental
                         total_fee = row["Amount"],
                         patid = row["PatientId"],
                         reference_status = row["Status"],
-                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).ToString().Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
+                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
                         provider_reference_id = row["ProviderId"]
                     },
                     new
                     {
-                        Tag = ((string)"17"),
+                        Tag = "17",
                         CodeId = row["CodeId17"],
                         CodeType = row["CodeType17"],
                         reference_id = row["AppointmentId"],
@@ -282,12 +282,12 @@ namespace DrameTia.Database.EzDental
                         total_fee = row["Amount"],
                         patid = row["PatientId"],
                         reference_status = row["Status"],
-                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).ToString().Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
+                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
                         provider_reference_id = row["ProviderId"]
                     },
                     new
                     {
-                        Tag = ((string)"18"),
+                        Tag = "18",
                         CodeId = row["CodeId18"],
                         CodeType = row["CodeType18"],
                         reference_id = row["AppointmentId"],
@@ -295,12 +295,12 @@ namespace DrameTia.Database.EzDental
                         total_fee = row["Amount"],
                         patid = row["PatientId"],
                         reference_status = row["Status"],
-                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).ToString().Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
+                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
                         provider_reference_id = row["ProviderId"]
                     },
                     new
                     {
-                        Tag = ((string)"19"),
+                        Tag = "19",
                         CodeId = row["CodeId19"],
                         CodeType = row["CodeType19"],
                         reference_id = row["AppointmentId"],
@@ -308,12 +308,12 @@ namespace DrameTia.Database.EzDental
                         total_fee = row["Amount"],
                         patid = row["PatientId"],
                         reference_status = row["Status"],
-                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).ToString().Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
+                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
                         provider_reference_id = row["ProviderId"]
                     },
                     new
                     {
-                        Tag = ((string)"20"),
+                        Tag = "20",
                         CodeId = row["CodeId20"],
                         CodeType = row["CodeType20"],
                         reference_id = row["AppointmentId"],
@@ -321,7 +321,7 @@ namespace DrameTia.Database.EzDental
                         total_fee = row["Amount"],
                         patid = row["PatientId"],
                         reference_status = row["Status"],
-                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).ToString().Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
+                        start_at = ((string)row["Date"] + " " + (string)row["Time"]).Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
                         provider_reference_id = row["ProviderId"]
                     }
                 })
@@ -475,7 +475,7 @@ namespace DrameTia.Database.EzDental
                 // Same date window and fields as the main query, with no code expansion. Every
                 // appointment is sent with procedures set to the literal "[]" so the payload shape
                 // matches the branch above.
-                endresult = DataTableExtensions.AsEnumerable(DataQuickStore.appointments)
+                endresult = DataQuickStore.appointments.AsEnumerable()
                     .Where(t1 => !string.IsNullOrEmpty((string)t1["Date"]))
                     .Where(t1 => DateTime.ParseExact((string)t1["Date"], "yyyy-MM-dd", CultureInfo.InvariantCulture) >
                                  DateTime.ParseExact(MinDate, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture))
@@ -491,7 +491,7 @@ namespace DrameTia.Database.EzDental
                             total_fee = row["Amount"],
                             patient_reference_id = row["PatientId"],
                             reference_status = row["Status"],
-                            start_at = ((string)row["Date"] + " " + (string)row["Time"]).ToString().Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
+                            start_at = ((string)row["Date"] + " " + (string)row["Time"]).Length > 15 ? DateTime.ParseExact(((string)row["Date"] + " " + (string)row["Time"]), "yyyy-MM-dd h:mm:ss tt", CultureInfo.InvariantCulture).ToString("yyyy-MM-dd HH:mm:ss") : "",
                             provider_reference_id = row["ProviderId"]
                         }
                     })
@@ -516,14 +516,14 @@ namespace DrameTia.Database.EzDental
 
             // Sends the whole result table in one request to the historical appointments endpoint
             // for the current office. The response text is returned for the check below.
-            var Req1 = DatabaseTools.GenericReader(null, 500,
+            var response = DatabaseTools.GenericReader(null, 500,
                                                    "/api/practicemanagement/historical_appointments",
                                                    0, false, true, "", endresult,
                                                    "EZHistoricalData", currentOffice, null, "NA");
 
             // Any response containing "error" in any letter case counts as a failure, whatever
             // else the body holds.
-            if (Req1.ToLower().Contains("error"))
+            if (response.ToLower().Contains("error"))
             {
                 // The sync is not recorded on failure, so LastUpdate stays where it was. The next
                 // non-initial run covers the same window again.

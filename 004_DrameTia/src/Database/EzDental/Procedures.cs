@@ -37,7 +37,7 @@ namespace DrameTia.Database.EzDental
 
             // Projects PROC_CO2 into a code lookup keyed by CodeId, used to attach ADA code and
             // descriptions.
-            var codesList = (from row in ETL.ParseTable("PROC_CO2").AsEnumerable().Select(t1 => t1)
+            var codesList = (from row in ETL.ParseTable("PROC_CO2").AsEnumerable()
                              from row1 in new[] {new {
                     CodeId = row["CodeId"],
                     ADACode = row["ADACode"],
@@ -176,9 +176,9 @@ namespace DrameTia.Database.EzDental
             // Rows are added by position, so values must follow the column order reference_id,
             // CodeId, Amount, offsetValue: the empty InitialBal becomes Amount and offsetValue is
             // null.
-            foreach (DataRow appointmentsAshClaim in appointmentsLogCodes.AsEnumerable().Select(t1 => t1).ToList())
+            foreach (DataRow logCode in appointmentsLogCodes.AsEnumerable().ToList())
             {
-                Procedures.Rows.Add((String)appointmentsAshClaim["reference_id"], (String)appointmentsAshClaim["CodeId"], (String)appointmentsAshClaim["InitialBal"], null);
+                Procedures.Rows.Add((String)logCode["reference_id"], (String)logCode["CodeId"], (String)logCode["InitialBal"], null);
             }
 
             Program.WriteLine("Procedures: ");

@@ -102,7 +102,7 @@ namespace DrameTia.Database.OpenDental
             }
 
 
-            var aps = Statistics.Start(null, "database", "patients");
+            var stats = Statistics.Start(null, "database", "patients");
             results = DataConnection.ExecuteQuery(baseQuery, 500000,
                 "AppointmentsPrep" + CurrentClinic, "/api/opendental/appointments Prep Appointments", true, false,
                 0, "opendentalAppointments", 1);
@@ -120,7 +120,7 @@ namespace DrameTia.Database.OpenDental
                     lastUpdateDateTime, enums.IntervalType.Daily, 0, CurrentClinic);
                 return true;
             }
-            Statistics.Start(aps, "processing");
+            Statistics.Start(stats, "processing");
             DataTable t1 = DatabaseTools.ToDataTable(results);
             if (NewMethod)
             {
@@ -181,7 +181,7 @@ namespace DrameTia.Database.OpenDental
             }
             else
             {
-                Statistics.Start(aps, "database");
+                Statistics.Start(stats, "database");
                 // For each appointment, this takes the earliest securitylog entry of PermType 25,
                 // 26 or 27 since the last update.
                 results = DataConnection.ExecuteQuery($@"SELECT FKey, MIN(Date_format(LogDateTime, '%Y-%m-%d %T')) AS LogDateTime from securitylog
@@ -191,7 +191,7 @@ namespace DrameTia.Database.OpenDental
                     "ApptPatientPrep" + CurrentClinic, "/api/opendental/appointments Prep ScheduledTime", true, false, 0,
                     "", 1);
 
-                Statistics.Start(aps, "processing");
+                Statistics.Start(stats, "processing");
                 DataTable appointmentTimes = DatabaseTools.ToDataTable(results);
                 try
                 {
@@ -241,7 +241,7 @@ namespace DrameTia.Database.OpenDental
                     {
                         Program.WriteLine("ApointmentID Error: " + ex.Message);
                     }
-                    Statistics.Start(aps, "sending");
+                    Statistics.Start(stats, "sending");
 
                     results = DatabaseTools.GenericReader(null, 500, "/api/opendental/appointments", 0,
                         false, true, "", t1Final, "Appointments" + CurrentClinic, office);
@@ -252,7 +252,7 @@ namespace DrameTia.Database.OpenDental
                     if (results == "Success" || results == "No Results")
                     {
                         Jobs.SyncSuccess.Sync("appointments",
-                            lastUpdateDateTime, enums.IntervalType.Daily, 0, CurrentClinic, aps);
+                            lastUpdateDateTime, enums.IntervalType.Daily, 0, CurrentClinic, stats);
                     }
                 }
                 catch (Exception ex)

@@ -65,15 +65,15 @@ namespace DrameTia.Database.OpenDental
             }
 
             // Results are returned here for filtering rather than posted by the reader.
-            var capi = DataConnection.ExecuteQuery(postData, 100000, "recallsPrepInitial" + CurrentClinic.ToString(), "/api/practicemanagement/recalls Prep Recalls", true, false);
+            var response = DataConnection.ExecuteQuery(postData, 100000, "recallsPrepInitial" + CurrentClinic.ToString(), "/api/practicemanagement/recalls Prep Recalls", true, false);
             // Either answer means there is nothing to filter, so the sync time is recorded and
             // nothing is posted.
-            if (capi == "Success" || capi == "No Results")
+            if (response == "Success" || response == "No Results")
             {
                 SyncSuccess.Sync("recalls", tz, 0, 0, CurrentClinic);
                 return true;
             }
-            var data = DatabaseTools.ToDataTable(capi);
+            var data = DatabaseTools.ToDataTable(response);
             try
             {
                 // The inner join keeps only recalls whose patient is in the list. Duplicate list
@@ -86,10 +86,10 @@ namespace DrameTia.Database.OpenDental
                 
                 
                 // POST Recall
-                capi = DatabaseTools.GenericReader(null, 500, "/api/practicemanagement/recalls", 0, false, true, "", dataTable, "Recalls" + CurrentClinic.ToString(), off, null, "NA");
+                response = DatabaseTools.GenericReader(null, 500, "/api/practicemanagement/recalls", 0, false, true, "", dataTable, "Recalls" + CurrentClinic.ToString(), off, null, "NA");
                 // A response containing "error" in any case fails the job without recording the
                 // sync time.
-                if (capi.ToLower().Contains("error"))
+                if (response.ToLower().Contains("error"))
                 {
                     return false;
                 }

@@ -27,9 +27,9 @@ namespace DrameTia.Database.ParseFile
                 {
                     if(Config.PMSVersionLong > new Version("14.0.0") && Config.PMSVersionLong < new Version("15.0.0"))
                     {
-                        var cool = new Version("14.2.111").CompareTo(Config.PMSVersionLong);
+                        var versionComparison = new Version("14.2.111").CompareTo(Config.PMSVersionLong);
                     } else {
-                        var cool = new Version("14.2.111").CompareTo(new Version(FileVersionInfo.GetVersionInfo(Config.ProgramPath + "Pelnero\\Office.exe").FileVersion));
+                        var versionComparison = new Version("14.2.111").CompareTo(new Version(FileVersionInfo.GetVersionInfo(Config.ProgramPath + "Pelnero\\Office.exe").FileVersion));
                     }
                 }
             }

@@ -88,7 +88,7 @@ namespace DrameTia.Database.Pelnero
             // Turns each appointment row into twenty rows, one per codeidN/codetypeN slot, each
             // copying the appointment fields. Distinct only removes exact duplicates, and the slot
             // number codeid keeps otherwise equal slots apart.
-            var dtPreProcedureCodes = CustomLINQtoDataSetMethods.ToDataTable(dt.AsEnumerable().Select(t1 => t1).SelectMany(row => new[] {
+            var dtPreProcedureCodes = CustomLINQtoDataSetMethods.ToDataTable(dt.AsEnumerable().SelectMany(row => new[] {
                 new
                 { codeid = "1",
                     CodeId = row["CodeId1"],

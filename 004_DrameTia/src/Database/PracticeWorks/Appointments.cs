@@ -26,7 +26,7 @@ namespace DrameTia.Database.PracticeWorks
 
 
             // Query Database ########################################
-            string queryResponse1 = DataConnection.ExecuteQuery(@"SELECT
+            string queryResponse = DataConnection.ExecuteQuery(@"SELECT
                             ""visit id""      AS reference_id,
                             ""patient id""    AS patient_reference_id,
 
@@ -98,7 +98,7 @@ namespace DrameTia.Database.PracticeWorks
 
 
             //Combine Data #################################################
-            var table1 = DatabaseTools.ToDataTable(queryResponse1);
+            var table1 = DatabaseTools.ToDataTable(queryResponse);
             // Initial sync keeps appointments whose patient is in the full patient id list; later
             // runs use the short list only. Distinct removes duplicate rows created when a patient
             // id appears more than once in the patient list.
@@ -112,14 +112,14 @@ namespace DrameTia.Database.PracticeWorks
             }
             else
             {
-                var x = DataTableExtensions.AsEnumerable(table1);
-                var y = DataTableExtensions.AsEnumerable(Patients.ShortList);
-                var result = System.Linq.Enumerable.Distinct(System.Linq.Enumerable.Join(x , y , t1 => (string) t1["patient_reference_id"], t2 => (string) t2["PatientId"], (t1, t2) => t1));
-                table1 = CustomLINQtoDataSetMethods.ToDataTable(result);
+                table1 = table1.AsEnumerable()
+                    .Join(Patients.ShortList.AsEnumerable(), t1 => (string)t1["patient_reference_id"], t2 => (string)t2["PatientId"], (t1, t2) => t1)
+                    .Distinct()
+                    .ToDataTable();
             }
 
             // Records the synced appointment ids for other jobs to read.
-            ShortList = System.Linq.Enumerable.Select(table1.AsEnumerable(), t1 => new { reference_id = t1["reference_id"] }).Distinct().ToDataTable();
+            ShortList = table1.AsEnumerable().Select(t1 => new { reference_id = t1["reference_id"] }).Distinct().ToDataTable();
             // End Combine Data ###########################################
 
             var response = DatabaseTools.GenericReader(null, 500, "/api/practicemanagement/appointments",
@@ -158,7 +158,7 @@ namespace DrameTia.Database.PracticeWorks
 
 
             // Query Database ########################################
-            string queryResponse1 = DataConnection.ExecuteQuery(@"SELECT ""visit id""                                AS reference_id,
+            string queryResponse = DataConnection.ExecuteQuery(@"SELECT ""visit id""                                AS reference_id,
                     ""patient id""                              AS patient_reference_id,
                     CASE WHEN (status = 0) THEN 235
                          WHEN (status = 1) THEN 235
@@ -192,13 +192,13 @@ namespace DrameTia.Database.PracticeWorks
             // End Query Database ########################################
 
 
-            if (queryResponse1.ToLower().Contains("error"))
+            if (queryResponse.ToLower().Contains("error"))
             {
                 // Nothing is recorded as synced when the query reports an error.
                 return false;
             }
 
-            if (queryResponse1 == "Success" || queryResponse1 == "No Results")
+            if (queryResponse == "Success" || queryResponse == "No Results")
             {
                 SyncSuccess.Sync("appointments", lastUpdate, 0, 0, 1);
             }

@@ -28,7 +28,7 @@ namespace DrameTia.Database.PracticeWorks
 
 
             // Query Database ########################################
-            string queryResponse1 = DataConnection.ExecuteQuery(@"SELECT ""visit id""                                AS reference_id,
+            string queryResponse = DataConnection.ExecuteQuery(@"SELECT ""visit id""                                AS reference_id,
                 ""patient id""                              AS patient_reference_id,
                 family_id,
                 ""dr id""                                   AS provider_reference_id,
@@ -56,7 +56,7 @@ namespace DrameTia.Database.PracticeWorks
 
             // Rows for patients missing from the full patient list are dropped; Distinct undoes
             // duplicates from repeated patient ids.
-            var table1 = DatabaseTools.ToDataTable(queryResponse1);
+            var table1 = DatabaseTools.ToDataTable(queryResponse);
             // End Query Database ########################################
 
             table1 = CustomLINQtoDataSetMethods.ToDataTable((from DataRow t1 in Patients.PatIdList.AsEnumerable()
@@ -87,7 +87,7 @@ namespace DrameTia.Database.PracticeWorks
         public static bool UpdateAppointments(bool initialSync = false, int CurrentClinic = 1)
         {
             // Query Database ########################################
-            string queryResponse1 = DataConnection.ExecuteQuery(@"SELECT ""visit id""                                AS reference_id,
+            string queryResponse = DataConnection.ExecuteQuery(@"SELECT ""visit id""                                AS reference_id,
                     ""patient id""                              AS patient_reference_id,
                     family_id,
                     ""dr id""                                   AS provider_reference_id,
@@ -113,7 +113,7 @@ namespace DrameTia.Database.PracticeWorks
                 WHERE  Date >= '" + SqlText.Escape(Scheduling.LastUpdate) + "' AND Date <='" + thirtyDays + "'"
                 , 50000, "HistoricalData", "/api/practicemanagement/historical_appointments", true, false, 0, "");
             // End Query Database ########################################
-            var table1 = DatabaseTools.ToDataTable(queryResponse1);
+            var table1 = DatabaseTools.ToDataTable(queryResponse);
             // Filters by the full patient list, not the short list used for regular appointment
             // updates.
             table1 = CustomLINQtoDataSetMethods.ToDataTable((from DataRow t1 in Patients.PatIdList.AsEnumerable()

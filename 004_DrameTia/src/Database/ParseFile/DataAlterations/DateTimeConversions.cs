@@ -115,9 +115,9 @@ namespace DrameTia.Database.ParseFile.DataAlterations
                     if (days < 1)
                         return null;
 
-                    DateTime test = OriginDate.AddDays(days - 1);
+                    DateTime date = OriginDate.AddDays(days - 1);
 
-                    stringDate = test.ToShortDateString();
+                    stringDate = date.ToShortDateString();
 
                     string hex2 = BitConverter.ToString(new byte[] { incomingDataBytes[5], incomingDataBytes[4] }).PadLeft(4, '-');
                     string incomingData2 = "";
@@ -202,9 +202,7 @@ namespace DrameTia.Database.ParseFile.DataAlterations
 				if (days < 1)
 					return null;
 
-				DateTime test = DTXOriginDate.AddDays(days);
-
-				return test.ToShortDateString();
+				return DTXOriginDate.AddDays(days).ToShortDateString();
 			}
 			catch (Exception ex)
 			{

@@ -32,7 +32,7 @@ namespace DrameTia.Database.Pelnero.G4
                 // flattened into one entry per slot. The colour sum only tests for all-zero
                 // components, which give "0". Otherwise the hex string is built, for example Red
                 // 255, Green 128, Blue 0 gives "FF8000".
-                DataTable t1 = cl.AsEnumerable().Select(p1 => p1).SelectMany(row => new[]
+                DataTable t1 = cl.AsEnumerable().SelectMany(row => new[]
                 {
                     new
                     {
