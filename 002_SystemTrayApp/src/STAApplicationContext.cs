@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Forms;
 
-#nullable disable
 namespace SystemTrayApp
 {
   public class STAApplicationContext : ApplicationContext

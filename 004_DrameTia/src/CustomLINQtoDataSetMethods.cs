@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Data;
 using DrameTia.Database.ParseFile.DataAlterations;
 
-#nullable disable
 namespace DrameTia
 {
   public static class CustomLINQtoDataSetMethods

@@ -1,7 +1,6 @@
 using Quartz;
 using Quartz.Impl;
 
-#nullable disable
 namespace DrameTia
 {
   public static class Scheduling

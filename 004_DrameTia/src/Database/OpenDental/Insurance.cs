@@ -1,10 +1,8 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using DrameTia;
-using DrameTia;
 using System;
 using System.Linq;
-using RSD = DrameTia.Database;
 
 namespace DrameTia.Database.OpenDental
 {
